@@ -8,10 +8,11 @@ namespace OneNote.Interop {
         private readonly Microsoft.Office.Interop.OneNote.IApplication _app;
 
         public OneNoteApp() {
-            Type t = Type.GetTypeFromProgID("OneNote.Application");
-            // Null means the ProgID is not registered on this machine.
-            if (t == null) throw new InvalidOperationException("未找到 OneNote.Application ProgID，请确认已安装桌面版 OneNote。");
-            _app = (Microsoft.Office.Interop.OneNote.IApplication)Activator.CreateInstance(t);
+            object o;
+            // Activation fails when the ProgID is not registered on this machine.
+            try { o = Microsoft.VisualBasic.Interaction.CreateObject("OneNote.Application"); }
+            catch (Exception ex) { throw new InvalidOperationException("未找到 OneNote.Application ProgID，请确认已安装桌面版 OneNote。", ex); }
+            _app = (Microsoft.Office.Interop.OneNote.IApplication)o;
         }
 
         public void Dispose() {
@@ -55,8 +56,8 @@ namespace OneNote.Interop {
                 // The window is released before the collection, in reverse order of acquisition.
                 var cur = wins.CurrentWindow;
                 try { return cur == null ? null : cur.CurrentPageId; }
-                finally { if (cur != null) Marshal.ReleaseComObject(cur); }
-            } finally { if (wins != null) Marshal.ReleaseComObject(wins); }
+                finally { if (cur != null && Marshal.IsComObject(cur)) Marshal.ReleaseComObject(cur); }
+            } finally { if (wins != null && Marshal.IsComObject(wins)) Marshal.ReleaseComObject(wins); }
         }
 
         /// <summary>当前活动窗口所显示分区的 ID；没有则 null。</summary>
@@ -66,8 +67,8 @@ namespace OneNote.Interop {
                 if (wins == null || wins.Count == 0) return null;
                 var cur = wins.CurrentWindow;
                 try { return cur == null ? null : cur.CurrentSectionId; }
-                finally { if (cur != null) Marshal.ReleaseComObject(cur); }
-            } finally { if (wins != null) Marshal.ReleaseComObject(wins); }
+                finally { if (cur != null && Marshal.IsComObject(cur)) Marshal.ReleaseComObject(cur); }
+            } finally { if (wins != null && Marshal.IsComObject(wins)) Marshal.ReleaseComObject(wins); }
         }
 
         public string GetSpecialLocation(SpecialLocation loc) {
