@@ -1,2 +1,3 @@
+using System;
 using Xunit;
-public class SmokeTests { [Fact] public void Runs() { Assert.Equal(2, 1 + 1); } }
+public class SmokeTests { [Fact] public void Runs() { TestEnv.Init(); Assert.StartsWith(TestEnv.Root, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)); } }
