@@ -545,7 +545,7 @@ namespace OneNoteStub
             {
                 p = _current;
                 var oe = CaretEl();
-                if (oe == null) return;
+                if (oe == null || text.Length == 0 && _selection.Count == 0) return;
                 int caret = CaretIndex();
                 var doc = p.Doc;
                 if (_selection.Count > 0)
