@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using OneNoteStub;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// Shared test setup: a throw-away %LocalAppData% (XDG_DATA_HOME under Mono) and a fresh copy of the
