@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 
 using System.Xml;
 
-using Microsoft.Office.Interop.OneNote;
 
 namespace NoteMark.Engine
 {

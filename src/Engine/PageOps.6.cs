@@ -446,9 +446,9 @@ namespace NoteMark.Engine
         private static void AppendSourceT(XmlDocument doc, XmlElement oe, string line, ThemeConfig theme, string bgOverride)
         {
             // 颜色统一经 CssVal.SafeColor 清洗，非法值回落默认色
-            string fg = CssVal.SafeColor(theme?.GetVar("--src-fg"), "#444444");
+            string fg = CssVal.SafeColor(theme?.GetVar("--src-fg", null), "#444444");
             string bg = CssVal.SafeColor(
-                !string.IsNullOrEmpty(bgOverride) ? bgOverride : theme?.GetVar("--src-bg"),
+                !string.IsNullOrEmpty(bgOverride) ? bgOverride : theme?.GetVar("--src-bg", null),
                 "#FDFDFD");
             // '&' must be escaped first. Otherwise the '&' inside the "&lt;" and "&gt;" produced
             // below would be escaped again.
@@ -692,7 +692,7 @@ namespace NoteMark.Engine
                 // The title is set on the same document, so title and body go to OneNote in a
                 // single update.
                 SetPageTitle(doc, title);   // 先设标题，再一次性提交
-                app.UpdatePageContentWithRetry(doc.DocumentElement.OuterXml);
+                app.UpdatePageContentWithRetry(doc.DocumentElement.OuterXml, 3);
                 return pageId;
             }
             catch { try { app.DeleteHierarchy(pageId, true); } catch { } throw; }

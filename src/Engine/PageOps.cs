@@ -11,12 +11,7 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Xml;
-using Microsoft.Office.Core;
-using Microsoft.Office.Interop.OneNote;
-using NoteMark.AI;
-using NoteMark.Core;
 using NoteMark.Engine;
-using NoteMark.Paste;
 using NoteMark.Util;
 
 namespace NoteMark.Engine {
@@ -719,5 +714,34 @@ namespace NoteMark.Engine {
             cell.SetAttribute("shadingColor", shadingColor);
             return true;
         }
+        static readonly ConcurrentDictionary<string, string> RethemeKeys = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
+
+        static readonly Regex RxRunFontDecl = new Regex(@"(font-family\s*:\s*)[^;'""]*", RxHot);
+        static readonly Regex RxRunSizeDecl = new Regex(@"(font-size\s*:\s*)[^;'""]*", RxHot);
+        static readonly Regex RxRunColorDecl = new Regex(@"(?<![-\w])(color\s*:\s*)[^;'""]*", RxHot);
+        static readonly Regex RxRunBgDecl = new Regex(@"(?<![-\w])(background(?:-color)?\s*:\s*)[^;'""]*", RxHot);
+        static readonly Regex RxMultiSemicolon = new Regex(@";(?:\s*;)+", RxHot);
+        static readonly Regex RxSpanOrLinkTag = new Regex(@"<(/?)(span|a)\b[^>]*>", RxHot);
+        static readonly Regex RxSpanOpen = new Regex(@"<span\b[^>]*>", RxHot);
+        static readonly Regex RxSpanStyle = new Regex(@"<span\b[^>]*?\bstyle\s*=\s*['""]([^'""]*)['""]", RxHot);
+        static readonly Regex RxFontDecl = new Regex(@"(?<![-\w])font-(?:family|size)\s*:[^;'""]*;?", RxHot);
+        static readonly Regex RxWhitespace = new Regex(@"\s+", RxHot);
+        static readonly Regex RxDetailsCloseTag = new Regex(@"</details\s*>", RxHot);
+        static readonly Regex RxBlockSpacing = new Regex(@"(?<![-\w])(?:padding|margin)(?:-(?:top|right|bottom|left))?\s*:", RxHot);
+
+        private static List<XmlElement> GetTouchedOutlines(XmlDocument doc) { throw new NotImplementedException(); }
+        private static string BuildUpdateXml(XmlDocument doc, List<XmlElement> outlines, StyleSet styles) { throw new NotImplementedException(); }
+        private static void SetPageTitle(XmlDocument doc, string title) { throw new NotImplementedException(); }
+        private static int RenderIntoDocument(XmlDocument doc, string md) { throw new NotImplementedException(); }
+
+        public static int ImportMarkdown(OneNote.Interop.OneNoteApp app, string path, out string newPageId) { throw new NotImplementedException(); }
+        public static string GetPageTitle(OneNote.Interop.OneNoteApp app, string pageId) { throw new NotImplementedException(); }
+        public static int InsertMarkdownAtCursor(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir, out bool caretRestored) { throw new NotImplementedException(); }
+        public static string ReadPageRange(OneNote.Interop.OneNoteApp app, string pageId, int offset, int limit, out int total) { throw new NotImplementedException(); }
+        public static List<SectionPageInfo> SearchPages(OneNote.Interop.OneNoteApp app, string sectionId, string query, int maxScan) { throw new NotImplementedException(); }
+        public static int AppendToPage(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir) { throw new NotImplementedException(); }
+        public static int ReplacePageBody(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir) { throw new NotImplementedException(); }
+        public static int ReplaceSelectionMarkdown(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir, out bool deletedOnly) { throw new NotImplementedException(); }
+        public static void SetPageTitleById(OneNote.Interop.OneNoteApp app, string pageId, string title) { throw new NotImplementedException(); }
     }
 }
