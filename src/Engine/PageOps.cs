@@ -729,19 +729,335 @@ namespace NoteMark.Engine {
         static readonly Regex RxDetailsCloseTag = new Regex(@"</details\s*>", RxHot);
         static readonly Regex RxBlockSpacing = new Regex(@"(?<![-\w])(?:padding|margin)(?:-(?:top|right|bottom|left))?\s*:", RxHot);
 
-        private static List<XmlElement> GetTouchedOutlines(XmlDocument doc) { throw new NotImplementedException(); }
-        private static string BuildUpdateXml(XmlDocument doc, List<XmlElement> outlines, StyleSet styles) { throw new NotImplementedException(); }
-        private static void SetPageTitle(XmlDocument doc, string title) { throw new NotImplementedException(); }
-        private static int RenderIntoDocument(XmlDocument doc, string md) { throw new NotImplementedException(); }
+        // 带 notemark-touched 标记的 Outline（文档顺序）
+        private static List<XmlElement> GetTouchedOutlines(XmlDocument doc) {
+            var list = new List<XmlElement>();
+            foreach (XmlElement o in doc.SelectNodes("//one:Outline[@notemark-touched='1']", PageXml.Nsm(doc))) list.Add(o);
+            return list;
+        }
 
-        public static int ImportMarkdown(OneNote.Interop.OneNoteApp app, string path, out string newPageId) { throw new NotImplementedException(); }
-        public static string GetPageTitle(OneNote.Interop.OneNoteApp app, string pageId) { throw new NotImplementedException(); }
-        public static int InsertMarkdownAtCursor(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir, out bool caretRestored) { throw new NotImplementedException(); }
-        public static string ReadPageRange(OneNote.Interop.OneNoteApp app, string pageId, int offset, int limit, out int total) { throw new NotImplementedException(); }
-        public static List<SectionPageInfo> SearchPages(OneNote.Interop.OneNoteApp app, string sectionId, string query, int maxScan) { throw new NotImplementedException(); }
-        public static int AppendToPage(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir) { throw new NotImplementedException(); }
-        public static int ReplacePageBody(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir) { throw new NotImplementedException(); }
-        public static int ReplaceSelectionMarkdown(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir, out bool deletedOnly) { throw new NotImplementedException(); }
-        public static void SetPageTitleById(OneNote.Interop.OneNoteApp app, string pageId, string title) { throw new NotImplementedException(); }
+        // UpdatePageContent 的输入：Page(ID) + 样式/标签定义 + 给定 Outline 的副本（去掉私有属性）
+        private static string BuildUpdateXml(XmlDocument doc, List<XmlElement> outlines, StyleSet styles) {
+            return BuildUpdateXml(doc, outlines, false);
+        }
+
+        private static string BuildUpdateXml(XmlDocument doc, List<XmlElement> outlines, bool withTitle) {
+            var outDoc = new XmlDocument();
+            XmlElement root = doc.DocumentElement;
+            XmlElement page = outDoc.CreateElement("one", "Page", PageXml.Ns);
+            page.SetAttribute("ID", root.GetAttribute("ID"));
+            outDoc.AppendChild(page);
+            foreach (XmlNode n in root.ChildNodes) {
+                var e = n as XmlElement;
+                if (e == null || e.NamespaceURI != PageXml.Ns) continue;
+                if (e.LocalName == "TagDef" || e.LocalName == "QuickStyleDef" || (withTitle && e.LocalName == "Title"))
+                    page.AppendChild(outDoc.ImportNode(e, true));
+            }
+            foreach (XmlElement o in outlines ?? new List<XmlElement>()) {
+                var copy = (XmlElement)outDoc.ImportNode(o, true);
+                copy.RemoveAttribute("notemark-touched");
+                foreach (XmlElement d in copy.SelectNodes(".//*[@notemark-touched]")) d.RemoveAttribute("notemark-touched");
+                page.AppendChild(copy);
+            }
+            string xml = outDoc.OuterXml;
+            if (xml.Length > MaxSubmitChars)
+                throw new InvalidOperationException("页面内容过大（超过 " + (MaxSubmitChars / 1024 / 1024) + " MB），无法提交给 OneNote。");
+            return xml;
+        }
+
+        // 设置（或新建）页面标题 one:Title/one:OE/one:T
+        private static void SetPageTitle(XmlDocument doc, string title) {
+            XmlElement root = doc.DocumentElement;
+            XmlNamespaceManager nsm = PageXml.Nsm(doc);
+            var te = root.SelectSingleNode("one:Title", nsm) as XmlElement;
+            if (te == null) {
+                te = PageXml.El(doc, "Title");
+                XmlNode anchor = null;
+                foreach (XmlNode c in root.ChildNodes) {
+                    string ln = c.LocalName;
+                    if (ln == "Outline" || ln == "Image" || ln == "InkDrawing" || ln == "InsertedFile" || ln == "MediaFile" || ln == "FutureObject") { anchor = c; break; }
+                }
+                if (anchor != null) root.InsertBefore(te, anchor); else root.AppendChild(te);
+            }
+            var oe = te.SelectSingleNode("one:OE", nsm) as XmlElement;
+            if (oe == null) oe = (XmlElement)te.AppendChild(PageXml.El(doc, "OE"));
+            foreach (XmlNode t in oe.SelectNodes("one:T", nsm)) oe.RemoveChild(t);
+            oe.AppendChild(PageXml.T(doc, Highlighter.Escape(title ?? "")));
+        }
+
+        private static int RenderIntoDocument(XmlDocument doc, string md) {
+            return RenderIntoDocument(doc, md, null);
+        }
+
+        // Markdown 渲染进页面末尾的新 Outline；返回块数
+        private static int RenderIntoDocument(XmlDocument doc, string md, string baseDir) {
+            int blocks;
+            List<XmlElement> oes = RenderMarkdownOes(doc, md, baseDir, out blocks);
+            if (blocks == 0) return 0;
+            XmlElement outline = PageXml.El(doc, "Outline");
+            XmlElement children = PageXml.El(doc, "OEChildren");
+            foreach (XmlElement oe in oes) children.AppendChild(oe);
+            outline.AppendChild(children);
+            doc.DocumentElement.AppendChild(outline);
+            return blocks;
+        }
+
+        // 解析 Markdown 并按当前主题渲染成 OE 列表（未挂到页面上）
+        private static List<XmlElement> RenderMarkdownOes(XmlDocument doc, string md, string baseDir, out int blocks) {
+            List<Block> parsed = MarkdownParser.ParseDocument(md ?? "");
+            parsed.RemoveAll(b => b == null);
+            blocks = parsed.Count;
+            if (blocks == 0) return new List<XmlElement>();
+            ThemeConfig theme = ThemeConfig.LoadDefault();
+            var images = new ImageCollector(doc) { BaseDir = baseDir };
+            var styles = new StyleSet(doc, theme != null ? theme.Style : null);
+            var renderer = new OneNoteRenderer(doc, styles, images, theme, new DiagramRenderer());
+            return renderer.RenderBlocks(parsed);
+        }
+
+        private static string InlinePlainText(List<Inline> runs) {
+            var sb = new System.Text.StringBuilder();
+            foreach (Inline r in runs ?? new List<Inline>()) {
+                if (r is InlineText tx) sb.Append(tx.Text);
+                else if (r is InlineCode cd) sb.Append(cd.Code);
+                else if (r is InlineLatex lx) sb.Append(lx.Tex);
+                else if (r is InlineAutolink al) sb.Append(al.Url);
+                else if (r is InlineImage im) sb.Append(im.Alt);
+                else if (r is InlineBold b) sb.Append(InlinePlainText(b.Children));
+                else if (r is InlineItalic it) sb.Append(InlinePlainText(it.Children));
+                else if (r is InlineStrike st) sb.Append(InlinePlainText(st.Children));
+                else if (r is InlineUnderline un) sb.Append(InlinePlainText(un.Children));
+                else if (r is InlineHighlight hl) sb.Append(InlinePlainText(hl.Children));
+                else if (r is InlineLink lk) sb.Append(InlinePlainText(lk.Children));
+            }
+            return sb.ToString();
+        }
+
+        // F4：.md → 当前分区新页面；开头的一级标题作页面标题
+        public static int ImportMarkdown(OneNote.Interop.OneNoteApp app, string path, out string newPageId) {
+            newPageId = null;
+            var fi = new System.IO.FileInfo(path);
+            if (!fi.Exists) throw new InvalidOperationException("文件不存在：" + path);
+            if (fi.Length > MaxImportBytes) throw new InvalidOperationException("文件过大（超过 32 MB），无法导入。");
+            string md = System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8);
+            string sectionId = app.CurrentSectionId();
+            if (string.IsNullOrEmpty(sectionId)) throw new InvalidOperationException("当前没有打开的分区，无法导入。");
+
+            List<string> lines = MarkdownParser.NormalizeLines(md);
+            string title = System.IO.Path.GetFileNameWithoutExtension(path);
+            int first = 0;
+            while (first < lines.Count && lines[first].Trim().Length == 0) first++;
+            if (first < lines.Count) {
+                Match hm = Regex.Match(lines[first], @"^\s{0,3}#[ \t]+(.+?)(?:[ \t]+#+)?[ \t]*$");
+                if (hm.Success) {
+                    title = InlinePlainText(InlineParser.Parse(hm.Groups[1].Value)).Trim();
+                    lines.RemoveAt(first);
+                }
+            }
+            string body = string.Join("\n", lines.ToArray());
+            if (body.Trim().Length == 0 && string.IsNullOrEmpty(title)) return 0;
+
+            string pageId = app.CreateNewPage(sectionId);
+            try {
+                var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+                int n = RenderIntoDocument(doc, body, System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)));
+                SetPageTitle(doc, title);
+                app.UpdatePageContentWithRetry(doc.DocumentElement.OuterXml, 3);
+                newPageId = pageId;
+                return n;
+            } catch { try { app.DeleteHierarchy(pageId, true); } catch { } throw; }
+        }
+
+        public static string GetPageTitle(OneNote.Interop.OneNoteApp app, string pageId) {
+            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+            var oe = doc.SelectSingleNode("one:Page/one:Title/one:OE", PageXml.Nsm(doc)) as XmlElement;
+            if (oe == null) return "";
+            return NormalizeWs(MarkdownExporter.InlineToPlain(PageXml.TextOf(oe)) ?? "");
+        }
+
+        // 在光标所在段之后插入（光标在空行上则替换该空行）；光标不在页面上时追加到页末
+        public static int InsertMarkdownAtCursor(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir, out bool caretRestored) {
+            caretRestored = false;
+            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+            XmlElement sel = FindSelectedOe(doc);
+            if (sel == null) return AppendToPage(app, pageId, markdown, baseDir);
+            int blocks;
+            List<XmlElement> oes = RenderMarkdownOes(doc, markdown, baseDir, out blocks);
+            if (blocks == 0) return 0;
+            XmlElement parent = (XmlElement)sel.ParentNode;
+            bool blank = PageXml.GetMeta(sel, MetaType) == null && LineTextOf(sel).Trim().Length == 0
+                && !HasNestedOe(sel) && sel.SelectSingleNode("one:Image|one:Table", PageXml.Nsm(doc)) == null;
+            if (blank) CopyObjectId(sel, oes[0]);
+            XmlNode after = sel;
+            foreach (XmlElement oe in oes) { parent.InsertAfter(oe, after); after = oe; }
+            if (blank) parent.RemoveChild(sel);
+            MarkCaretTarget(oes);
+            MarkTouched(parent);
+            var touched = GetTouchedOutlines(doc);
+            StripSelectionAttrs(touched);
+            app.UpdatePageContentWithRetry(BuildUpdateXml(doc, touched, null), 3);
+            caretRestored = MoveCaretToMark(app, pageId);
+            return blocks;
+        }
+
+        // 插入后光标落点：{{cursor}} 所在段（去掉标记），否则最后一个插入的段；用 notemark:caret 标记
+        private static void MarkCaretTarget(List<XmlElement> oes) {
+            XmlElement target = null;
+            foreach (XmlElement oe in oes) {
+                foreach (XmlNode t in oe.SelectNodes(".//one:T", PageXml.Nsm(oe.OwnerDocument))) {
+                    var cd = t.FirstChild as XmlCDataSection;
+                    if (cd == null || cd.Value.IndexOf(TemplateLibrary.CursorMarker, StringComparison.Ordinal) < 0) continue;
+                    cd.Value = cd.Value.Replace(TemplateLibrary.CursorMarker, "");
+                    if (target == null) {
+                        target = t.ParentNode as XmlElement;
+                        while (target != null && PageXml.IsInsideTable(target)) {
+                            XmlElement up = target.ParentNode as XmlElement;
+                            while (up != null && up.LocalName != "OE") up = up.ParentNode as XmlElement;
+                            target = up;
+                        }
+                    }
+                }
+            }
+            if (target == null && oes.Count > 0) target = oes[oes.Count - 1];
+            if (target != null) PageXml.SetMeta(target, MetaCaret, "1");
+        }
+
+        private static bool MoveCaretToMark(OneNote.Interop.OneNoteApp app, string pageId) {
+            try {
+                var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+                XmlElement oe = doc.SelectSingleNode("//one:OE[one:Meta[@name='" + MetaCaret + "']]", PageXml.Nsm(doc)) as XmlElement;
+                if (oe == null) return false;
+                PageXml.RemoveMeta(oe, MetaCaret);
+                XmlElement outline = AncestorOutline(oe);
+                if (outline != null) app.UpdatePageContentWithRetry(BuildUpdateXml(doc, new List<XmlElement> { outline }, null), 2);
+                string id = oe.GetAttribute("objectID");
+                if (string.IsNullOrEmpty(id)) return false;
+                app.NavigateTo(pageId, id, false);
+                return true;
+            } catch (Exception e) {
+                NoteMark.Util.Log.Error(e, "插入后恢复光标失败");
+                return false;
+            }
+        }
+
+        // 页面 Markdown（同 ExportPageForAi）的 [offset, offset+limit) 片段
+        public static string ReadPageRange(OneNote.Interop.OneNoteApp app, string pageId, int offset, int limit, out int total) {
+            string md = ExportPageForAi(app, pageId) ?? "";
+            total = md.Length;
+            if (offset < 0) offset = 0;
+            if (limit < 0) limit = 0;
+            if (offset >= total) return "";
+            return md.Substring(offset, Math.Min(limit, total - offset));
+        }
+
+        // 先按标题匹配，再扫描至多 maxScan 个页面的正文
+        public static List<SectionPageInfo> SearchPages(OneNote.Interop.OneNoteApp app, string sectionId, string query, int maxScan) {
+            var hits = new List<SectionPageInfo>();
+            if (string.IsNullOrWhiteSpace(query)) return hits;
+            string q = query.Trim();
+            var rest = new List<SectionPageInfo>();
+            foreach (SectionPageInfo p in ListSectionPages(app, sectionId)) {
+                if ((p.Title ?? "").IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0) hits.Add(p);
+                else rest.Add(p);
+            }
+            int scanned = 0;
+            foreach (SectionPageInfo p in rest) {
+                if (scanned >= maxScan) break;
+                scanned++;
+                string body;
+                try { body = ExportPageForAi(app, p.Id); } catch (Exception e) { NoteMark.Util.Log.Error(e, "搜索读取页面失败: " + p.Id); continue; }
+                if (body != null && body.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0) hits.Add(p);
+            }
+            return hits;
+        }
+
+        // 追加到页面最后一个 Outline 末尾（没有 Outline 时新建）
+        public static int AppendToPage(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir) {
+            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+            XmlNamespaceManager nsm = PageXml.Nsm(doc);
+            XmlElement last = null;
+            foreach (XmlElement o in doc.SelectNodes("one:Page/one:Outline", nsm)) if (!IsSourceView(o)) last = o;
+            XmlElement children = last != null ? last.SelectSingleNode("one:OEChildren", nsm) as XmlElement : null;
+            int n;
+            if (children == null) {
+                n = RenderIntoDocument(doc, markdown, baseDir);
+                if (n == 0) return 0;
+                XmlNodeList all = doc.SelectNodes("one:Page/one:Outline", nsm);
+                last = (XmlElement)all[all.Count - 1];
+            } else {
+                List<XmlElement> oes = RenderMarkdownOes(doc, markdown, baseDir, out n);
+                if (n == 0) return 0;
+                foreach (XmlElement oe in oes) children.AppendChild(oe);
+            }
+            app.UpdatePageContentWithRetry(BuildUpdateXml(doc, new List<XmlElement> { last }, null), 3);
+            return n;
+        }
+
+        // 删除全部正文 Outline（保留标题），再写入新内容；空 Markdown 只清空
+        public static int ReplacePageBody(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir) {
+            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+            XmlNamespaceManager nsm = PageXml.Nsm(doc);
+            var old = new List<XmlElement>();
+            foreach (XmlElement o in doc.SelectNodes("one:Page/one:Outline", nsm)) old.Add(o);
+            foreach (XmlElement o in old) o.ParentNode.RemoveChild(o);
+            int n = string.IsNullOrWhiteSpace(markdown) ? 0 : RenderIntoDocument(doc, markdown, baseDir);
+            foreach (XmlElement o in old) {
+                string id = o.GetAttribute("objectID");
+                if (!string.IsNullOrEmpty(id)) app.DeletePageContentWithRetry(pageId, id, 2);
+            }
+            if (n > 0) {
+                XmlNodeList added = doc.SelectNodes("one:Page/one:Outline", nsm);
+                app.UpdatePageContentWithRetry(BuildUpdateXml(doc, new List<XmlElement> { (XmlElement)added[added.Count - 1] }, null), 3);
+            }
+            return n;
+        }
+
+        // 选中的顶层段（与 ExportSelectionMarkdown 同一规则）替换为渲染结果；返回被替换的段数，0 表示没有选区（改为光标处插入）
+        public static int ReplaceSelectionMarkdown(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir, out bool deletedOnly) {
+            deletedOnly = string.IsNullOrWhiteSpace(markdown);
+            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+            var nsm = PageXml.Nsm(doc);
+            var tops = new List<XmlElement>();
+            foreach (XmlElement oe in doc.SelectNodes("//one:Outline//one:OE[@selected='partial' or @selected='all' or one:T[@selected='partial' or @selected='all']]", nsm)) {
+                if (PageXml.IsInsideTable(oe)) continue;
+                var outline = AncestorOutline(oe);
+                if (outline == null || IsSourceView(outline)) continue;
+                var c = outline.SelectSingleNode("one:OEChildren", nsm) as XmlElement;
+                if (c == null) continue;
+                var top = oe;
+                while (top != null && top.ParentNode != c) top = top.ParentNode as XmlElement;
+                if (top != null && !tops.Contains(top)) tops.Add(top);
+            }
+            if (tops.Count == 0) {
+                deletedOnly = false;
+                bool moved;
+                InsertMarkdownAtCursor(app, pageId, markdown, baseDir, out moved);
+                return 0;
+            }
+            int blocks;
+            List<XmlElement> oes = deletedOnly ? new List<XmlElement>() : RenderMarkdownOes(doc, markdown, baseDir, out blocks);
+            XmlElement first = tops[0];
+            foreach (XmlElement oe in oes) first.ParentNode.InsertBefore(oe, first);
+            var parents = new List<XmlElement>();
+            foreach (XmlElement t in tops) {
+                var parent = (XmlElement)t.ParentNode;
+                if (!parents.Contains(parent)) parents.Add(parent);
+                MarkTouched(parent);
+                parent.RemoveChild(t);
+            }
+            // OEChildren 不能为空：整框删空时留一个空段
+            foreach (XmlElement parent in parents)
+                if (parent.SelectSingleNode("one:OE", nsm) == null) parent.AppendChild(PageXml.El(doc, "OE")).AppendChild(PageXml.T(doc, ""));
+            var touched = GetTouchedOutlines(doc);
+            StripSelectionAttrs(touched);
+            app.UpdatePageContentWithRetry(BuildUpdateXml(doc, touched, null), 3);
+            return tops.Count;
+        }
+
+        public static void SetPageTitleById(OneNote.Interop.OneNoteApp app, string pageId, string title) {
+            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+            SetPageTitle(doc, (title ?? "").Trim());
+            app.UpdatePageContentWithRetry(BuildUpdateXml(doc, new List<XmlElement>(), true), 3);
+        }
     }
 }
