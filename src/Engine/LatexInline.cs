@@ -58,7 +58,7 @@ namespace NoteMark.Engine
                     string name = s.Substring(i + 1, j - i - 1);
                     i = j;
                     string sym;
-                    if (Symbols.TryGetValue(name, out sym)) { sb.Append(sym); SkipSpace(s, ref i); continue; }
+                    if (Symbols.TryGetValue(name, out sym)) { sb.Append(sym); continue; }
                     switch (name)
                     {
                         case "frac": case "dfrac": case "tfrac":

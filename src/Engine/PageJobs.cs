@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Xml;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("NoteMark.Tests")]
+
 namespace NoteMark.Engine
 {
     /// <summary>Theme values gathered once for PageOps.RethemeDocument.</summary>
