@@ -1,9 +1,9 @@
 /* Stand-in for user32.dll on a machine without Windows (built into libuser32.so, which Mono finds
    beside the add-in for DllImport("user32.dll")). It exports only the entries the add-in calls
    (DllImports in src, KeyboardHook, PaneDock, the UI Automation stand-in) and a few for the host:
-   - StubRegisterWindow: the host's windows (handle, class, bounds, visible, foreground), which
-     FindWindowW / GetForegroundWindow / GetClassNameW / GetWindowRect / IsWindowVisible /
-     IsIconic answer from;
+   - StubRegisterWindow: the host's windows (handle, class, bounds, visible, foreground; a NULL
+     class removes one), which FindWindowW / GetForegroundWindow / GetClassNameW /
+     GetWindowRect / IsWindowVisible / IsIconic answer from;
    - StubDeliverKey / StubSetKeySink: keyboard input. A key runs through the installed
      WH_KEYBOARD_LL hooks (newest first, CallNextHookEx passes on, a nonzero result swallows it),
      each hook proc running on the thread that installed it, inside its GetMessageW; a key not
@@ -370,18 +370,24 @@ static window *find_window(intptr_t hwnd)
 }
 
 /* Adds or updates a host window; foreground nonzero makes it the foreground window, zero takes
-   that away from it. */
+   that away from it. A NULL class removes the window. */
 int StubRegisterWindow(intptr_t hwnd, const uint16_t *cls, int x, int y, int w, int h, int visible, int fg)
 {
     if (!hwnd) return 0;
     pthread_mutex_lock(&lock);
     window *win = find_window(hwnd);
+    if (!cls) {
+        if (win) *win = windows[--nwindows];
+        if (foreground == hwnd) foreground = 0;
+        pthread_mutex_unlock(&lock);
+        return win != NULL;
+    }
     if (!win) {
         if (nwindows == MAX_WINDOWS) { pthread_mutex_unlock(&lock); return 0; }
         win = &windows[nwindows++];
         win->hwnd = hwnd;
     }
-    size_t n = cls ? u16len(cls) : 0;
+    size_t n = u16len(cls);
     if (n > 255) n = 255;
     if (n) memcpy(win->cls, cls, n * sizeof(uint16_t));
     win->cls[n] = 0;
