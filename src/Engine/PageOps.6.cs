@@ -700,6 +700,14 @@ namespace NoteMark.Engine
         public static string ExportSelectionMarkdown(OneNote.Interop.OneNoteApp app, string pageId)
         {
             var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+            var oes = SelectedTopOes(doc);
+            if (oes.Count == 0) return "";
+            string md = MarkdownExporter.ExportOes(doc, oes, null);
+            return md.Replace("![](image)", "[图片]");
+        }
+
+        private static List<XmlElement> SelectedTopOes(XmlDocument doc)
+        {
             var nsm = PageXml.Nsm(doc);
             var oes = new List<XmlElement>();
             var seen = new HashSet<XmlElement>();
@@ -715,9 +723,7 @@ namespace NoteMark.Engine
                 while (top != null && top.ParentNode != c) top = top.ParentNode as XmlElement;
                 if (top != null && seen.Add(top)) oes.Add(top);
             }
-            if (oes.Count == 0) return "";
-            string md = MarkdownExporter.ExportOes(doc, oes, null);
-            return md.Replace("![](image)", "[图片]");
+            return oes;
         }
     }
 }

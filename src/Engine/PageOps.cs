@@ -1017,17 +1017,7 @@ namespace NoteMark.Engine {
             deletedOnly = string.IsNullOrWhiteSpace(markdown);
             var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
             var nsm = PageXml.Nsm(doc);
-            var tops = new List<XmlElement>();
-            foreach (XmlElement oe in doc.SelectNodes("//one:Outline//one:OE[@selected='partial' or @selected='all' or one:T[@selected='partial' or @selected='all']]", nsm)) {
-                if (PageXml.IsInsideTable(oe)) continue;
-                var outline = AncestorOutline(oe);
-                if (outline == null || IsSourceView(outline)) continue;
-                var c = outline.SelectSingleNode("one:OEChildren", nsm) as XmlElement;
-                if (c == null) continue;
-                var top = oe;
-                while (top != null && top.ParentNode != c) top = top.ParentNode as XmlElement;
-                if (top != null && !tops.Contains(top)) tops.Add(top);
-            }
+            var tops = SelectedTopOes(doc);
             if (tops.Count == 0) {
                 deletedOnly = false;
                 bool moved;
