@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using System.Xml.Linq;
+using Extensibility;
+using Microsoft.Office.Core;
+using NoteMark;
+using NoteMark.Addin;
+using NoteMark.Engine;
+using NoteMark.License;
+using NoteMark.Util;
+using OneNote.Interop;
+using OneNoteStub;
+using Xunit;
+
+/// <summary>
+/// The add-in's non-AI jobs, driven as the OneNote host drives them: OneMarkAddIn's callbacks, and
+/// keys through the win32 stand-in's hook chain with OneNote's window in front. Effects are read
+/// from the store stand-in. Message boxes the code shows are recorded and closed; file dialogs
+/// (Mono's managed ones) are filled in and accepted.
+/// </summary>
+[Collection("OneNote store")]
+public class JobTests : IDisposable
+{
+    [DllImport("user32")] static extern int StubRegisterWindow(IntPtr hwnd, [MarshalAs(UnmanagedType.LPWStr)] string cls, int x, int y, int w, int h, int visible, int fg);
+    [DllImport("user32")] static extern int StubDeliverKey(int vk, int down);
+    [DllImport("user32")] static extern void StubSetKeySink(KeySink sink);
+    delegate void KeySink(int vk, int down);
+
+    const int Enter = 0x0D, Ctrl = 0xA2, F4 = 0x73, F5 = 0x74, F8 = 0x77, Comma = 0xBC, Backslash = 0xDC;
+    static readonly XNamespace Ui = "http://schemas.microsoft.com/office/2009/07/customui";
+    static readonly IntPtr Frame = (IntPtr)0x4A4F;
+    static KeySink sink;   // kept alive while the native side holds it
+
+    readonly PageStore s;
+    OneMarkAddIn addin;
+    readonly Recorder ribbon = new Recorder();
+    readonly List<string> boxes = new List<string>();
+    readonly HashSet<Form> seen = new HashSet<Form>();
+    readonly System.Threading.Timer closer;
+    readonly string themeBefore = ThemeConfig.Load(null).SelectedTheme;
+    readonly bool liveBefore = CommandRouter.LiveEnabled;
+    Func<Form, bool> fileDialog = f => false;
+
+    sealed class Recorder : IRibbonUI
+    {
+        readonly List<string> ids = new List<string>();
+        public void InvalidateControl(string id) { lock (ids) ids.Add(id); }
+        public string[] Take() { lock (ids) { var a = ids.ToArray(); ids.Clear(); return a; } }
+    }
+
+    /// <summary>What the host passes to callbacks: a control with public Id and Tag.</summary>
+    public sealed class Ctl { public string Id { get; set; } public string Tag { get; set; } }
+
+    public JobTests()
+    {
+        TestEnv.Init();
+        s = TestEnv.OpenSample();
+        // every store copy has the same page ids: forget the engine's retheme memo of earlier copies
+        ((System.Collections.IDictionary)typeof(PageOps).GetField("RethemeKeys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        StubRegisterWindow(Frame, "Framework::CFrame", 0, 0, 1200, 800, 1, 1);
+        // the host: keys no hook swallowed reach the page (the add-in sends Home / End itself)
+        sink = (vk, down) => { if (down != 0 && (vk == 0x24 || vk == 0x23)) s.PressKey(vk == 0x24 ? "Home" : "End"); };
+        StubSetKeySink(sink);
+        closer = new System.Threading.Timer(_ => Sweep(), null, 50, 50);
+        Connect();
+    }
+
+    public void Dispose()
+    {
+        Disconnect();
+        closer.Dispose();
+        Sweep();
+        StubSetKeySink(null);
+        StubRegisterWindow(Frame, null, 0, 0, 0, 0, 0, 0);
+        ThemeConfig.Load(null).SetSelected(string.IsNullOrEmpty(themeBefore) ? ThemeConfig.DefaultThemeFile : themeBefore);
+        CommandRouter.LiveEnabled = liveBefore;
+        CommandRouter.PersistLiveMode();
+    }
+
+    void Connect()
+    {
+        Array custom = new object[0];
+        addin = new OneMarkAddIn();
+        addin.OnConnection(null, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+        addin.OnRibbonLoad(ribbon);
+    }
+
+    void Disconnect()
+    {
+        Array custom = new object[0];
+        addin.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+    }
+
+    /// <summary>Hands each new form to the file-dialog driver, or records and closes it (the toast is left alone).</summary>
+    void Sweep()
+    {
+        Form[] forms;
+        try { forms = Application.OpenForms.Cast<Form>().ToArray(); } catch { return; }
+        foreach (var f in forms)
+        {
+            if (f.GetType().Name == "ToastForm" || !f.IsHandleCreated || !f.Visible) continue;
+            lock (seen) if (!seen.Add(f)) continue;
+            if (fileDialog(f)) continue;
+            string text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string;
+            lock (boxes) boxes.Add(f.Text + "|" + text);
+            try { f.BeginInvoke((Action)f.Close); } catch { }
+        }
+    }
+
+    string[] Boxes() { lock (boxes) return boxes.ToArray(); }
+
+    /// <summary>Fills Mono's file dialog with a path and accepts it; reports the name it offered.</summary>
+    static Func<Form, bool> Accept(string path, Action<string> offered = null) => f =>
+    {
+        if (f.GetType().Name != "DialogForm") return false;
+        f.BeginInvoke((Action)(() =>
+        {
+            var name = f.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+            offered?.Invoke(name.Text);
+            name.Text = path;
+            f.Controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+        }));
+        return true;
+    };
+
+    /// <summary>Presses the keys in order and releases them; true when a hook swallowed the last one.</summary>
+    static bool Key(params int[] vks)
+    {
+        bool swallowed = false;
+        foreach (var vk in vks) swallowed = StubDeliverKey(vk, 1) != 0;
+        foreach (var vk in vks.Reverse()) StubDeliverKey(vk, 0);
+        return swallowed;
+    }
+
+    CommandRouter Router => (CommandRouter)typeof(OneMarkAddIn).GetField("router", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(addin);
+
+    /// <summary>Waits until the command worker has run everything queued before this call.</summary>
+    void Drain() { Router.InvokeOnWorker(w => 0, 10000); }
+
+    /// <summary>Enter through the hook chain; the page gets it before the worker looks (as OneNote has it when a render starts).</summary>
+    void EnterPageFirst()
+    {
+        using (var started = new ManualResetEventSlim())
+        using (var gate = new ManualResetEventSlim())
+        {
+            var busy = new Thread(() => Router.InvokeOnWorker(w => { started.Set(); return gate.Wait(5000); }, 5000));
+            busy.Start();
+            Assert.True(started.Wait(5000));
+            Assert.False(Key(Enter));
+            s.PressKey("Enter");
+            gate.Set();
+            busy.Join();
+        }
+    }
+
+    static bool Until(Func<bool> cond, int ms = 5000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < ms) { if (cond()) return true; Thread.Sleep(20); }
+        return cond();
+    }
+
+    static Ctl C(string id, string tag = null) => new Ctl { Id = id, Tag = tag };
+    int Line(string text) => s.PageLines().IndexOf(text);
+    void CaretAfter(string text) { s.SetCaret(Line(text)); s.PressKey("End"); }
+
+    XmlDocument Page()
+    {
+        var d = new XmlDocument();
+        d.LoadXml(s.GetPageContent(s.CurrentPage, PageInfo.piBasic));
+        return d;
+    }
+
+    /// <summary>quickStyleIndex name of the line whose text is exactly text, null for none.</summary>
+    string StyleOf(string text)
+    {
+        var d = Page();
+        var nsm = PageXml.Nsm(d);
+        var oe = d.SelectNodes("//one:Outline//one:OE[one:T]", nsm).Cast<XmlElement>()
+            .First(e => string.Concat(e.SelectNodes("one:T", nsm).Cast<XmlNode>().Select(t => Plain(t.InnerText))) == text);
+        return ((XmlElement)d.SelectSingleNode("//one:QuickStyleDef[@index='" + oe.GetAttribute("quickStyleIndex") + "']", nsm))?.GetAttribute("name");
+    }
+
+    static string Plain(string html) => System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(html, "<[^>]*>", ""));
+
+    string H1Color()
+    {
+        var d = Page();
+        return ((XmlElement)d.SelectSingleNode("//one:QuickStyleDef[@name='h1']", PageXml.Nsm(d)))?.GetAttribute("fontColor");
+    }
+
+    // ---------------- live mode (jobs 1-3) ----------------
+
+    [Fact]
+    public void LiveToggleFromRibbonAndHotkeyIsPersistedAndRefreshesBothButtons()
+    {
+        addin.OnLiveToggle(C("BtnNmLive"), false);
+        Assert.False(addin.GetLiveModePressed(C("BtnNmLiveHome")));
+        Assert.Equal("0", SettingsStore.Get("livemode"));
+        Assert.Equal(new[] { "BtnNmLive", "BtnNmLiveHome" }, ribbon.Take());
+
+        Assert.True(Key(Ctrl, Backslash));
+        Drain();
+        Assert.True(addin.GetLiveModePressed(C("BtnNmLive")));
+        Assert.Equal("1", SettingsStore.Get("livemode"));
+        Assert.Equal(new[] { "BtnNmLive", "BtnNmLiveHome" }, ribbon.Take());
+    }
+
+    [Fact]
+    public void EnterRendersTheTypedLineWithLiveModeOnAndOnlyHintsWithItOff()
+    {
+        addin.OnLiveToggle(C("BtnNmLive"), false);
+        CaretAfter("**bold**");
+        s.PressKey("Enter");
+        s.TypeText("## 小节 **粗**");
+        // live off: the worker reads the line before the page gets the Enter, and hints once
+        Assert.False(Key(Enter));
+        Drain();
+        s.PressKey("Enter");
+        Assert.True(Until(() => Boxes().Any(b => b.Contains("实时模式未开启"))), string.Join(";", Boxes()));
+        Assert.NotEqual(-1, Line("## 小节 **粗**"));
+
+        addin.OnLiveToggle(C("BtnNmLive"), true);
+        s.TypeText("- [x] 完成");
+        EnterPageFirst();
+        Assert.True(Until(() => Line("完成") >= 0));
+        Assert.Equal(Line("完成") + 1, s.CaretLine);
+        Assert.Equal("## 小节 **粗**", s.PageLines()[Line("完成") - 1]);
+        Assert.Single(Boxes());
+    }
+}
