@@ -170,7 +170,7 @@ public class JobTests : IDisposable
     }
 
     static Ctl C(string id, string tag = null) => new Ctl { Id = id, Tag = tag };
-    int Line(string text) => s.PageLines().IndexOf(text);
+    int Line(string text) => s.PageLines().FindIndex(l => l.Trim() == text);
     void CaretAfter(string text) { s.SetCaret(Line(text)); s.PressKey("End"); }
 
     XmlDocument Page()
@@ -236,5 +236,108 @@ public class JobTests : IDisposable
         Assert.Equal(Line("完成") + 1, s.CaretLine);
         Assert.Equal("## 小节 **粗**", s.PageLines()[Line("完成") - 1]);
         Assert.Single(Boxes());
+    }
+
+    // ---------------- render and source (jobs 4, 6) ----------------
+
+    [Fact]
+    public void CtrlEnterRendersTheCaretParagraphAndTheRibbonButtonTheSelection()
+    {
+        s.SetCaret(Line("- item"));
+        Assert.True(Key(Ctrl, Enter));
+        Assert.True(Until(() => Line("- item") == -1));
+        Assert.Equal("# 标题", s.PageLines()[1]);
+
+        s.Select(Line("# 标题"), Line("**bold**"));
+        addin.OnRibbonButton(C("BtnNmConvertBig"));
+        Assert.True(Until(() => Line("标题") >= 0 && Line("bold") >= 0));
+        Assert.Equal("h1", StyleOf("标题"));
+        Assert.Empty(Boxes());
+    }
+
+    [Fact]
+    public void CtrlCommaShowsTheSourceOfARenderedLine()
+    {
+        s.SetCaret(Line("# 标题"));
+        addin.OnRibbonButton(C("BtnNmConvertHome"));
+        Assert.True(Until(() => Line("标题") >= 0));
+        Assert.True(Key(Ctrl, Comma));
+        Assert.True(Until(() => Line("# 标题") >= 0));
+        Assert.Null(StyleOf(s.PageLines()[Line("# 标题")]));
+        // a plain text line has no source to show: nothing changes
+        s.SetCaret(Line("在这里直接输入 Markdown，按回车即可渲染。"));
+        var before = s.PageLines();
+        addin.OnRibbonButton(C("BtnNmSourceBig"));
+        Drain();
+        Assert.Equal(before, s.PageLines());
+        Assert.Empty(Boxes());
+    }
+
+    // ---------------- themes (jobs 9, 10, 5) ----------------
+
+    [Fact]
+    public void ThemeMenuMarksTheSelectedThemeAndPickingOrReloadingRestylesThePage()
+    {
+        string css = Path.Combine(ThemeConfig.Load(null).ThemesDir, "测试主题.css");
+        File.WriteAllText(css, "h1 { color: #123456; }");
+        try
+        {
+            ThemeConfig.Load(null).SetSelected(ThemeConfig.DefaultThemeFile);
+            var items = XElement.Parse(addin.GetThemeMenuContent(C("MnuTheme"))).Elements(Ui + "button")
+                .Where(b => ((string)b.Attribute("id")).StartsWith("MnuThemeItem")).ToList();
+            Assert.Equal(ThemeConfig.Load(null).ListThemes(), items.Select(b => (string)b.Attribute("tag")));
+            Assert.Equal(new[] { "✓ 默认主题" }, items.Select(b => (string)b.Attribute("label")).Where(l => l.StartsWith("✓")));
+            Assert.True(items.Count > 20);
+
+            var mine = items.Single(b => (string)b.Attribute("tag") == "测试主题.css");
+            addin.OnThemeMenuClick(C((string)mine.Attribute("id"), (string)mine.Attribute("tag")));
+            Assert.Contains("MnuTheme", ribbon.Take());
+            Assert.True(Until(() => H1Color() == "#123456"), H1Color());
+            Drain();
+            Assert.Equal("h1", StyleOf("标题"));
+            Assert.Contains(XElement.Parse(addin.GetThemeMenuContent(null)).Elements(Ui + "button"), b => (string)b.Attribute("label") == "✓ 测试主题");
+
+            File.WriteAllText(css, "h1 { color: #654321; }");
+            addin.OnRibbonButton(C("MnuThemeReload"));
+            Assert.Contains("MnuTheme", ribbon.Take());
+            Assert.True(Until(() => H1Color() == "#654321"), H1Color());
+        }
+        finally { File.Delete(css); ThemeConfig.InvalidateCache(); }
+    }
+
+    // ---------------- templates (jobs 11, 12) ----------------
+
+    [Fact]
+    public void RescannedTemplateIsListedAndInsertedAtTheCaretWithVariablesExpanded()
+    {
+        string file = Path.Combine(TemplateLibrary.TemplatesDir, "常用", "测试模板.md");
+        File.WriteAllText(file, "## {{title}} 纪要\n\n{{date}} {{weekday}} {{time}}\n\n前{{cursor}}后\n");
+        try
+        {
+            addin.OnRibbonButton(C("MnuTemplateReload"));
+            Assert.Contains("MnuTemplate", ribbon.Take());
+            var cat = XElement.Parse(addin.GetTemplateMenuContent(C("MnuTemplate"))).Elements(Ui + "menu").Single(m => (string)m.Attribute("label") == "常用");
+            var item = cat.Elements(Ui + "button").Single(b => (string)b.Attribute("label") == "测试模板");
+
+            s.SetCaret(Line("- item"));
+            var now = DateTime.Now;
+            addin.OnTemplateMenuClick(C((string)item.Attribute("id"), (string)item.Attribute("tag")));
+            Assert.True(Until(() => Line("前后") >= 0), string.Join(";", s.PageLines()));
+            var lines = s.PageLines();
+            int at = lines.IndexOf("欢迎使用 NoteMark 纪要");
+            Assert.Equal(lines.IndexOf("- item") + 1, at);
+            Assert.Equal("h2", StyleOf("欢迎使用 NoteMark 纪要"));
+            Assert.Matches("^" + now.ToString("yyyy-MM-dd") + " 星期" + "日一二三四五六"[(int)now.DayOfWeek] + @" \d\d:\d\d$", lines[at + 1]);
+            Assert.True(Until(() => s.CaretLineText == "前后"), s.CaretLineText);
+
+            // the file goes away after the menu was built: the click is ignored, no box, no change
+            File.Delete(file);
+            addin.OnTemplateMenuClick(C((string)item.Attribute("id"), (string)item.Attribute("tag")));
+            Drain();
+            Thread.Sleep(200);
+            Assert.Equal(lines, s.PageLines());
+            Assert.Empty(Boxes());
+        }
+        finally { File.Delete(file); TemplateLibrary.Invalidate(); }
     }
 }
