@@ -60,6 +60,9 @@ public class JobTests : IDisposable
     /// <summary>What the host passes to callbacks: a control with public Id and Tag.</summary>
     public sealed class Ctl { public string Id { get; set; } public string Tag { get; set; } }
 
+    // Windows Forms sets itself up on first use; done here once, before the add-in's threads race to do it.
+    static JobTests() { new System.Windows.Forms.Control().Dispose(); }
+
     public JobTests()
     {
         TestEnv.Init();
@@ -339,5 +342,91 @@ public class JobTests : IDisposable
             Assert.Empty(Boxes());
         }
         finally { File.Delete(file); TemplateLibrary.Invalidate(); }
+    }
+
+    // ---------------- import / export (jobs 7, 8) ----------------
+
+    [Fact]
+    public void F4ImportsTheChosenFileAsANewPageAndOpensIt()
+    {
+        string dir = Path.Combine(TestEnv.Root, "import-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+        Directory.CreateDirectory(dir);
+        string md = Path.Combine(dir, "笔记.md");
+        File.WriteAllText(md, "# 导入页\n\n## 小节\n\n正文 **粗**\n");
+        string before = s.CurrentPage;
+        SettingsStore.Set("last_import_dir", TestEnv.Root);   // where the dialog opens
+        fileDialog = Accept(md);
+        Assert.True(Key(F4));
+        Assert.True(Until(() => s.CurrentPage != before && s.PageLines().FirstOrDefault() == "导入页"), string.Join(";", Boxes()));
+        Assert.Equal("h2", StyleOf("小节"));
+        Assert.Equal(4, s.ListPages().Count);
+        Assert.Equal(dir, SettingsStore.Get("last_import_dir"));
+    }
+
+    [Fact]
+    public void ExportButtonOffersThePageTitleAndWritesTheMarkdownFile()
+    {
+        string dir = Path.Combine(TestEnv.Root, "export-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+        Directory.CreateDirectory(dir);
+        string md = Path.Combine(dir, "导出.md"), offered = null;
+        SettingsStore.Set("last_export_dir", TestEnv.Root);
+        fileDialog = Accept(md, n => offered = n);
+        addin.OnRibbonButton(C("BtnNmExport"));
+        Assert.True(Until(() => File.Exists(md) && new FileInfo(md).Length > 0));
+        Assert.Equal("欢迎使用 NoteMark.md", offered);
+        var lines = File.ReadAllLines(md).Select(l => l.TrimEnd()).ToList();
+        Assert.Equal("# 欢迎使用 NoteMark", lines[0]);
+        Assert.Contains("- item", lines);
+        Assert.Equal(dir, SettingsStore.Get("last_export_dir"));
+    }
+
+    [Fact]
+    public void F8WithNoPageOpenDoesNothing()
+    {
+        string only = s.ListPages()[2].Item2;
+        s.OpenPage(only);
+        s.DeleteHierarchy(only);
+        Assert.Null(s.CurrentPage);
+        Assert.True(Key(F8));
+        Drain();
+        Thread.Sleep(300);
+        Assert.Empty(Boxes());
+        lock (seen) Assert.Empty(seen);
+    }
+
+    // ---------------- licence gate (job 23) ----------------
+
+    [Fact]
+    public void ExpiredTrialRefusesGatedJobsKeepsLiveModeAndFallsBackToTheDefaultTheme()
+    {
+        string store = Path.Combine(ThemeConfig.DefaultRootDir(), "license.dat");
+        var themes = ThemeConfig.Load(null).ListThemes();
+        Assert.True(ThemeConfig.Load(null).SetSelected(themes[1]));
+        Disconnect();
+        File.WriteAllText(store, "first=" + DateTime.UtcNow.AddDays(-30).ToString("o", CultureInfo.InvariantCulture) + "\r\n");
+        try
+        {
+            Connect();
+            Assert.Equal(LicenseState.Expired, LicenseManager.Instance.State);
+            Assert.Equal(ThemeConfig.DefaultThemeFile, ThemeConfig.Load(null).SelectedTheme);
+            var before = s.PageLines();
+
+            Assert.True(Key(F5));             // refused silently
+            s.SetCaret(Line("# 标题"));
+            addin.OnRibbonButton(C("BtnNmConvertBig"));
+            Assert.True(Until(() => Boxes().Any(b => b.Contains("试用已到期"))), string.Join(";", Boxes()));
+            addin.OnThemeMenuClick(C("MnuThemeItem1", themes[1]));
+            Assert.Equal(ThemeConfig.DefaultThemeFile, ThemeConfig.Load(null).SelectedTheme);
+            addin.OnTemplateMenuClick(C("MnuTemplateItem0", TemplateLibrary.List()[0].FilePath));
+            Drain();
+            Thread.Sleep(300);
+            Assert.Equal(before, s.PageLines());
+
+            addin.OnLiveToggle(C("BtnNmLiveHome"), true);
+            s.PressKey("End");
+            EnterPageFirst();
+            Assert.True(Until(() => Line("标题") >= 0));
+        }
+        finally { File.Delete(store); LicenseManager.Instance.Initialize(); }
     }
 }
