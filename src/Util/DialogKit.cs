@@ -232,8 +232,11 @@ namespace NoteMark.Util
             }
             // Reached with no owner, no handle yet, or a failed query with nothing cached. At 96,
             // Px returns the logical value unchanged.
-            var dev = c == null ? 0 : c.DeviceDpi; return dev > 0 ? dev : 96;
+            var dev = 0; try { if (c != null) dev = DeviceDpiOf(c); } catch (MissingMemberException) { /* Mono's Windows Forms has no DeviceDpi */ }
+            return dev > 0 ? dev : 96;
         }
+
+        private static int DeviceDpiOf(Control c) { return c.DeviceDpi; }
 
         /// <summary>Wrapped text height for a width, never below the font's line height.</summary>
         public static int TextHeight(string text, Font font, int widthPx)

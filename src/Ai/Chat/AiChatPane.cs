@@ -622,9 +622,10 @@ namespace NoteMark.Ai.Chat
         /// <summary>
         /// DPI 变化：按宿主窗口重设 dpiHint、丢弃缓存的 DPI 并重排。
         /// </summary>
-        protected override void OnDpiChanged(DpiChangedEventArgs e)
+        protected override void WndProc(ref Message m)
         {
-            base.OnDpiChanged(e);
+            base.WndProc(ref m);
+            if (m.Msg != 0x02E0) return;   // WM_DPICHANGED (Mono's Windows Forms has no OnDpiChanged)
             int hostDpi = DialogKit.DpiOfWindow(PaneDock.FindOneNoteWindow());
             if (hostDpi > 0) DialogKit.SetDpiHint(this, hostDpi);
             else DialogKit.ClearDpiHint(this);
