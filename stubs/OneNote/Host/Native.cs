@@ -17,7 +17,7 @@ namespace OneNoteStub.Host
         private delegate void KeySink(int vk, int down);
 
         [DllImport("user32", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void StubRegisterWindow(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStr)] string className, int x, int y, int w, int h, int visible, int foreground);
+        private static extern int StubRegisterWindow(IntPtr hwnd, [MarshalAs(UnmanagedType.LPWStr)] string className, int x, int y, int w, int h, int visible, int foreground);
         [DllImport("user32", CallingConvention = CallingConvention.Cdecl)]
         private static extern int StubDeliverKey(int vk, int down);
         [DllImport("user32", CallingConvention = CallingConvention.Cdecl)]
