@@ -53,13 +53,13 @@ namespace OneNoteStub.Host
         /// <summary>The folder to work on: the tracked sample (or none given) is copied to a fresh temp folder first.</summary>
         private static string NotebookFolder(string arg)
         {
-            string sample = FindSample();
-            if (arg != null && (sample == null || !SamePath(arg, sample)))
+            string sample = arg != null ? Path.GetFullPath(arg).TrimEnd('/', '\\') : FindSample();
+            if (arg != null && !sample.Replace('\\', '/').EndsWith("/stubs/OneNote/Notebook", StringComparison.Ordinal))
             {
-                if (!Directory.Exists(arg)) throw new DirectoryNotFoundException("notebook folder not found: " + arg);
-                return Path.GetFullPath(arg);
+                if (!Directory.Exists(sample)) throw new DirectoryNotFoundException("notebook folder not found: " + arg);
+                return sample;
             }
-            if (sample == null) throw new DirectoryNotFoundException("sample notebook stubs/OneNote/Notebook not found");
+            if (sample == null || !Directory.Exists(sample)) throw new DirectoryNotFoundException("sample notebook stubs/OneNote/Notebook not found");
             string dest = Path.Combine(Path.GetTempPath(), "onenote-" + Guid.NewGuid().ToString("N").Substring(0, 8), "Notebook");
             CopyDir(sample, dest);
             return dest;
@@ -67,18 +67,12 @@ namespace OneNoteStub.Host
 
         private static string FindSample()
         {
-            var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            for (; d != null; d = d.Parent)
+            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
             {
                 string p = Path.Combine(d.FullName, "stubs", "OneNote", "Notebook");
                 if (Directory.Exists(p)) return p;
             }
             return null;
-        }
-
-        private static bool SamePath(string a, string b)
-        {
-            return string.Equals(Path.GetFullPath(a).TrimEnd('/', '\\'), Path.GetFullPath(b).TrimEnd('/', '\\'), StringComparison.Ordinal);
         }
 
         private static void CopyDir(string from, string to)
