@@ -446,9 +446,9 @@ namespace NoteMark.Engine
         private static void AppendSourceT(XmlDocument doc, XmlElement oe, string line, ThemeConfig theme, string bgOverride)
         {
             // 颜色统一经 CssVal.SafeColor 清洗，非法值回落默认色
-            string fg = CssVal.SafeColor(theme?.GetVar("--src-fg"), "#444444");
+            string fg = CssVal.SafeColor(theme?.GetVar("--src-fg", null), "#444444");
             string bg = CssVal.SafeColor(
-                !string.IsNullOrEmpty(bgOverride) ? bgOverride : theme?.GetVar("--src-bg"),
+                !string.IsNullOrEmpty(bgOverride) ? bgOverride : theme?.GetVar("--src-bg", null),
                 "#FDFDFD");
             // '&' must be escaped first. Otherwise the '&' inside the "&lt;" and "&gt;" produced
             // below would be escaped again.
@@ -692,7 +692,7 @@ namespace NoteMark.Engine
                 // The title is set on the same document, so title and body go to OneNote in a
                 // single update.
                 SetPageTitle(doc, title);   // 先设标题，再一次性提交
-                app.UpdatePageContentWithRetry(doc.DocumentElement.OuterXml);
+                app.UpdatePageContentWithRetry(doc.DocumentElement.OuterXml, 3);
                 return pageId;
             }
             catch { try { app.DeleteHierarchy(pageId, true); } catch { } throw; }
@@ -700,6 +700,14 @@ namespace NoteMark.Engine
         public static string ExportSelectionMarkdown(OneNote.Interop.OneNoteApp app, string pageId)
         {
             var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+            var oes = SelectedTopOes(doc);
+            if (oes.Count == 0) return "";
+            string md = MarkdownExporter.ExportOes(doc, oes, null);
+            return md.Replace("![](image)", "[图片]");
+        }
+
+        private static List<XmlElement> SelectedTopOes(XmlDocument doc)
+        {
             var nsm = PageXml.Nsm(doc);
             var oes = new List<XmlElement>();
             var seen = new HashSet<XmlElement>();
@@ -715,9 +723,7 @@ namespace NoteMark.Engine
                 while (top != null && top.ParentNode != c) top = top.ParentNode as XmlElement;
                 if (top != null && seen.Add(top)) oes.Add(top);
             }
-            if (oes.Count == 0) return "";
-            string md = MarkdownExporter.ExportOes(doc, oes, null);
-            return md.Replace("![](image)", "[图片]");
+            return oes;
         }
     }
 }
