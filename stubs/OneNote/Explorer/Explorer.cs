@@ -9,11 +9,15 @@ namespace ExplorerStub
     {
         private static int Main(string[] args)
         {
+            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
             string dir = args.Length > 0 ? string.Join(" ", args).Trim('"') : Environment.CurrentDirectory;
             Console.WriteLine("explorer: " + dir);
             if (!Directory.Exists(dir)) { Console.WriteLine("explorer: folder not found"); return 1; }
-            foreach (string d in Directory.GetDirectories(dir)) Console.WriteLine("explorer:   " + Path.GetFileName(d) + "/");
-            foreach (string f in Directory.GetFiles(dir)) Console.WriteLine("explorer:   " + Path.GetFileName(f));
+            string[] dirs = Directory.GetDirectories(dir), files = Directory.GetFiles(dir);
+            Array.Sort(dirs, StringComparer.Ordinal);
+            Array.Sort(files, StringComparer.Ordinal);
+            foreach (string d in dirs) Console.WriteLine("explorer:   " + Path.GetFileName(d) + "/");
+            foreach (string f in files) Console.WriteLine("explorer:   " + Path.GetFileName(f));
             return 0;
         }
     }
