@@ -60,9 +60,6 @@ public class JobTests : IDisposable
     /// <summary>What the host passes to callbacks: a control with public Id and Tag.</summary>
     public sealed class Ctl { public string Id { get; set; } public string Tag { get; set; } }
 
-    // Windows Forms sets itself up on first use; done here once, before the add-in's threads race to do it.
-    static JobTests() { new System.Windows.Forms.Control().Dispose(); }
-
     public JobTests()
     {
         TestEnv.Init();
@@ -419,7 +416,6 @@ public class JobTests : IDisposable
             Assert.Equal(ThemeConfig.DefaultThemeFile, ThemeConfig.Load(null).SelectedTheme);
             addin.OnTemplateMenuClick(C("MnuTemplateItem0", TemplateLibrary.List()[0].FilePath));
             Drain();
-            Thread.Sleep(300);
             Assert.Equal(before, s.PageLines());
 
             addin.OnLiveToggle(C("BtnNmLiveHome"), true);

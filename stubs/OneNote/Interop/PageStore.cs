@@ -786,6 +786,7 @@ namespace OneNoteStub
         private static string Stamp(string prev)
         {
             var now = DateTime.UtcNow;
+            now = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerMillisecond));   // compared as written, to the millisecond
             if (DateTime.TryParse(prev, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime p) && now <= p)
                 now = p.AddMilliseconds(1);
             return now.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
