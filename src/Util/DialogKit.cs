@@ -450,8 +450,6 @@ namespace NoteMark.Util
             MessageBoxIcon icon = MessageBoxIcon.Information)
         {
             var o = Owner();
-            // Mono's MessageBox takes its owner from a managed form only; another window's handle makes it throw.
-            if (o != null && Type.GetType("Mono.Runtime") != null && Control.FromHandle(o.Handle) == null) o = null;
             return o == null
                 ? MessageBox.Show(text, caption, buttons, icon)
                 : MessageBox.Show(o, text, caption, buttons, icon);

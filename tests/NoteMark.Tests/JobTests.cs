@@ -37,7 +37,8 @@ public class JobTests : IDisposable
 
     const int Enter = 0x0D, Ctrl = 0xA2, F4 = 0x73, F5 = 0x74, F8 = 0x77, Comma = 0xBC, Backslash = 0xDC;
     static readonly XNamespace Ui = "http://schemas.microsoft.com/office/2009/07/customui";
-    static readonly IntPtr Frame = (IntPtr)0x4A4F;
+    static readonly Form HostForm = new Form { Text = "OneNote" };   // a real window, as the host registers its own
+    static readonly IntPtr Frame = HostForm.Handle;
     static KeySink sink;   // kept alive while the native side holds it
 
     readonly PageStore s;
