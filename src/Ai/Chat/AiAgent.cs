@@ -123,6 +123,8 @@ namespace NoteMark.Ai.Chat
                             amsg.ToolCallsJson = BuildToolCallsJson(r.ToolCalls);
                         _session.AddMessage(amsg);
                     }
+                    if (cts.IsCancellationRequested)
+                        break; // 停止时已收到的正文按 Ok 返回：同样走停止
 
                     if (!r.HasToolCalls)
                     {
