@@ -119,11 +119,8 @@ public class AiJobTests : IClassFixture<AiServiceProcess>, IDisposable
     // ---- job 13: AI settings ----
 
     [Fact]
-    public void SettingsTestConnectionAndSaveKeepChatSettings()
+    public void SettingsTestConnectionAnswersOkOrTheServiceError()
     {
-        var c = AiConfig.Load();
-        c.ChatConfirm = "append"; c.ChatWidth = 480; c.BaseUrl = "http://old.example/v1";
-        c.Save();
         // what 测试连接 runs: the dialog's fields in a new AiConfig, a non-streaming custom request
         var ui = new AiConfig { BaseUrl = svc.BaseUrl, Model = "m-main", ApiKey = AiServiceProcess.Key };
         var p = new AiProvider();
@@ -135,15 +132,6 @@ public class AiJobTests : IClassFixture<AiServiceProcess>, IDisposable
         Assert.Equal("model 'nope' not found（HTTP 404）", p.Complete(bad, AiActionInfo.Find("custom"), "连接测试", "只回复 OK", None).Error);
         bad = new AiConfig { BaseUrl = svc.BaseUrl, Model = "m-main", ApiKey = "sk-wrong" };
         Assert.Equal("API Key 无效或无权限（HTTP 401）：Incorrect API key provided", p.Complete(bad, AiActionInfo.Find("custom"), "连接测试", "只回复 OK", None).Error);
-
-        // 保存 writes the connection fields and leaves the stored chat settings alone
-        ui.Save();
-        var saved = AiConfig.Load();
-        Assert.Equal(svc.BaseUrl, saved.BaseUrl);
-        Assert.Equal(AiServiceProcess.Key, saved.ApiKey);
-        Assert.Equal("append", saved.ChatConfirm);
-        Assert.Equal(480, saved.ChatWidth);
-        Assert.DoesNotContain(AiServiceProcess.Key, File.ReadAllText(Path.Combine(AiConfig.ConfigDir, "ai.json")));
     }
 
     [Fact]

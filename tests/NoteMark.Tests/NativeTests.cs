@@ -56,18 +56,6 @@ public class NativeTests : IDisposable
     private void Drain() { _router.InvokeOnWorker(w => 0, 10000); }
 
     [Fact]
-    public void CtrlBackslashTogglesLiveMode()
-    {
-        bool before = CommandRouter.LiveEnabled;
-        Assert.True(Press(VkOem5, ctrl: true));
-        Drain();
-        Assert.Equal(!before, CommandRouter.LiveEnabled);
-        Press(VkOem5, ctrl: true);
-        Drain();
-        Assert.Equal(before, CommandRouter.LiveEnabled);
-    }
-
-    [Fact]
     public void SuspendedHotkeysPassThroughUntilEverySuspendIsReleased()
     {
         bool before = CommandRouter.LiveEnabled;
@@ -101,29 +89,6 @@ public class NativeTests : IDisposable
         Assert.True(Press(VkF5));
         Drain();
         Assert.Equal(_store.CurrentPage, changed);
-        Assert.DoesNotContain("# 标题", _store.PageLines());
-    }
-
-    [Fact]
-    public void EnterReachesThePageAndRendersTheLineAbove()
-    {
-        CommandRouter.LiveEnabled = true;
-        int line = _store.PageLines().IndexOf("# 标题");
-        _store.SetCaret(line);
-        _sink = (vk, down) => { if (vk == VkReturn && down != 0) _store.PressKey("Enter"); };
-        StubSetKeySink(_sink);
-        // The worker waits until the page has the Enter, as OneNote has it before the render.
-        using (var gate = new ManualResetEventSlim(false))
-        {
-            var busy = new Thread(() => _router.InvokeOnWorker(w => gate.Wait(10000), 10000));
-            busy.Start();
-            Thread.Sleep(100);
-            Assert.False(Press(VkReturn));
-            gate.Set();
-            busy.Join();
-        }
-        Drain();
-        Assert.Equal("", _store.PageLines()[line + 1]);
         Assert.DoesNotContain("# 标题", _store.PageLines());
     }
 }

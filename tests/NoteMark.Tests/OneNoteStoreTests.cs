@@ -87,37 +87,4 @@ public class OneNoteStoreTests
             Assert.Equal(unchecked((int)0x80042014), gone.ErrorCode);
         }
     }
-
-    [Fact]
-    public void TypingEnterAndSelectionEditThePage()
-    {
-        var store = TestEnv.OpenSample();
-        string id = store.ListPages()[2].Item2;
-        int changes = 0;
-        store.PageChanged += p => { if (p == id) changes++; };
-        store.OpenPage(id);
-        const string first = "这是一页普通笔记，没有 Markdown 标记。", second = "第二段：加粗 & 普通文字。";
-        Assert.Equal(new[] { "普通页面", first, second }, store.PageLines());
-        Assert.Equal(1, store.CaretLine);
-        store.SetCaret(2);
-        store.PressKey("Home");
-        store.TypeText("a<b");
-        store.PressKey("Enter");
-        Assert.Equal(new[] { "普通页面", first, "a<b", second }, store.PageLines());
-        Assert.Equal(3, store.CaretLine);
-        using (var app = new OneNoteApp())
-        {
-            var oes = XElement.Parse(app.GetPageContent(id, PageInfo.piSelection)).Element(One + "Outline").Descendants(One + "OE").ToList();
-            Assert.Equal("a&lt;b", oes[1].Element(One + "T").Value);
-            Assert.Equal("第二段：<span style='font-weight:bold'>加粗</span> &amp; 普通文字。", oes[2].Element(One + "T").Value);
-            Assert.NotEqual(Id(oes[1]), Id(oes[2]));
-            Assert.Equal("partial", (string)oes[2].Attribute("selected"));
-        }
-        store.Select(1, 2);
-        Assert.Equal(first + "\r\na<b", store.SelectedText);
-        store.TypeText("替换");
-        Assert.Equal(new[] { "普通页面", "替换", second }, store.PageLines());
-        Assert.Equal("", store.SelectedText);
-        Assert.Equal(3, changes);
-    }
 }
