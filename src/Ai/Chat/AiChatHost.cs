@@ -258,4 +258,37 @@ namespace NoteMark.Ai.Chat
             return false;
         }
     }
+
+    /// <summary>
+    /// Mono's X11 driver scrolls a window (XplatUIX11.ScrollWindow) with XCopyArea and then waits in
+    /// XIfEvent, outside its own XlibLock, for the copy's GraphicsExpose/NoExpose. Another thread's
+    /// message loop (OneNote's) takes events under that lock and can take this one first; the pane
+    /// thread then waits forever. Code that may scroll holds the lock meanwhile. No-op on Windows.
+    /// </summary>
+    internal static class MonoXlib
+    {
+        private static readonly System.Reflection.FieldInfo LockField = Type.GetType("Mono.Runtime") == null ? null
+            : typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11")?.GetField("XlibLock",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
+        public static IDisposable Hold()
+        {
+            object gate = LockField == null ? null : LockField.GetValue(null);
+            if (gate == null) return null;
+            Monitor.Enter(gate);
+            return new Release(gate);
+        }
+
+        private sealed class Release : IDisposable
+        {
+            private object _gate;
+            public Release(object gate) { _gate = gate; }
+            public void Dispose()
+            {
+                object gate = _gate;
+                _gate = null;
+                if (gate != null) Monitor.Exit(gate);
+            }
+        }
+    }
 }

@@ -465,6 +465,7 @@ namespace NoteMark.Ai.Chat
 
         private void ReflowCore(int btnH)
         {
+            using var xlib = MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             int pad = DialogKit.Px(this, 10);
             int w = ClientSize.Width;
             int h = ClientSize.Height;

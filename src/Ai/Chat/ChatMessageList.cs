@@ -61,6 +61,7 @@ namespace NoteMark.Ai.Chat
 
         /// <summary>切换会话时丢弃旧状态，避免旧会话的气泡与滚动位置残留到新会话。</summary>
         public void ClearMessages() {
+            using var xlib = MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             _canvas.SuspendLayout();
             try {
                 foreach (MessageBubble b in _bubbles) {
@@ -123,6 +124,7 @@ namespace NoteMark.Ai.Chat
             int max = Math.Max(0, AutoScrollMinSize.Height - ClientSize.Height);
             if (max <= 0) return;                          // 内容没超出视口
             if (-AutoScrollPosition.Y == max) return;      // 已经在底了：赋值本身也是一条消息
+            using var xlib = MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             try { AutoScrollPosition = new Point(0, max); } catch { /* 句柄未就绪等瞬态 */ }
         }
 
@@ -137,6 +139,7 @@ namespace NoteMark.Ai.Chat
         /// <summary>从 fromIndex 开始依次量高并摆放气泡，之前的气泡位置保持不变；用户气泡在内层宽度里右对齐。
         /// 最后同步滚动范围与画布大小。</summary>
         void LayoutCore(int fromIndex) {
+            using var xlib = MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             int cw = CanvasWidth();
             int innerW = Math.Max(DialogKit.Px(this, 120), cw - PadH * 2);
 

@@ -244,6 +244,7 @@ namespace NoteMark.Ai.Chat
         {
             // An empty delta neither appends nor switches the bubble into streaming mode.
             if (string.IsNullOrEmpty(delta)) return;
+            using var xlib = MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             _streaming = true;
             _text += delta;
             _widthValue = 0;

@@ -1,5 +1,6 @@
 // Stand-in for a person answering dialogs: lists the open forms (of every thread) with their
-// controls, fills text boxes and presses buttons on the front-most one, each on its own thread.
+// controls and open pop-up menus with their items, fills text boxes and presses buttons on the
+// front-most form (or an item of an open menu), each on its own thread.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,7 +46,7 @@ namespace OneNoteStub.Host
             {
                 sb.Append(f == front ? "* " : "  ").Append(Title(f)).Append(f == Program.Window ? " [main window]" : "").Append('\n');
                 if (f == Program.Window) continue;
-                sb.Append(OnThread(f, () =>
+                sb.Append(OnThread(f, "forms", () =>
                 {
                     var lines = new StringBuilder();
                     string msg = PrivateText(f);
@@ -60,36 +61,70 @@ namespace OneNoteStub.Host
                         lines.Append(" text=\"").Append((c.Text ?? "").Replace("\r", "").Replace("\n", " ⏎ ")).Append('"');
                         if (c is CheckBox cb) lines.Append(cb.Checked ? " [x]" : " [ ]");
                         if (c is RadioButton rb) lines.Append(rb.Checked ? " (•)" : " ( )");
+                        if (c is ComboBox cmb) lines.Append(" items=[").Append(string.Join(" | ", cmb.Items.Cast<object>().Select(cmb.GetItemText))).Append(']');
                         if (!c.Enabled) lines.Append(" (disabled)");
                         lines.Append('\n');
                     }
                     return lines.ToString();
                 }));
             }
+            foreach (ToolStripDropDown menu in OpenMenus())
+            {
+                sb.Append("  menu (").Append(menu.GetType().Name).Append(")\n");
+                sb.Append(OnThread(menu, "menu", () =>
+                {
+                    var lines = new StringBuilder();
+                    foreach (ToolStripItem item in menu.Items)
+                        if (!(item is ToolStripSeparator))
+                            lines.Append("    ").Append(item.GetType().Name).Append(" text=\"").Append(item.Text).Append('"')
+                                .Append(item.Enabled ? "" : " (disabled)").Append('\n');
+                    return lines.ToString();
+                }));
+            }
             return sb.Append("forms: ").Append(forms.Count).ToString();
         }
 
-        /// <summary>Sets the text of a control found by name or by its #number in `forms`.</summary>
+        /// <summary>Sets the text of a control found by name or by its #number in `forms`; a drop-down list picks the item with that text (or the first containing it).</summary>
         public static string Fill(string name, string text)
         {
             Form f = Front();
             if (f == null) return "fill: no dialog open";
-            return OnThread(f, () =>
+            return OnThread(f, "fill " + name, () =>
             {
                 Control c = FindControl(f, name, false);
                 if (c == null) return "fill " + name + ": no such control on " + Title(f);
+                if (c is ComboBox cmb && cmb.DropDownStyle == ComboBoxStyle.DropDownList)
+                {
+                    var items = cmb.Items.Cast<object>().Select(cmb.GetItemText).ToList();
+                    int i = items.IndexOf(text);
+                    if (i < 0) i = items.FindIndex(t => t.Contains(text));
+                    if (i < 0) return "fill " + name + ": no item \"" + text + "\"";
+                    cmb.SelectedIndex = i;
+                    return "fill " + name + ": picked \"" + cmb.Text + "\"";
+                }
                 c.Text = text;
                 return "fill " + name + ": \"" + c.Text + "\"";
             });
         }
 
-        /// <summary>Clicks a button (or toggles a check box) found by name, text or #number.</summary>
+        /// <summary>Clicks an item of an open menu, or a button (or toggles a check box) found by name, text or #number.</summary>
         public static string Press(string name)
         {
+            foreach (ToolStripDropDown menu in OpenMenus())
+            {
+                ToolStripItem item = menu.Items.Cast<ToolStripItem>().FirstOrDefault(i => !(i is ToolStripSeparator) && (i.Text ?? "").Replace("&", "").Trim() == name);
+                if (item == null) continue;
+                return OnThread(menu, "press " + name, () =>
+                {
+                    menu.Close();
+                    item.PerformClick();
+                    return "press " + name + ": clicked menu item";
+                });
+            }
             Form f = Front();
             if (f == null) return "press: no dialog open";
             string title = Title(f);
-            return OnThread(f, () =>
+            return OnThread(f, "press " + name, () =>
             {
                 Control c = FindControl(f, name, true);
                 if (c == null) return "press " + name + ": no such button on " + title;
@@ -107,7 +142,7 @@ namespace OneNoteStub.Host
             Form f = Front();
             if (f == null) return "close: no dialog open";
             string title = Title(f);
-            return OnThread(f, () => { f.DialogResult = DialogResult.Cancel; f.Close(); return "close: " + title; });
+            return OnThread(f, "close", () => { f.DialogResult = DialogResult.Cancel; f.Close(); return "close: " + title; });
         }
 
         private static Control FindControl(Form f, string name, bool button)
@@ -138,19 +173,56 @@ namespace OneNoteStub.Host
             return fi?.GetValue(f) as string;
         }
 
-        /// <summary>Runs f on the control's own UI thread (dialogs live on the add-in's threads).</summary>
-        private static string OnThread(Control c, Func<string> f)
+        /// <summary>Pop-up menus (context menus) now open, on any thread; Mono keeps every tool strip in a private list.</summary>
+        private static List<ToolStripDropDown> OpenMenus()
+        {
+            var menus = new List<ToolStripDropDown>();
+            FieldInfo fi = typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static);
+            var all = fi?.GetValue(null) as List<WeakReference>;
+            if (all == null) return menus;
+            WeakReference[] refs;
+            lock (all) refs = all.ToArray();
+            foreach (WeakReference r in refs)
+                if (r.Target is ToolStripDropDown d && !d.IsDisposed && d.Visible) menus.Add(d);
+            return menus;
+        }
+
+        /// <summary>
+        /// Runs f on the control's own UI thread (dialogs live on the add-in's threads). When f opens a
+        /// modal dialog on that thread, the reader goes on and f's result is printed when it returns.
+        /// </summary>
+        private static string OnThread(Control c, string label, Func<string> f)
         {
             if (!c.InvokeRequired) return f();
+            HashSet<Form> before = Visible();
+            var gate = new object();
+            bool late = false;
             string result = null;
             var done = new ManualResetEvent(false);
             c.BeginInvoke(new Action(() =>
             {
-                try { result = f(); }
-                catch (Exception ex) { result = "error: " + Program.Describe(ex); }
+                string r;
+                try { r = f(); }
+                catch (Exception ex) { r = "error: " + Program.Describe(ex); }
+                lock (gate)
+                {
+                    result = r;
+                    if (late) Program.Out(r);
+                }
                 done.Set();
             }));
-            return done.WaitOne(10000) ? result : "error: the dialog's thread did not respond";
+            for (int waited = 0; !done.WaitOne(50); waited += 50)
+            {
+                Form opened = Visible().FirstOrDefault(x => !before.Contains(x));
+                if (opened == null && waited < 10000) continue;
+                lock (gate)
+                {
+                    if (result != null) break;
+                    late = true;
+                }
+                return opened != null ? label + ": running (dialog open: " + Title(opened) + ")" : "error: the dialog's thread did not respond";
+            }
+            return result;
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for OneNote's main window: the current page as text lines, the caret line marked.
 using System;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace OneNoteStub.Host
@@ -26,12 +27,29 @@ namespace OneNoteStub.Host
             if (InvokeRequired) { try { BeginInvoke(new Action(RefreshPage)); } catch (InvalidOperationException) { } return; }
             var lines = Program.Store.PageLines();
             int caret = Program.Store.CaretLine;
-            _lines.BeginUpdate();
-            _lines.Items.Clear();
-            for (int i = 0; i < lines.Count; i++) _lines.Items.Add((i == caret ? "▶ " : "   ") + lines[i]);
-            _lines.EndUpdate();
-            if (caret >= 0 && caret < lines.Count) _lines.TopIndex = Math.Max(0, caret - 5);
+            lock (XlibLock())
+            {
+                _lines.BeginUpdate();
+                _lines.Items.Clear();
+                for (int i = 0; i < lines.Count; i++) _lines.Items.Add((i == caret ? "▶ " : "   ") + lines[i]);
+                _lines.EndUpdate();
+                if (caret >= 0 && caret < lines.Count) _lines.TopIndex = Math.Max(0, caret - 5);
+            }
             Text = lines.Count > 0 ? lines[0] + " - OneNote" : "OneNote";
         }
+
+        /// <summary>
+        /// Mono's X11 driver scrolls a window with XCopyArea and then waits for the copy's expose event
+        /// outside its XlibLock; the add-in's pane thread runs a message loop of its own that takes
+        /// events under that lock and can take this one first, and the scroll never returns. Holding
+        /// the lock while the list changes keeps that loop out.
+        /// </summary>
+        private static object XlibLock()
+        {
+            FieldInfo fi = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11")?.GetField("XlibLock", BindingFlags.NonPublic | BindingFlags.Static);
+            return fi?.GetValue(null) ?? NoLock;
+        }
+
+        private static readonly object NoLock = new object();
     }
 }
