@@ -33,16 +33,16 @@ namespace NoteMark.Addin
         private int _workerThreadId;
 
         // 命令编号
-        private const int CmdEnter = 1;
-        private const int CmdRender = 3;
-        private const int CmdExport = 4;
-        private const int CmdShowSource = 5;
-        private const int CmdConvert = 6;
-        private const int CmdToggleLive = 7;
-        private const int CmdImport = 8;
-        private const int CmdToggleAiChat = 9;
-        private const int CmdEnterHint = 10;
-        private const int CmdAi1 = 20;
+        internal const int CmdEnter = 1;
+        internal const int CmdRender = 3;
+        internal const int CmdExport = 4;
+        internal const int CmdShowSource = 5;
+        internal const int CmdConvert = 6;
+        internal const int CmdToggleLive = 7;
+        internal const int CmdImport = 8;
+        internal const int CmdToggleAiChat = 9;
+        internal const int CmdEnterHint = 10;
+        internal const int CmdAi1 = 20;
         private const int CmdAi8 = 27;
 
         // Enter 防抖 / 批处理：连续回车合并成一次渲染（缓解 Enter 突发导致的 OneNote 残留行）

@@ -29,18 +29,6 @@ namespace NoteMark.Addin
         private const int VK_OEM_5 = 0xDC;     // \ |
         private const string HostClass = "Framework::CFrame";
 
-        // 命令编号（CommandRouter）
-        private const int CmdEnter = 1;
-        private const int CmdRender = 3;
-        private const int CmdExport = 4;
-        private const int CmdShowSource = 5;
-        private const int CmdConvert = 6;
-        private const int CmdToggleLive = 7;
-        private const int CmdImport = 8;
-        private const int CmdToggleAiChat = 9;
-        private const int CmdEnterHint = 10;
-        private const int CmdAi1 = 20;
-
         [StructLayout(LayoutKind.Sequential)]
         private struct MSG
         {
@@ -195,17 +183,17 @@ namespace NoteMark.Addin
             if (vk == VK_RETURN && plain)
             {
                 // Enter 照常交给 OneNote（渲染的是光标上一行）
-                cmd = CommandRouter.LiveEnabled ? CmdEnter : CmdEnterHint;
+                cmd = CommandRouter.LiveEnabled ? CommandRouter.CmdEnter : CommandRouter.CmdEnterHint;
                 swallow = false;
             }
-            else if (vk == VK_RETURN && ctrlOnly) cmd = CmdConvert;
-            else if (vk == VK_F4 && plain) cmd = CmdImport;
-            else if (vk == VK_F5 && plain) cmd = CmdRender;
-            else if (vk == VK_F8 && plain) cmd = CmdExport;
-            else if (vk == VK_OEM_COMMA && ctrlOnly) cmd = CmdShowSource;
-            else if (vk == VK_OEM_5 && ctrlOnly) cmd = CmdToggleLive;
-            else if (vk == 'A' && ctrl && alt && !shift) cmd = CmdToggleAiChat;
-            else if (vk >= '1' && vk <= '8' && ctrl && shift && !alt) cmd = CmdAi1 + (vk - '1');
+            else if (vk == VK_RETURN && ctrlOnly) cmd = CommandRouter.CmdConvert;
+            else if (vk == VK_F4 && plain) cmd = CommandRouter.CmdImport;
+            else if (vk == VK_F5 && plain) cmd = CommandRouter.CmdRender;
+            else if (vk == VK_F8 && plain) cmd = CommandRouter.CmdExport;
+            else if (vk == VK_OEM_COMMA && ctrlOnly) cmd = CommandRouter.CmdShowSource;
+            else if (vk == VK_OEM_5 && ctrlOnly) cmd = CommandRouter.CmdToggleLive;
+            else if (vk == 'A' && ctrl && alt && !shift) cmd = CommandRouter.CmdToggleAiChat;
+            else if (vk >= '1' && vk <= '8' && ctrl && shift && !alt) cmd = CommandRouter.CmdAi1 + (vk - '1');
             if (cmd == 0) return false;
             if (SuspendHotkeys || !HostInFront()) return false;
             _router.Post(cmd);
