@@ -130,32 +130,11 @@ namespace NoteMark.Engine
         /// <summary>name 为 &amp; 与 ; 之间的文字；未知时返回 null。</summary>
         public static string DecodeCharRef(string name)
         {
-            if (string.IsNullOrEmpty(name)) return null;
-            switch (name)
-            {
-                case "quot": return "\"";
-                case "apos": return "'";
-                case "amp": return "&";
-                case "lt": return "<";
-                case "gt": return ">";
-                case "nbsp": return "\u00A0";
-            }
-            if (name.Length < 2 || name[0] != '#') return null;
-            bool hex = name[1] == 'x' || name[1] == 'X';
-            string digits = name.Substring(hex ? 2 : 1);
-            if (digits.Length == 0) return null;
-            long code = 0;
-            foreach (char d in digits)
-            {
-                int v = d >= '0' && d <= '9' ? d - '0'
-                    : hex && d >= 'a' && d <= 'f' ? d - 'a' + 10
-                    : hex && d >= 'A' && d <= 'F' ? d - 'A' + 10 : -1;
-                if (v < 0) return null;
-                code = code * (hex ? 16 : 10) + v;
-                if (code > 0x10FFFF) return null;
-            }
-            if (code <= 0 || (code >= 0xD800 && code <= 0xDFFF)) return null;
-            return char.ConvertFromUtf32((int)code);
+            // MarkdownExporter's entity table: the one entity decodes, or the text comes back unchanged.
+            if (string.IsNullOrEmpty(name) || name.IndexOf('&') >= 0) return null;
+            string ent = "&" + name + ";";
+            string dec = MarkdownExporter.DecodeEntities(ent);
+            return dec == ent ? null : dec;
         }
 
         // 强调类：开符后不能是空白；'_' 不能在词内开闭

@@ -1066,7 +1066,7 @@ namespace NoteMark.Engine
             return true;
         }
 
-        private static string DecodeEntities(string s)
+        internal static string DecodeEntities(string s)
         {
             if (s.IndexOf('&') < 0) return s;
             StringBuilder sb = new StringBuilder(s.Length);
