@@ -277,6 +277,7 @@ namespace NoteMark.Ai
             lock (_stream) { _stream.Length = 0; }
             // The flag is cleared so the first delta of this run always queues a flush.
             Interlocked.Exchange(ref _pendingFlush, 0);
+            using var xlib = Chat.MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             _txtResult.Text = "";
             _btnInsert.Enabled = false; _btnInsert.Visible = false;
             _btnRetry.Enabled = false; _btnRetry.Visible = false;
@@ -387,7 +388,7 @@ namespace NoteMark.Ai
         {
             lock (_stream) { _stream.Length = 0; }
             if (IsDisposed || !IsHandleCreated) return;
-            try { BeginInvoke(new Action(() => { if (!IsDisposed) _txtResult.Text = ""; })); } catch { }
+            try { BeginInvoke(new Action(() => { using var xlib = Chat.MonoXlib.Hold(); if (!IsDisposed) _txtResult.Text = ""; })); } catch { }   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
         }
 
         private void SetChunkStatus(int done, int total)
@@ -419,6 +420,7 @@ namespace NoteMark.Ai
                 if (!string.IsNullOrEmpty(_result)) _history.Add(new AiMessage("assistant", _result));
             }
             _history.Add(new AiMessage("user", text));
+            using var xlib = Chat.MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             _txtFollow.Clear();
             StartRequest();
         }
@@ -453,6 +455,7 @@ namespace NoteMark.Ai
             if (partial.Length == 0) return;
             // The TextBox needs CRLF line breaks. Collapsing "\r\n" to "\n" first keeps existing
             // CRLFs from turning into "\r\r\n".
+            using var xlib = Chat.MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             _txtResult.Text = partial.Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
             _txtResult.SelectionStart = _txtResult.TextLength;
             _txtResult.ScrollToCaret();
@@ -488,6 +491,7 @@ namespace NoteMark.Ai
             // A null _cts marks that no request is in flight, which OnTick relies on.
             _cts = null;
             try { _timer.Stop(); } catch { }
+            using var xlib = Chat.MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             if (r == null || !r.Ok)
             {
                 // 失败的那轮不留在会话里，保证下次重试不会出现连续两条 user
@@ -592,6 +596,7 @@ namespace NoteMark.Ai
         private void OnToggleDiff(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(_result)) return;
+            using var xlib = Chat.MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             if (!_diffMode)
             {
                 // 进入对比视图时按原文与结果重新分段

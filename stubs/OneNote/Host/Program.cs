@@ -32,7 +32,13 @@ namespace OneNoteStub.Host
 
             Window = new MainWindow();
             Window.Shown += (s, e) => Window.BeginInvoke(new Action(Start));
-            Application.Run(Window);
+            // Mono's own event loop can throw on this thread (its X11 driver races another UI
+            // thread); OneNote stays up, so the error is written and the window pumps on.
+            for (bool done = false; !done;)
+            {
+                try { Application.Run(Window); done = true; }
+                catch (Exception ex) when (!Window.IsDisposed) { Out("error: event loop: " + Describe(ex).Replace('\n', ' ')); }
+            }
             Environment.Exit(0);
             return 0;
         }
