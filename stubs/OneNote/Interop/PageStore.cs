@@ -223,32 +223,24 @@ namespace OneNoteStub
             }
         }
 
-        // OneNote's piSelection marks: a collapsed caret gives its OE selected="partial" and the T holding
-        // the caret selected="all"; whole selected lines get selected="all" on the OE and its T runs.
+        // OneNote's piSelection marks the whole path of a selection: whole selected lines get selected="all"
+        // on the OE and its T runs, a collapsed caret selected="partial" on its OE and "all" on the T holding it;
+        // each element above, up to the Outline or Title, gets "all" when every line in it is selected, else "partial".
         private void MarkSelection(XmlDocument doc)
         {
             var lines = Lines(doc);
-            if (_selection.Count > 0)
+            bool range = _selection.Count > 0;
+            var marked = lines.Where(l => range ? _selection.Contains(l.GetAttribute("objectID")) : l.GetAttribute("objectID") == _caretId).ToList();
+            foreach (var oe in marked)
             {
-                foreach (var oe in lines.Where(l => _selection.Contains(l.GetAttribute("objectID"))))
+                if (range) foreach (var t in Ts(oe)) t.SetAttribute("selected", "all");
+                else CaretT(Ts(oe), _caretOffset, out int _)?.SetAttribute("selected", "all");
+                for (var a = oe; a != null; a = a.ParentNode as XmlElement)
                 {
-                    oe.SetAttribute("selected", "all");
-                    foreach (var t in Ts(oe)) t.SetAttribute("selected", "all");
-                    MarkContainer(oe);
+                    a.SetAttribute("selected", range && lines.Where(l => l == a || IsAncestor(a, l)).All(marked.Contains) ? "all" : "partial");
+                    if (a.LocalName == "Outline" || a.LocalName == "Title") break;
                 }
-                return;
             }
-            var c = lines.FirstOrDefault(l => l.GetAttribute("objectID") == _caretId);
-            if (c == null) return;
-            c.SetAttribute("selected", "partial");
-            CaretT(Ts(c), _caretOffset, out int _)?.SetAttribute("selected", "all");
-            MarkContainer(c);
-        }
-
-        private static void MarkContainer(XmlElement oe)
-        {
-            for (var a = oe.ParentNode as XmlElement; a != null; a = a.ParentNode as XmlElement)
-                if (a.LocalName == "Outline" || a.LocalName == "Title") { a.SetAttribute("selected", "partial"); return; }
         }
 
         public void UpdatePageContent(string xml)
