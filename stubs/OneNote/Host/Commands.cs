@@ -6,12 +6,9 @@
 //   forms | fill NAME TEXT | press NAME | close        answer dialogs (the front-most form)
 //   quit
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace OneNoteStub.Host
 {
@@ -102,36 +99,11 @@ namespace OneNoteStub.Host
         /// </summary>
         private static void OnUi(string label, Func<string> f)
         {
-            var done = new ManualResetEvent(false);
-            var gate = new object();
-            bool late = false;
-            string result = null;
-            HashSet<Form> before = Dialogs.Visible();
-            Program.Window.BeginInvoke(new Action(() =>
+            Program.Out(Dialogs.OnThread(Program.Window, label, () =>
             {
-                string r;
-                try { r = f(); }
-                catch (Exception ex) { r = label + ": error: " + Program.Describe(ex); }
-                lock (gate)
-                {
-                    result = r;
-                    if (late) Program.Out(r);
-                }
-                done.Set();
-            }));
-            for (int waited = 0; !done.WaitOne(50); waited += 50)
-            {
-                Form opened = Dialogs.Visible().FirstOrDefault(x => !before.Contains(x));
-                if (opened == null && waited < 60000) continue;
-                lock (gate)
-                {
-                    if (result != null) break;
-                    late = true;
-                }
-                Program.Out(label + ": running" + (opened != null ? " (dialog open: " + Dialogs.Title(opened) + ")" : ""));
-                return;
-            }
-            Program.Out(result);
+                try { return f(); }
+                catch (Exception ex) { return label + ": error: " + Program.Describe(ex); }
+            }, 60000, label + ": running"));
         }
 
         private static void QuitFromReader()

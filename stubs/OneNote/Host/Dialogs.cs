@@ -189,9 +189,11 @@ namespace OneNoteStub.Host
 
         /// <summary>
         /// Runs f on the control's own UI thread (dialogs live on the add-in's threads). When f opens a
-        /// modal dialog on that thread, the reader goes on and f's result is printed when it returns.
+        /// modal dialog on that thread, or has not returned within patience ms (then the answer is
+        /// stillRunning), the reader goes on and f's result is printed when it returns.
         /// </summary>
-        private static string OnThread(Control c, string label, Func<string> f)
+        internal static string OnThread(Control c, string label, Func<string> f, int patience = 10000,
+                                        string stillRunning = "error: the dialog's thread did not respond")
         {
             if (!c.InvokeRequired) return f();
             HashSet<Form> before = Visible();
@@ -214,13 +216,13 @@ namespace OneNoteStub.Host
             for (int waited = 0; !done.WaitOne(50); waited += 50)
             {
                 Form opened = Visible().FirstOrDefault(x => !before.Contains(x));
-                if (opened == null && waited < 10000) continue;
+                if (opened == null && waited < patience) continue;
                 lock (gate)
                 {
                     if (result != null) break;
                     late = true;
                 }
-                return opened != null ? label + ": running (dialog open: " + Title(opened) + ")" : "error: the dialog's thread did not respond";
+                return opened != null ? label + ": running (dialog open: " + Title(opened) + ")" : stillRunning;
             }
             return result;
         }
