@@ -129,6 +129,7 @@ namespace OneNoteStub.Host
                 Control c = FindControl(f, name, true);
                 if (c == null) return "press " + name + ": no such button on " + title;
                 if (c is CheckBox cb) { cb.Checked = !cb.Checked; return "press " + name + ": " + (cb.Checked ? "checked" : "unchecked"); }
+                if (c is RadioButton || c is Button) c.Focus();   // as a click does: a text box gives up Mono's one caret while the dialog still stands
                 if (c is RadioButton rb) rb.PerformClick();
                 else if (c is Button b) b.PerformClick();
                 else return "press " + name + ": " + c.GetType().Name + " is not a button";
