@@ -49,6 +49,8 @@ namespace NoteMark.Util
                 {
                     _form = f;
                     f.Show(); // no ShowDialog -> message-pump thread never blocks the caller
+                    // A Dispose that came while the handle was being made posted no Close: stop here.
+                    lock (_closed) if (_disposed) return;
                     // Run returns when the form closes, which ends this thread.
                     Application.Run(f);
                 }
@@ -60,7 +62,7 @@ namespace NoteMark.Util
         /// <summary>Close the toast once the work is done; waits at most 3 seconds for its thread to finish.</summary>
         public void Dispose()
         {
-            _disposed = true;
+            lock (_closed) _disposed = true; // ordered with Run's check after the handle exists
             try
             {
                 var f = _form;

@@ -426,4 +426,19 @@ public class JobTests : IDisposable
         }
         finally { File.Delete(store); LicenseManager.Instance.Initialize(); }
     }
+
+    [Fact]
+    public void ProgressToastClosesWhenTheWorkEndsJustAsItAppears()
+    {
+        // The work ends at moments around the toast's delay, while its window is being made.
+        for (int i = 0; i < 12; i++)
+        {
+            var toast = ProgressToast.Show("NoteMark 正在渲染整页…");
+            var sw = Stopwatch.StartNew();
+            while (sw.Elapsed.TotalMilliseconds < 350 + i * 0.5) { }
+            sw.Restart();
+            toast.Dispose();
+            Assert.True(sw.ElapsedMilliseconds < 2000, "toast left open at +" + i * 0.5 + " ms");
+        }
+    }
 }
