@@ -270,8 +270,10 @@ namespace NoteMark.Engine
                   .Append(InlineOeToMd(oe))
                   .AppendLine();
                 AppendImages(oe, sb, saveImage);
-                // Returning here skips the OEChildren step, so nothing nested under a heading OE
-                // is written.
+                // What is nested under a heading OE follows it one level deeper, as under a
+                // paragraph.
+                XmlElement sub = oe.SelectSingleNode("one:OEChildren", nsm) as XmlElement;
+                if (sub != null) ExportOeChildren(sub, depth + 1, styleNames, tagNames, sb, saveImage, ctx);
                 return;
             }
 
@@ -453,6 +455,10 @@ namespace NoteMark.Engine
             bool isMath = shading == "#FFF8E1";   // 公式区域底色
             if (grid.TrueForAll(r => r.Count == 1) && allMono)
             {
+                // 去掉末尾的空行
+                // Trailing rows are trimmed before the line-number check, and at least one row
+                // always remains.
+                while (grid.Count > 1 && grid[grid.Count - 1][0].AllEmpty()) grid.RemoveAt(grid.Count - 1);
                 // 每行都以对应行号开头时才剔掉行号
                 bool withLineNum = lineNum;
                 if (withLineNum)
@@ -464,11 +470,7 @@ namespace NoteMark.Engine
                         if (grid[i][0].Lines.Count == 0 || !AreaText.HasLineNumber(grid[i][0].Lines[0], i + 1)) { withLineNum = false; break; }
                     }
                 }
-                // 去掉末尾的空行
-                while (grid.Count > 1 && grid[grid.Count - 1][0].AllEmpty()) grid.RemoveAt(grid.Count - 1);
 
-                // Trailing rows are trimmed only after the line-number check, and at least one row
-                // always remains.
                 if (isMath)
                 {
                     sb.AppendLine("$$");
@@ -693,12 +695,13 @@ namespace NoteMark.Engine
                 {
                     int end; string tagName; string attrs; bool closing; bool selfClose;
                     // A '<' that does not start a parseable tag, or starts a tag outside
-                    // KnownTags, is written straight to sb. It bypasses EmitText, so it neither
-                    // closes open markers nor counts toward skipPrefix. The rest of that tag then
-                    // goes through the text branch as ordinary text.
+                    // KnownTags, is written straight to sb, or to the link text inside a link. It
+                    // bypasses EmitText, so it neither closes open markers nor counts toward
+                    // skipPrefix. The rest of that tag then goes through the text branch as
+                    // ordinary text.
                     if (!TryParseTag(markup, i, out end, out tagName, out attrs, out closing, out selfClose))
-                    { sb.Append('<'); i++; continue; }
-                    if (!KnownTags.Contains(tagName)) { sb.Append('<'); i++; continue; }
+                    { (href != null ? linkText : sb).Append('<'); i++; continue; }
+                    if (!KnownTags.Contains(tagName)) { (href != null ? linkText : sb).Append('<'); i++; continue; }
 
                     string tn = tagName.ToLowerInvariant();
 

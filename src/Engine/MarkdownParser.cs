@@ -14,9 +14,10 @@ namespace NoteMark.Engine
     {
         /// <summary>
         /// Whitespace is required after the hashes, so "#tag" and seven hashes are not headings.
-        /// Trailing closing hashes are stripped from the text.
+        /// Trailing closing hashes are stripped from the text when whitespace comes before them,
+        /// so "# C#" keeps its hash.
         /// </summary>
-        static readonly Regex RxHeading = new Regex(@"^(#{1,6})\s+(.*?)\s*#*\s*$");
+        static readonly Regex RxHeading = new Regex(@"^(#{1,6})\s+(.*?)\s*(?:(?<!\S)#+)?\s*$");
         /// <summary>
         /// Group 3 is either plain whitespace or a task box "[ ]"/"[x]" followed by whitespace or
         /// the line end, so "- [x]" with no text is still a task. Group 1 keeps the indent for

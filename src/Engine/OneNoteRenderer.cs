@@ -234,11 +234,11 @@ namespace NoteMark.Engine
                 var srcC = new List<Block>(qb.Children);
                 while (srcC.Count > 0 && IsBlankPara(srcC[srcC.Count - 1])) srcC.RemoveAt(srcC.Count - 1);
                 var children = new List<XmlElement>();
-                // The quote colour is set before the children render and cleared in finally.
+                // The quote colour is set before the children render and restored in finally.
                 // Paragraphs, list items and headings read it while inside the quote, and blocks
-                // after the quote never inherit it, even when rendering throws.
-                var th = Theme(); _quoteColor = th != null ? th.QuoteFg(null) : null;
-                try { AppendBlocks(srcC, children, true); } finally { _quoteColor = null; }
+                // after the quote get the outer quote's colour back, even when rendering throws.
+                var th = Theme(); string outerColor = _quoteColor; _quoteColor = th != null ? th.QuoteFg(null) : null;
+                try { AppendBlocks(srcC, children, true); } finally { _quoteColor = outerColor; }
                 var el = MakeQuoteTable(children);
                 // Source metadata is written only when the quote has source text.
                 if (!string.IsNullOrEmpty(qb.Source)) PageXml.SetMeta(el, "notemark:src", PageXml.EncodeMeta(qb.Source));
@@ -251,7 +251,7 @@ namespace NoteMark.Engine
                 // `<details>` 折叠块：OneNote 没有折叠控件，退化为「引用块 + 首行提示」，
                 // metadata 保留原始源码。
                 var children = new List<XmlElement>();
-                var th = Theme(); _quoteColor = th != null ? th.QuoteFg(null) : null;
+                var th = Theme(); string outerColor = _quoteColor; _quoteColor = th != null ? th.QuoteFg(null) : null;
                 try
                 {
                     var hint = PageXml.El(_doc, "OE");
@@ -265,7 +265,7 @@ namespace NoteMark.Engine
                     while (srcC.Count > 0 && IsBlankPara(srcC[srcC.Count - 1])) srcC.RemoveAt(srcC.Count - 1);
                     AppendBlocks(srcC, children, true);
                 }
-                finally { _quoteColor = null; }
+                finally { _quoteColor = outerColor; }
                 var el = MakeQuoteTable(children);
                 PageXml.SetMeta(el, "notemark:type", "details");
                 // A null source is stored as an empty string, so the details metadata is always

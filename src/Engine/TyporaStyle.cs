@@ -88,7 +88,7 @@ namespace NoteMark.Engine
 
         /// <summary>
         /// 取选择器在文件中«最后出现»的属性值；命中的规则没有该属性时继续向前找，都没有则返回 null。
-        /// <see cref="CssRule.Selectors"/> 中任一元素等于 <paramref name="selector"/> 或以其结尾即视为命中。
+        /// <see cref="CssRule.Selectors"/> 中任一元素等于 <paramref name="selector"/>，或以其结尾且前面不连着名字字符（如 #write h1，而非 tbody）即视为命中。
         /// </summary>
         public string Prop(string selector, string prop)
         {
@@ -112,7 +112,11 @@ namespace NoteMark.Engine
         private static bool Matches(string piece, string target)
         {
             if (string.Equals(piece, target, StringComparison.OrdinalIgnoreCase)) return true;
-            return piece.EndsWith(target, StringComparison.OrdinalIgnoreCase);
+            if (!piece.EndsWith(target, StringComparison.OrdinalIgnoreCase)) return false;
+            // "tbody" or ".md-toc-h1" name another element; "#write h1", "#write>h1" or
+            // "pre.md-fences" do not.
+            char c = piece[piece.Length - target.Length - 1];
+            return !char.IsLetterOrDigit(target[0]) || !(char.IsLetterOrDigit(c) || c == '-' || c == '_');
         }
 
         /// <summary>跳过一个从 openBrace（含）开始的花括号块，返回块尾之后的下标（块内嵌套花括号也安全）。</summary>

@@ -85,6 +85,13 @@ public class EngineTests
     }
 
     [Fact]
+    public void HeadingKeepsAHashThatEndsItsLastWord()
+    {
+        var blocks = MarkdownParser.ParseDocument("# C#\n## Title ##");
+        Assert.Equal(new[] { "C#", "Title" }, blocks.OfType<Heading>().Select(h => Dump(h.Content)));
+    }
+
+    [Fact]
     public void HighlightGivesOneEscapedMarkupPerLine()
     {
         var lines = new List<string> { "int x = 5; // a<b", "/* open", "still */ return \"s&\";", "" };
@@ -148,5 +155,22 @@ public class EngineTests
         var bare = Page("<one:Outline/>");
         t.GetMethod("SetPageTitle", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { bare, "T" });
         Assert.Equal("Title", bare.DocumentElement.ChildNodes[1].LocalName);
+    }
+
+    [Fact]
+    public void ExportKeepsWhatIsNestedUnderAHeading()
+    {
+        var doc = Page("<one:QuickStyleDef index='1' name='h2' font='Calibri' fontSize='14.0'/><one:Outline><one:OEChildren>"
+            + "<one:OE quickStyleIndex='1'><one:T><![CDATA[Head]]></one:T><one:OEChildren><one:OE><one:T><![CDATA[nested]]></one:T></one:OE></one:OEChildren></one:OE>"
+            + "</one:OEChildren></one:Outline>");
+        Assert.Equal("## Head\nnested", MarkdownExporter.ExportPage(doc, null).Replace("\r\n", "\n").TrimEnd());
+    }
+
+    [Fact]
+    public void ThemeRulesForOtherElementsEndingInTheNameDoNotCount()
+    {
+        var ts = TyporaStyle.Resolve(CssSheet.Parse("body { font-size: 16px } #write h1 { color: #112233 } .md-toc-h1 { color: #999999 } tbody { font-size: 10px }"));
+        Assert.Equal("#112233", ts.HeadColor[0]);
+        Assert.Equal(16, ts.BasePx);
     }
 }
