@@ -115,6 +115,26 @@ public class AiTypesTests
         Assert.Equal("k-fast", c.ForQuickTask().ApiKey);
         Assert.Same(c, c.ForLongText());
     }
+
+    [Fact]
+    public void ChatBubble_ShortStyledReplyStaysOnOneLine()
+    {
+        // A heading's larger bold font, a bold phrase, a list item's indent and bullet and
+        // inline code's font and spaces all count toward the bubble's width.
+        // Mono lays out and wraps a text box only once its form is shown.
+        using var form = new System.Windows.Forms.Form { Width = 1200, Height = 300 };
+        form.Show();
+        foreach (string text in new[] { "## A heading of a few words", "**A bold phrase of a few words**", "- A list item of a few words", "Run `call(a, b)` with a few words" })
+        {
+            var bubble = new NoteMark.Ai.Chat.MessageBubble(NoteMark.Ai.Chat.BubbleRole.Assistant);
+            form.Controls.Add(bubble);
+            bubble.SetText(text);
+            bubble.MeasureHeight(1000, out int width);
+            var box = bubble.Controls.OfType<System.Windows.Forms.RichTextBox>().Single();
+            System.Windows.Forms.Application.DoEvents();
+            Assert.True(box.GetLineFromCharIndex(box.TextLength - 1) == 0, text + " wraps in a bubble " + width + " px wide");
+        }
+    }
 }
 
 [Collection("OneNote store")]

@@ -451,8 +451,9 @@ namespace NoteMark.Ai.Chat
         {
             if (string.IsNullOrEmpty(text) || text.Length <= max)
                 return text ?? "";
-            // The result is longer than max because the notice is appended.
-            return text.Substring(0, max) + "\n…（内容已截断，共 " + text.Length + " 字）";
+            // The notice counts toward max, so a stored truncated copy is not cut again.
+            string notice = "\n…（内容已截断，共 " + text.Length + " 字）";
+            return text.Substring(0, Math.Max(0, max - notice.Length)) + notice;
         }
 
         private static string BuildToolCallsJson(List<AiToolCall> calls)

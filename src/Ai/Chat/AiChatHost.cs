@@ -186,9 +186,7 @@ namespace NoteMark.Ai.Chat
                         // 超时分支替换后迟到结束，不能把换代后的新面板/线程引用一并抹掉；否则 Ribbon 的
                         // AiChat.IsVisible 会长期读 false，而关闭入口因为 _pane 为空也无法恢复。
                         if (ReferenceEquals(_pane, pane)) _pane = null;
-                        if (ReferenceEquals(_thread, Thread.CurrentThread)) _thread = null;
-                        _visible = false;
-                        _wantVisible = false;
+                        if (ReferenceEquals(_thread, Thread.CurrentThread)) { _thread = null; _visible = false; _wantVisible = false; }
                     }
                     try { if (pane != null) pane.Dispose(); }
                     catch { }

@@ -959,6 +959,7 @@ namespace NoteMark.Ai.Chat
             // Uses the state recorded on MouseDown, before the click checked the radio, so a
             // second click on a checked radio clears it.
             if (_scopeWasChecked) rb.Checked = false;
+            _scopeWasChecked = false;   // a keyboard selection clicks without a MouseDown
         }
 
         private void OnInputKeyDown(object sender, KeyEventArgs e)
@@ -1253,6 +1254,7 @@ namespace NoteMark.Ai.Chat
             _btnStop.Visible = busy;
             _btnStop.Enabled = busy;
             if (busy) _lblStatus.Text = "正在生成…（" + _cfg.Model + "）";
+            else UpdateStatus(_lastTokens);
             // 显隐「停止」会推动状态条布局：全量 Reflow
             if (stopChanged && IsHandleCreated)
                 try { Reflow(DialogKit.Px(this, 24)); } catch { }
@@ -1372,11 +1374,10 @@ namespace NoteMark.Ai.Chat
                     try
                     {
                         if (_abortConfirm) return;   // 工作线程已超时：尚未建的确认框不再弹出
-                        bool wasSuspended = _hotkeysSuspended;
-                        // The suspend is added only when the pane's own activation has not already
-                        // added one. The matching RemoveSuspend in finally therefore never
-                        // releases the pane's own suspend.
-                        if (!wasSuspended) NoteMark.Addin.KeyboardHook.AddSuspend();
+                        // The dialog holds its own suspend: the pane releases its one when the
+                        // dialog deactivates it. The matching RemoveSuspend in finally releases
+                        // only this one.
+                        NoteMark.Addin.KeyboardHook.AddSuspend();
                         BeginModal();   // 模态确认框打开期间暂停窗格跟随，避免 Z 序打架
                         try
                         {
@@ -1394,7 +1395,7 @@ namespace NoteMark.Ai.Chat
                         finally
                         {
                             EndModal();
-                            if (!wasSuspended) NoteMark.Addin.KeyboardHook.RemoveSuspend();
+                            NoteMark.Addin.KeyboardHook.RemoveSuspend();
                         }
                     }
                     catch (Exception ex) { NoteMark.Util.Log.Error(ex, "显示写操作确认失败"); }
@@ -1446,8 +1447,7 @@ namespace NoteMark.Ai.Chat
         {
             using (AiSettingsDialog dlg = new AiSettingsDialog())
             {
-                bool wasSuspended = _hotkeysSuspended;
-                if (!wasSuspended) NoteMark.Addin.KeyboardHook.AddSuspend();
+                NoteMark.Addin.KeyboardHook.AddSuspend();   // 窗格失活会放掉自己的挂起，对话框另持一份
                 BeginModal();   // 模态对话框打开期间暂停窗格跟随
                 try
                 {
@@ -1456,7 +1456,7 @@ namespace NoteMark.Ai.Chat
                 finally
                 {
                     EndModal();
-                    if (!wasSuspended) NoteMark.Addin.KeyboardHook.RemoveSuspend();
+                    NoteMark.Addin.KeyboardHook.RemoveSuspend();
                 }
             }
         }

@@ -94,6 +94,7 @@ namespace NoteMark.Ai.Chat
                 _btnCopy.TabStop = false;
                 _btnCopy.Visible = false;
                 _btnCopy.Click += delegate { CopySource(); };
+                _btnCopy.MouseLeave += delegate { HideCopyIfOutside(); };
                 // Tick stops the timer itself, so the reset runs once per click.
                 _copyTimer.Tick += delegate { _copyTimer.Stop(); _btnCopy.Text = CopyText; _btnCopy.ForeColor = CopyForeColor; };
                 Controls.Add(_btnCopy);
@@ -369,8 +370,7 @@ namespace NoteMark.Ai.Chat
                 }
                 string stripped = StripForMeasure(t);
                 if (stripped.Length == 0) continue;
-                int w = TextRenderer.MeasureText(stripped, FontBase,
-                    new Size(DialogKit.Px(this, 4000), DialogKit.Px(this, 400)), flags).Width;
+                int w = MeasureLine(line, flags);
                 if (w > widest) widest = w;
             }
             _widthValue = widest <= 0
@@ -379,7 +379,7 @@ namespace NoteMark.Ai.Chat
             return _widthValue;
         }
 
-        /// <summary>去掉行首块标记与行内标记，得到用于测宽的可见文本。</summary>
+        /// <summary>去掉行首块标记与行内标记，得到可见文本；没有可见文本的行不参与测宽。</summary>
         private static string StripForMeasure(string line)
         {
             // Strips heading and quote markers, so "## > Title" measures as "Title".
@@ -393,6 +393,30 @@ namespace NoteMark.Ai.Chat
             var sb = new System.Text.StringBuilder();
             foreach (Run r in ParseInline(s)) sb.Append(r.Text);
             return sb.ToString().Trim();
+        }
+
+        // 按 AppendLine 的排版测一行：标题字体、引用与列表的缩进和前缀、粗体/斜体与行内代码的字体。
+        private int MeasureLine(string line, TextFormatFlags flags)
+        {
+            string t = line.TrimStart(), bullet = null, body;
+            Font font = FontBase;
+            int indent = 0, depth, level = 0;
+            while (level < t.Length && t[level] == '#') level++;
+            if (level > 0 && level <= 6 && level < t.Length && t[level] == ' ')
+            { font = HeadingFont(level); body = t.Substring(level).Trim(); }
+            else if (t.StartsWith("> ", StringComparison.Ordinal))
+            { indent = DialogKit.Px(this, 8); bullet = "│ "; body = t.Substring(2); }
+            else if (TryList(line, out bullet, out body, out depth))
+                indent = DialogKit.Px(this, 10) + depth * DialogKit.Px(this, 12);
+            else body = line;
+            Size box = new Size(DialogKit.Px(this, 4000), DialogKit.Px(this, 400));
+            int w = indent + (bullet == null ? 0 : TextRenderer.MeasureText(bullet, font, box, flags).Width);
+            foreach (Run r in ParseInline(body))
+            {
+                FontStyle style = (r.Bold ? FontStyle.Bold : FontStyle.Regular) | (r.Italic ? FontStyle.Italic : FontStyle.Regular);
+                w += TextRenderer.MeasureText(r.Code ? " " + r.Text + " " : r.Text, r.Code ? CodeFont : Styled(font, style), box, flags).Width;
+            }
+            return w;
         }
 
         private void EnsureHandle() { try { if (!_rtb.IsHandleCreated) _rtb.CreateControl(); } catch { } }
