@@ -23,15 +23,15 @@ namespace NoteMark.Ai
         public DiffKind Kind;
         public string Original;
         public string Revised;
-        public bool Accepted = true;          // 是否采纳了模型改写（仅对 Change 生效）
+        public bool Accepted = true;          // 是否采纳了模型的修改、新增或删除（Keep 不受影响）
         public string EffectiveText
         {
             get
             {
-                // A rejected Change shows the original text. Otherwise Revised wins, with Original
-                // as the fallback when Revised is null.
-                if (Kind == DiffKind.Change && !Accepted) return Original;
-                return Revised ?? Original ?? "";
+                // A rejected change or removal shows the original text and a rejected addition
+                // nothing. Otherwise Revised wins, so an accepted removal gives nothing.
+                if (Kind != DiffKind.Keep && !Accepted) return Original ?? "";
+                return Kind == DiffKind.Removed ? "" : Revised ?? Original ?? "";
             }
         }
     }

@@ -283,7 +283,7 @@ namespace NoteMark.Ai
         }
 
         /// <summary>读取带工具调用的 SSE 流：累积正文、思考内容，并按 index 拼接各工具调用的参数。
-        /// 被取消、超时或超限时丢弃未完成的工具调用，只保留已收到的正文。</summary>
+        /// 被取消、超时、读取出错或超限时丢弃未完成的工具调用，只保留已收到的正文。</summary>
         private static AiResult ReadStreamWithTools(HttpResponseMessage resp, AiDeltaHandler onDelta, DateTime started,
                                                     CancellationToken ct, Action activity)
         {
@@ -488,16 +488,19 @@ namespace NoteMark.Ai
                 cancelled = true;
                 if (content.Length == 0)
                 {
-                    return Fail(ct.IsCancellationRequested ? "已取消" : "请求超时", status, started);
+                    // ct is the linked token, cancelled by a timeout too: the caller tells them apart.
+                    throw;
                 }
             }
             catch (Exception ex)
             {
+                // A read error can cut a tool call's arguments short, so the calls are dropped too.
+                cancelled = true;
                 if (content.Length == 0)
                 {
                     if (ct.IsCancellationRequested)
                     {
-                        return Fail("已取消", status, started);
+                        throw new OperationCanceledException(ct);
                     }
                     Log.Error(ex, "AI 对话流式读取失败");
                     return Fail("读取流式响应失败：" + ex.Message, status, started);
@@ -518,8 +521,8 @@ namespace NoteMark.Ai
                 Reasoning = reasoning.Length > 0 ? reasoning.ToString() : null,
                 FinishReason = finishReason
             };
-            // A cancel that surfaced as a disposed-stream exception went through the generic catch
-            // and did not set the flag, so the token is checked again here.
+            // A cancel that ended the read without an exception did not set the flag, so the token is
+            // checked again here.
             if (ct.IsCancellationRequested)
             {
                 cancelled = true;
@@ -705,7 +708,8 @@ namespace NoteMark.Ai
             {
                 if (content.Length == 0)
                 {
-                    return Fail("已取消", status, started);
+                    // ct is the linked token, cancelled by a timeout too: the caller tells them apart.
+                    throw;
                 }
             }
             catch (Exception ex)
@@ -714,7 +718,7 @@ namespace NoteMark.Ai
                 {
                     if (ct.IsCancellationRequested)
                     {
-                        return Fail("已取消", status, started);
+                        throw new OperationCanceledException(ct);
                     }
                     Log.Error(ex, "AI 流式读取失败");
                     return Fail("读取流式响应失败：" + ex.Message, status, started);

@@ -419,6 +419,8 @@ namespace NoteMark.Ai
                 _history.Add(new AiMessage("user", AiActions.UserPrompt(_action, _source, _instruction)));
                 if (!string.IsNullOrEmpty(_result)) _history.Add(new AiMessage("assistant", _result));
             }
+            // 上一轮追问失败时留下的问题由这次的问题替换，保证会话里不会出现连续两条 user
+            else if (_history[_history.Count - 1].Role == "user") _history.RemoveAt(_history.Count - 1);
             _history.Add(new AiMessage("user", text));
             using var xlib = Chat.MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             _txtFollow.Clear();
@@ -494,9 +496,7 @@ namespace NoteMark.Ai
             using var xlib = Chat.MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
             if (r == null || !r.Ok)
             {
-                // 失败的那轮不留在会话里，保证下次重试不会出现连续两条 user
-                if (_history.Count > 0 && _history[_history.Count - 1].Role == "user")
-                    _history.RemoveAt(_history.Count - 1);
+                // 失败的那轮追问留在会话里，重试时重新发送；再次追问时由 OnFollowUp 替换它
                 SetStatus("失败：" + (r != null ? r.Error : "未知错误"), Color.Firebrick);
                 _btnRetry.Enabled = true; _btnRetry.Visible = true;
                 _btnCancel.Text = "关闭";
@@ -553,6 +553,8 @@ namespace NoteMark.Ai
 
         private void OnRetry(object sender, EventArgs e)
         {
+            // 追问模式下重新生成最后一问的回答：去掉旧回答，新回答在完成时补回会话
+            if (_history.Count > 0 && _history[_history.Count - 1].Role == "assistant") _history.RemoveAt(_history.Count - 1);
             StartRequest();
         }
 
@@ -622,7 +624,7 @@ namespace NoteMark.Ai
                 // Keep segments are left out of both counts, so the total is the number of
                 // differing paragraphs.
                 foreach (DiffSegment s in _segments) if (s.Kind != DiffKind.Keep)
-                { total++; if (s.Kind != DiffKind.Change || s.Accepted) accepted++; }
+                { total++; if (s.Accepted) accepted++; }
                 SetStatus("逐段确认：已采纳 " + accepted + " / " + total + " 处改动，可勾选取消", Color.FromArgb(46, 125, 50));
             }
         }

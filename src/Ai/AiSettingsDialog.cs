@@ -236,7 +236,8 @@ namespace NoteMark.Ai
         private void OnSave(object sender, EventArgs e)
         {
             var c = ReadUi();
-            if (!Uri.IsWellFormedUriString(c.BaseUrl, UriKind.Absolute))
+            if (!Uri.IsWellFormedUriString(c.BaseUrl, UriKind.Absolute)
+                || !(c.BaseUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || c.BaseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)))
             {
                 ShowMsg("服务地址必须是完整的 http(s) 地址", true);
                 return;

@@ -55,12 +55,14 @@ public sealed class AiServiceProcess : IDisposable
     }
 }
 
-/// <summary>A loopback server that answers every request with fixed SSE text and keeps the request bodies.</summary>
+/// <summary>A loopback server that answers every request with fixed SSE text and keeps the request bodies.
+/// With Cut it promises more bytes than it sends, so the read fails once the text is through.</summary>
 sealed class CannedSse : IDisposable
 {
     readonly TcpListener _l = new TcpListener(IPAddress.Loopback, 0);
     readonly string _reply;
     public readonly List<string> Bodies = new List<string>();
+    public bool Cut;
     public string BaseUrl => "http://127.0.0.1:" + ((IPEndPoint)_l.LocalEndpoint).Port + "/v1";
 
     public CannedSse(params string[] lines)
@@ -80,7 +82,7 @@ sealed class CannedSse : IDisposable
         var body = new byte[m.Success ? int.Parse(m.Groups[1].Value) : 0];
         for (int n = 0, r; n < body.Length; n += r) if ((r = s.Read(body, n, body.Length - n)) <= 0) break;
         lock (Bodies) Bodies.Add(Encoding.UTF8.GetString(body));
-        Write(s, "HTTP/1.1 200 OK\r\nContent-Type: text/event-stream\r\nConnection: close\r\n\r\n" + _reply);
+        Write(s, "HTTP/1.1 200 OK\r\nContent-Type: text/event-stream\r\n" + (Cut ? "Content-Length: 100000" : "Connection: close") + "\r\n\r\n" + _reply);
     }
 
     static void Write(Stream s, string t) { byte[] b = Encoding.UTF8.GetBytes(t); s.Write(b, 0, b.Length); }
@@ -188,6 +190,46 @@ public class AiJobTests : IClassFixture<AiServiceProcess>, IDisposable
         Assert.StartsWith("翻译要求：自动判断方向\n\n原文：\n", AiActions.UserPrompt(tx, "hello", " "));
         Assert.Equal("- hello", p.Complete(cfg, tx, "hello", " ", None).Content);
         Assert.True(tx.NeedsInstruction && AiActionInfo.Find("custom").NeedsInstruction && !AiActionInfo.Find("write").NeedsSelection);
+    }
+
+    [Fact]
+    public void ResultDialogRetryAsksTheLastFollowUpAgain()
+    {
+        using (var srv = new CannedSse(Data("{\"choices\":[{\"delta\":{\"content\":\"答\"}}]}"), Data("[DONE]")))
+        {
+            var c = new AiConfig { BaseUrl = srv.BaseUrl, Model = "m" };
+            AiResultDialog dlg = null;
+            var shown = new ManualResetEventSlim();
+            var ui = new Thread(() => { dlg = new AiResultDialog(AiActionInfo.Find("polish"), c, "原文", null); dlg.Shown += (a, e) => shown.Set(); System.Windows.Forms.Application.Run(dlg); });
+            ui.Start();
+            Assert.True(shown.Wait(10000));
+            System.Windows.Forms.Button Btn(string text) => dlg.Controls.OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
+            void Wait(string text) => Assert.True(SpinWait.SpinUntil(() => (bool)dlg.Invoke((Func<bool>)(() => Btn(text).Visible && Btn(text).Enabled)), 10000), text);
+            void Press(string text, string follow = null) => dlg.Invoke((Action)(() =>
+            {
+                if (follow != null) dlg.Controls.OfType<System.Windows.Forms.TextBox>().First(t => !t.Multiline).Text = follow;
+                Btn(text).PerformClick();
+            }));
+            // the follow-up fails (no service there), then retry twice: each asks the follow-up again
+            Wait("发送");
+            c.BaseUrl = "http://127.0.0.1:1/v1";
+            Press("发送", "再短些");
+            Wait("重新生成");
+            c.BaseUrl = srv.BaseUrl;
+            Press("重新生成");
+            Wait("重新生成");
+            Press("重新生成");
+            Wait("重新生成");
+            dlg.Invoke((Action)dlg.Close);
+            Assert.True(ui.Join(10000));
+            Assert.Equal(3, srv.Bodies.Count);
+            foreach (string body in srv.Bodies.Skip(1))
+            {
+                var msgs = (object[])((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(body))["messages"];
+                var last = (Dictionary<string, object>)msgs.Last();
+                Assert.Equal("4 user|再短些", msgs.Length + " " + last["role"] + "|" + last["content"]);
+            }
+        }
     }
 
     // ---- job 16: organize a section ----
@@ -381,6 +423,16 @@ public class AiJobTests : IClassFixture<AiServiceProcess>, IDisposable
             Assert.Equal(18, r.TotalTokens);
             Assert.Contains(",\"tools\":[{\"type\":\"function\",\"function\":{\"name\":\"get_context\"", srv.Bodies[0]);
             Assert.Contains("],\"tool_choice\":\"auto\",\"temperature\":", srv.Bodies[0]);
+        }
+        // a read error while a call's arguments stream keeps the text and drops the cut-off call
+        using (var srv = new CannedSse(Data("{\"choices\":[{\"delta\":{\"content\":\"删\"}}]}"),
+            tc("{\"index\":0,\"id\":\"c\",\"function\":{\"name\":\"delete_page\",\"arguments\":\"{\\\"pageId\\\":\\\"p\"}}")) { Cut = true })
+        {
+            var r = new AiProvider().ChatWithTools(new AiConfig { BaseUrl = srv.BaseUrl, Model = "m" },
+                new List<AiMessage> { new AiMessage("user", "x") }, AiToolRegistry.BuildToolsJson(), null, None);
+            Assert.True(r.Ok, r.Error);
+            Assert.Equal("删", r.Content);
+            Assert.Empty(r.ToolCalls);
         }
     }
 

@@ -58,6 +58,16 @@ public class AiTypesTests
     }
 
     [Fact]
+    public void DiffCompose_AppliesTickedRemovalsAndAdditionsOnly()
+    {
+        var segs = AiDiff.Compute("甲\n\n乙\n\n丙", "甲\n\n丙\n\n丁");
+        Assert.Equal("Keep Removed Keep Added", string.Join(" ", segs.Select(s => s.Kind)));
+        Assert.Equal("甲\n\n丙\n\n丁", AiDiff.Compose(segs));
+        foreach (var s in segs) s.Accepted = false;
+        Assert.Equal("甲\n\n乙\n\n丙", AiDiff.Compose(segs));
+    }
+
+    [Fact]
     public void ActionTable_MenuOrderAndOrganizeModes()
     {
         var menu = AiActionInfo.Items.Where(a => a.ShowInMenu).Select(a => a.Id).ToArray();
