@@ -42,14 +42,14 @@ namespace NoteMark.Engine
             if (rendered == 0)
                 rendered = RenderCurrentLineInDocument(doc, focusText, 0, 0, out styles, out caretLineId);
             { var t0 = GetTouchedOutlines(doc); if (t0.Count > 0) rendered += IndentTopLevelTasks(doc, t0); }
-            // The page is read a second time, in the basic view, only when something was rendered
+            // The page is read again, in the selection view, only when something was rendered
             // and a fingerprint exists. A differing fingerprint throws away the in-memory result
             // and renders again from the newer page, so edits made elsewhere in the meantime are
             // not overwritten.
             if (rendered > 0 && !string.IsNullOrEmpty(stamp))
             {
-                // 用基础视图重读并比对指纹；变化则基于最新内容重新渲染
-                XmlDocument now = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+                // 用选区视图重读并比对指纹；变化则基于最新内容重新渲染
+                XmlDocument now = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
                 if (!string.Equals(PageStamp(now), stamp, StringComparison.Ordinal))
                 {
                     Log.Info("Ctrl+Enter: 渲染期间页面已变化，基于最新内容重新渲染");
@@ -205,7 +205,7 @@ namespace NoteMark.Engine
             StyleSet styles; string cursorLineId;
             int rendered = RenderCurrentLineInDocument(doc, focusProvider, offset, extraLines, out styles, out cursorLineId);
             { var t0 = GetTouchedOutlines(doc); if (t0.Count > 0) rendered += IndentTopLevelTasks(doc, t0); }
-            // Same conflict guard as Ctrl+Enter, but the second read uses the selection view
+            // Same conflict guard as Ctrl+Enter: the second read uses the selection view
             // again, so the re-render can still find the focused line. If the page is unchanged,
             // the first result is kept and written.
             if (rendered > 0 && !string.IsNullOrEmpty(stamp))
@@ -586,7 +586,7 @@ namespace NoteMark.Engine
                         if (oes[k].ParentNode == children) children.RemoveChild(oes[k]);
                     MarkTouched(children);
                     rendered++;
-                    idx = idx + 1;
+                    idx = endIdx + 1;
                     continue;
                 }
 
@@ -638,7 +638,7 @@ namespace NoteMark.Engine
                         if (oes[k].ParentNode == children) children.RemoveChild(oes[k]);
                     MarkTouched(children);
                     rendered++;
-                    idx = idx + 1;
+                    idx = endIdx + 1;
                     continue;
                 }
 
@@ -674,6 +674,7 @@ namespace NoteMark.Engine
                                 if (oes[k].ParentNode == children) children.RemoveChild(oes[k]);
                             MarkTouched(children);
                             rendered++;
+                            idx = endIdx;
                         }
                         idx++;
                     }

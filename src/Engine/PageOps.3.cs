@@ -489,7 +489,9 @@ namespace NoteMark.Engine
             if (oe == null) { return; }
             var doc = oe.OwnerDocument;
             var nsm = PageXml.Nsm(doc);
-            foreach (XmlNode tNode in oe.SelectNodes("one:T", nsm))
+            var runs = new List<XmlNode>();
+            foreach (XmlNode tNode in oe.SelectNodes("one:T", nsm)) { runs.Add(tNode); }
+            foreach (XmlNode tNode in runs)
             {
                 oe.RemoveChild(tNode);
             }

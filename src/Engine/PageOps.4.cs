@@ -326,7 +326,7 @@ namespace NoteMark.Engine
                 else if (trimmedCur.StartsWith("|"))
                 {
                     int ts = ix;
-                    while (ts > 0 && !opaque[ts - 1] && texts[ts - 1].TrimStart().StartsWith("|")) ts--;
+                    while (ts > 0 && !opaque[ts - 1] && !consumed[ts - 1] && texts[ts - 1].TrimStart().StartsWith("|")) ts--;
                     int sep = -1;
                     for (int t = ts + 1; t <= ix; t++) if (MarkdownParser.IsTableSeparator(texts[t])) { sep = t; break; }
                     if (sep > ts)
@@ -352,7 +352,7 @@ namespace NoteMark.Engine
                         continue;
                     }
                     int qs = ix;
-                    while (qs > 0 && !opaque[qs - 1] && MarkdownParser.IsQuoteLine(texts[qs - 1])) qs--;
+                    while (qs > 0 && !opaque[qs - 1] && !consumed[qs - 1] && MarkdownParser.IsQuoteLine(texts[qs - 1])) qs--;
                     int qe = ix;
                     if (autoCollapse)
                         while (qe + 1 < texts.Count && !opaque[qe + 1] && MarkdownParser.IsQuoteLine(texts[qe + 1])) qe++;
@@ -616,6 +616,7 @@ namespace NoteMark.Engine
                     List<XmlElement> inner = re.RenderBlocks(kids, true);
                     e = QuoteTable(doc, inner, ctx.Theme);
                     SetAreaMeta(e, "quote", "", null, null);
+                    if (!string.IsNullOrEmpty(qu.Source)) PageXml.SetMeta(e, "notemark:src", PageXml.EncodeMeta(qu.Source));
                 }
                 else if (lb != null)
                 {

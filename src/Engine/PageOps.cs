@@ -262,7 +262,9 @@ namespace NoteMark.Engine {
         private static int UpgradeLegacyQuoteTables(XmlDocument doc, StyleSet styles, RenderCtx ctx) {
             int n = 0;
             XmlNamespaceManager nsm = PageXml.Nsm(doc);
-            foreach (XmlElement oeTable in doc.SelectNodes("//one:OE", nsm)) {
+            List<XmlElement> oes = new List<XmlElement>();
+            foreach (XmlElement oe in doc.SelectNodes("//one:OE", nsm)) oes.Add(oe);
+            foreach (XmlElement oeTable in oes) {
                 if (PageXml.GetMeta(oeTable, MetaType) != "quote") continue;
                 XmlElement tbl = oeTable.SelectSingleNode("one:Table", nsm) as XmlElement;
                 if (tbl == null) continue;

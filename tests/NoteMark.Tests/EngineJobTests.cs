@@ -59,6 +59,22 @@ public class EngineJobTests : IDisposable
     }
 
     [Fact]
+    public void EnterAddsAQuoteLineToTheQuoteAbove()
+    {
+        string id = Open(2);
+        s.SetCaret(s.PageLines().Count - 1); s.PressKey("End"); s.PressKey("Enter");
+        bool restored;
+        foreach (var l in new[] { "> 甲", "> 乙" })
+        {
+            TypeLine(l);
+            Assert.True(PageOps.RenderCurrentLine(app, id, () => s.CaretLineText, 1, 0, out restored, () => false) > 0);
+        }
+        var d = Doc(id);
+        var quote = (XmlElement)d.SelectSingleNode("//one:OE[one:Meta[@name='notemark:type' and @content='quote']]", Nsm(d));
+        Assert.Equal("甲乙", string.Concat(quote.SelectNodes(".//one:T", Nsm(d)).Cast<XmlNode>().Select(t => t.InnerText)));
+    }
+
+    [Fact]
     public void SelectionRendersListAndTask()
     {
         string id = Open(2);
@@ -71,6 +87,21 @@ public class EngineJobTests : IDisposable
         var d = Doc(id);
         Assert.Equal("\u3000• ", OeWithText(d, "甲").SelectSingleNode("one:T", Nsm(d)).InnerText);
         Assert.Equal("true", ((XmlElement)OeWithText(d, "完成").SelectSingleNode("one:Tag", Nsm(d))).GetAttribute("completed"));
+    }
+
+    [Fact]
+    public void SelectionRendersAFormulaClosedOnAQuoteOrTableLine()
+    {
+        string id = Open(2);
+        s.SetCaret(s.PageLines().Count - 1); s.PressKey("End"); s.PressKey("Enter");
+        foreach (var l in new[] { "$$", "x", "> y $$", "> z", "$$", "w", "| v $$ | u |", "|---|---|" }) TypeLine(l);
+        s.TypeText("| 1 | 2 |");
+        s.Select(Line("$$"), Line("| 1 | 2 |"));
+        bool placeholder;
+        Assert.True(PageOps.RenderSelection(app, id, s.CaretLineText, out placeholder) > 0);
+        var d = Doc(id);
+        Assert.Equal(2, d.SelectNodes("//one:OE[one:Meta[@name='notemark:type' and @content='latex']]", Nsm(d)).Count);
+        Assert.Equal(-1, Line("$$"));
     }
 
     [Fact]
@@ -99,6 +130,22 @@ public class EngineJobTests : IDisposable
             Assert.Equal(CssVal.NormColor(ThemeConfig.LoadDefault().Style.HeadColor[0]), Color(Doc(id)));
         }
         finally { ThemeConfig.Load(null).SetSelected(string.IsNullOrEmpty(before) ? ThemeConfig.DefaultThemeFile : before); }
+    }
+
+    [Fact]
+    public void F5SkipsTheLinesABlockHasTaken()
+    {
+        string id = Open(2);
+        s.SetCaret(s.PageLines().Count - 1); s.PressKey("End"); s.PressKey("Enter");
+        foreach (var l in new[] { "```", "a", "```", "===", "$$", "x", "$$", "===", "| a | b |", "|---|---|", "| 1 | 2 |" }) TypeLine(l);
+        s.TypeText("===");
+        bool restored;
+        Assert.True(PageOps.RenderPending(app, id, false, out restored) > 0);
+        var lines = s.PageLines();
+        Assert.DoesNotContain("```", lines);
+        Assert.DoesNotContain("$$", lines);
+        Assert.DoesNotContain("| a | b |", lines);
+        Assert.Equal(3, lines.Count(l => l == "==="));
     }
 
     [Fact]
