@@ -124,16 +124,16 @@ namespace NoteMark.Ai
                              CancellationToken ct)
         {
             // Taken before validation so that failures also report an elapsed time.
-            DateTime t0 = DateTime.UtcNow;
+            DateTime started = DateTime.UtcNow;
             try
             {
                 if (cfg == null || !cfg.IsConfigured)
                 {
-                    return Fail("尚未配置服务地址或模型", 0, t0);
+                    return Fail("尚未配置服务地址或模型", 0, started);
                 }
                 if (messages == null || messages.Count == 0)
                 {
-                    return Fail("没有可发送的消息", 0, t0);
+                    return Fail("没有可发送的消息", 0, started);
                 }
 
                 bool stream = streamDelta != null;
@@ -173,7 +173,7 @@ namespace NoteMark.Ai
                         if (!resp.IsSuccessStatusCode)
                         {
                             string raw = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                            return Fail(FriendlyError(raw, status), status, t0);
+                            return Fail(FriendlyError(raw, status), status, started);
                         }
 
                         // Idle window per line, never under 60 seconds: 30 gives 60, 90 gives 90.
@@ -181,10 +181,10 @@ namespace NoteMark.Ai
 
                         if (stream)
                         {
-                            return ReadStream(resp, cfg, streamDelta, t0, cts.Token,
+                            return ReadStream(resp, cfg, streamDelta, started, cts.Token,
                                 () => Touch(cts, idle));
                         }
-                        return ReadWhole(resp, t0);
+                        return ReadWhole(resp, started);
                     }
                 }
             }
@@ -192,17 +192,17 @@ namespace NoteMark.Ai
             {
                 // Only the caller's token tells the two cases apart, because the linked source is
                 // cancelled both by the caller and by CancelAfter.
-                return Fail(ct.IsCancellationRequested ? "已取消" : "请求超时，请检查网络或代理", 0, t0);
+                return Fail(ct.IsCancellationRequested ? "已取消" : "请求超时，请检查网络或代理", 0, started);
             }
             catch (HttpRequestException ex)
             {
                 Log.Error(ex, "AI 网络请求失败");
-                return Fail("网络请求失败，请检查服务地址、网络或代理", 0, t0);
+                return Fail("网络请求失败，请检查服务地址、网络或代理", 0, started);
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "AI 请求失败");
-                return Fail("请求失败：" + ex.Message, 0, t0);
+                return Fail("请求失败：" + ex.Message, 0, started);
             }
         }
 
@@ -214,16 +214,16 @@ namespace NoteMark.Ai
         public AiResult ChatWithTools(AiConfig cfg, IList<AiMessage> messages, string toolsJson,
                                       AiDeltaHandler streamDelta, CancellationToken ct)
         {
-            DateTime t0 = DateTime.UtcNow;
+            DateTime started = DateTime.UtcNow;
             try
             {
                 if (cfg == null || !cfg.IsConfigured)
                 {
-                    return Fail("尚未配置服务地址或模型", 0, t0);
+                    return Fail("尚未配置服务地址或模型", 0, started);
                 }
                 if (messages == null || messages.Count == 0)
                 {
-                    return Fail("没有可发送的消息", 0, t0);
+                    return Fail("没有可发送的消息", 0, started);
                 }
 
                 int baseTimeout = cfg.TimeoutSeconds > 0 ? cfg.TimeoutSeconds : 60;
@@ -255,30 +255,30 @@ namespace NoteMark.Ai
                         if (!resp.IsSuccessStatusCode)
                         {
                             string raw = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                            var result = Fail(FriendlyError(raw, status), status, t0);
+                            var result = Fail(FriendlyError(raw, status), status, started);
                             // The unparsed body is kept next to the friendly message so the caller
                             // can see exactly what the server rejected.
                             result.RawError = raw;
                             return result;
                         }
-                        return ReadStreamWithTools(resp, streamDelta, t0, cts.Token,
+                        return ReadStreamWithTools(resp, streamDelta, started, cts.Token,
                             () => Touch(cts, idle));
                     }
                 }
             }
             catch (OperationCanceledException)
             {
-                return Fail(ct.IsCancellationRequested ? "已取消" : "请求超时，请检查网络或代理", 0, t0);
+                return Fail(ct.IsCancellationRequested ? "已取消" : "请求超时，请检查网络或代理", 0, started);
             }
             catch (HttpRequestException ex)
             {
                 Log.Error(ex, "AI 对话网络请求失败");
-                return Fail("网络请求失败，请检查服务地址、网络或代理", 0, t0);
+                return Fail("网络请求失败，请检查服务地址、网络或代理", 0, started);
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "AI 对话请求失败");
-                return Fail("请求失败：" + ex.Message, 0, t0);
+                return Fail("请求失败：" + ex.Message, 0, started);
             }
         }
 
