@@ -10,7 +10,7 @@ namespace NoteMark.Ai
         /// Lines come in the order section, page, notebook, one per line. The guidance sentence
         /// comes last and has no trailing newline.
         /// </summary>
-        public static string Compose(string pageTitle, string sectionName, string noteFileName)
+        public static string Compose(string pageTitle, string sectionName, string notebookName)
         {
             var sb = new StringBuilder();
             if (!string.IsNullOrWhiteSpace(sectionName))
@@ -21,9 +21,9 @@ namespace NoteMark.Ai
             {
                 sb.Append("- 所在页面：").Append(pageTitle.Trim()).Append('\n');
             }
-            if (!string.IsNullOrWhiteSpace(noteFileName))
+            if (!string.IsNullOrWhiteSpace(notebookName))
             {
-                sb.Append("- 笔记本：").Append(noteFileName.Trim()).Append('\n');
+                sb.Append("- 笔记本：").Append(notebookName.Trim()).Append('\n');
             }
             // Returns before the guidance is added, so a page with no names sends no context at
             // all.
