@@ -358,9 +358,9 @@ namespace NoteMark.Ai
                 // discarded.
                 if (!r.Ok) return r;
                 ms += r.ElapsedMs;
-                string label = parts.Count > 0 ? "\n\n" : "";
+                string separator = parts.Count > 0 ? "\n\n" : "";
                 parts.Add(r.Content);
-                OnStreamDelta(label + r.Content);
+                OnStreamDelta(separator + r.Content);
             }
             if (parts.Count == 0) return new AiResult { Ok = false, Error = "分块处理没有产生结果" };
             bool mergeable = _action.Action == AiAction.Polish
