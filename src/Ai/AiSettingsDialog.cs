@@ -123,11 +123,11 @@ namespace NoteMark.Ai
             _numTokens.Minimum = 256;
             _numTokens.Maximum = 8192;
             _numTokens.Increment = 256;
-            _numTokens.Value = Clamp((decimal)_cfg.MaxTokens, 256M, 8192M);
+            _numTokens.Value = Clamp(_cfg.MaxTokens, 256M, 8192M);
             _numTimeout.Minimum = 10;
             _numTimeout.Maximum = 300;
             _numTimeout.Increment = 5;
-            _numTimeout.Value = Clamp((decimal)_cfg.TimeoutSeconds, 10M, 300M);
+            _numTimeout.Value = Clamp(_cfg.TimeoutSeconds, 10M, 300M);
 
             // 按钮行
             int btnH = DialogKit.Px(this, 34);
