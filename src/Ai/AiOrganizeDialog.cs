@@ -275,7 +275,7 @@ namespace NoteMark.Ai
             AiOrganizeOptions.DepthLimits(CurrentDepth(), out perPage, out totalCap);
             // Uses long so the product cannot overflow. For example, with 4000 per page and an
             // 80,000 cap, 25 pages show 80,000 rather than 100,000.
-            long estimate = Math.Min((long)totalCap, (long)count * perPage);
+            long estimate = Math.Min(totalCap, (long)count * perPage);
             _lblEstimate.Text = count == 0
                 ? "请至少选择一页。"
                 : "已选 " + count + " / " + _pages.Count + " 页 · 预计最多 " + estimate.ToString("N0") + " 字";
