@@ -133,7 +133,6 @@ namespace NoteMark.Ai
             int btnH = DialogKit.Px(this, 34);
             int btnW = DialogKit.Px(this, 100);
             int cancelW = DialogKit.Px(this, 88);
-            int gap2 = DialogKit.Px(this, 8);
             _btnTest = DialogKit.GhostButton("测试连接", new Size(DialogKit.Px(this, 120), btnH));
             _btnTest.Location = new Point(pad, y);
             _btnTest.Click += OnTest;
@@ -145,7 +144,7 @@ namespace NoteMark.Ai
             Controls.Add(btnSave);
             var btnCancel = DialogKit.GhostButton("取消", new Size(cancelW, btnH));
             btnCancel.DialogResult = DialogResult.Cancel;
-            btnCancel.Location = new Point(btnSave.Left - gap2 - cancelW, y);
+            btnCancel.Location = new Point(btnSave.Left - gap - cancelW, y);
             Controls.Add(btnCancel);
             AcceptButton = btnSave;
             CancelButton = btnCancel;
