@@ -90,7 +90,7 @@ public sealed class AiPromptDialog : Form
         }));
     }
 
-    // —…— UI 搭建 —…—
+    // —— UI 搭建 ——
 
     private void BuildUi()
     {
@@ -119,9 +119,8 @@ public sealed class AiPromptDialog : Form
         Controls.Add(_txtInstruction);
         y = _txtInstruction.Bottom + DialogKit.Px(this, 5);
 
-        var tip = _hint;
-        int tipHeight = DialogKit.TextHeight(tip, DialogKit.FontBase, cw);
-        var hintLabel = DialogKit.WrappedLabel(tip, DialogKit.FontBase, DialogKit.TextGray, cw, tipHeight);
+        int tipHeight = DialogKit.TextHeight(_hint, DialogKit.FontBase, cw);
+        var hintLabel = DialogKit.WrappedLabel(_hint, DialogKit.FontBase, DialogKit.TextGray, cw, tipHeight);
         hintLabel.Location = new Point(margin, y);
         Controls.Add(hintLabel);
         y += tipHeight + DialogKit.Px(this, 14);
