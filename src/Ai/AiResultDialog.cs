@@ -334,8 +334,8 @@ namespace NoteMark.Ai
 
         private AiResult CompleteChunked(AiProvider provider, AiConfig runCfg, CancellationToken ct)
         {
-            // This always gives 6000, the same threshold StartRequest uses to pick chunking.
-            int limit = Math.Max(1200, 6000);
+            // The same 6000-character threshold StartRequest uses to pick chunking.
+            int limit = 6000;
             System.Collections.Generic.List<string> chunks = AiChunker.Split(_source, limit);
             // Text that fits in one chunk takes the normal streaming path.
             if (chunks.Count <= 1)
