@@ -334,8 +334,8 @@ namespace NoteMark.Ai
 
         private AiResult CompleteChunked(AiProvider provider, AiConfig runCfg, CancellationToken ct)
         {
-            // This always gives 6000, the same threshold StartRequest uses to pick chunking.
-            int limit = Math.Max(1200, 6000);
+            // The same 6000-character threshold StartRequest uses to pick chunking.
+            int limit = 6000;
             System.Collections.Generic.List<string> chunks = AiChunker.Split(_source, limit);
             // Text that fits in one chunk takes the normal streaming path.
             if (chunks.Count <= 1)
@@ -358,9 +358,9 @@ namespace NoteMark.Ai
                 // discarded.
                 if (!r.Ok) return r;
                 ms += r.ElapsedMs;
-                string label = parts.Count > 0 ? "\n\n" : "";
+                string separator = parts.Count > 0 ? "\n\n" : "";
                 parts.Add(r.Content);
-                OnStreamDelta(label + r.Content);
+                OnStreamDelta(separator + r.Content);
             }
             if (parts.Count == 0) return new AiResult { Ok = false, Error = "分块处理没有产生结果" };
             bool mergeable = _action.Action == AiAction.Polish
