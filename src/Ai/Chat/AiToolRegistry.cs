@@ -390,15 +390,15 @@ namespace NoteMark.Ai.Chat
             // Unlike the other write tools there is no Require here: blank markdown is the
             // documented way to clear the body and keep the title.
             string markdown = AiActions.NormalizeResult(ArgStr(args, "markdown", ""));
-            int cleared = PageOps.ReplacePageBody(app, pageId, markdown, null);
+            int blocks = PageOps.ReplacePageBody(app, pageId, markdown, null);
             bool empty = string.IsNullOrWhiteSpace(markdown);
             return new AiToolResult
             {
                 Ok = true, Changed = true, PageId = pageId,
-                Summary = empty ? "已清空页面正文（保留标题）" : ("已整页替换为 " + cleared + " 块"),
+                Summary = empty ? "已清空页面正文（保留标题）" : ("已整页替换为 " + blocks + " 块"),
                 DataJson = AiJson.Serialize(new Dictionary<string, object>
                 {
-                    { "ok", true }, { "cleared", empty }, { "blocks", cleared }, { "pageId", pageId },
+                    { "ok", true }, { "cleared", empty }, { "blocks", blocks }, { "pageId", pageId },
                 }),
             };
         }
