@@ -105,7 +105,7 @@ namespace NoteMark.Ai.Chat
                     if (ct.IsCancellationRequested) return AiToolResult.Fail("用户已停止，操作未执行。");
                     // create_page / delete_page 不给"修改前快照回滚"：前者没有旧快照可还原
                     // （页面都还没创建），后者删除后整页已经没了。
-                    if ((int)spec.Level >= (int)AiToolLevel.Append
+                    if (spec.Level >= AiToolLevel.Append
                         && !IsOneOf(spec.Name, "create_page", "delete_page"))
                     {
                         // The snapshot is taken before Run. If Capture throws, the catch below
