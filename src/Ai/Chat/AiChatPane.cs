@@ -193,7 +193,7 @@ namespace NoteMark.Ai.Chat
             int w = DialogKit.Px(this, _cfg.ChatWidth);
             // The configured width is used unless it is non-positive or wider than the work area.
             // Then 360 logical px is used, capped to the work area and at least 1.
-            if (w <= 0 || w > wa.Width) w = Math.Max(1, Math.Min(wa.Width, DialogKit.Px(this, 360)));
+            if (w <= 0 || w > wa.Width) w = Math.Max(1, Math.Min(wa.Width, DialogKit.Px(this, PaneDock.FallbackWidth)));
             bool left = string.Equals(_cfg.ChatSide, "left", StringComparison.OrdinalIgnoreCase);
             Bounds = new Rectangle(left ? wa.Left : wa.Right - w, wa.Top, w, wa.Height);
         }

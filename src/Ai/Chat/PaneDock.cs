@@ -23,7 +23,7 @@ namespace NoteMark.Ai.Chat
     internal static class PaneDock
     {
         private const string HostClass = "Framework::CFrame";
-        private const int FallbackWidth = 360;
+        internal const int FallbackWidth = 360;
 
         [StructLayout(LayoutKind.Sequential)]
         private struct RECT { public int Left, Top, Right, Bottom; }
