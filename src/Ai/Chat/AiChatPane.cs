@@ -506,7 +506,7 @@ namespace NoteMark.Ai.Chat
             _inputSep.SetBounds(0, inputPanelTop - 1, w, 1);
             _inputPanel.SetBounds(0, inputPanelTop, w, inputH);
 
-            int rowTop = DialogKit.Px(this, 22);
+            int scopeRowH = DialogKit.Px(this, 22);
             int rowPad = DialogKit.Px(this, 8);
             int scopeRows = ScopeRows(w);
             int lblW = _lblScope.PreferredSize.Width;
@@ -515,19 +515,19 @@ namespace NoteMark.Ai.Chat
             int radSel = _radSelection.PreferredSize.Width;
             int radPage = _radPage.PreferredSize.Width;
             int radSec = _radSection.PreferredSize.Width;
-            _lblScope.SetBounds(pad, rowPad + DialogKit.Px(this, 2), lblW, rowTop);
+            _lblScope.SetBounds(pad, rowPad + DialogKit.Px(this, 2), lblW, scopeRowH);
             int rx = pad + lblW + radGap;
-            _radSelection.SetBounds(rx, rowPad, radSel, rowTop);
+            _radSelection.SetBounds(rx, rowPad, radSel, scopeRowH);
             rx += radSel + rgap;
-            _radPage.SetBounds(rx, rowPad, radPage, rowTop);
+            _radPage.SetBounds(rx, rowPad, radPage, scopeRowH);
             rx += radPage + rgap;
             // 「整个分区」放不下时才折到第二行
             if (scopeRows == 1)
-                _radSection.SetBounds(rx, rowPad, radSec, rowTop);
+                _radSection.SetBounds(rx, rowPad, radSec, scopeRowH);
             else
-                _radSection.SetBounds(pad + DialogKit.Px(this, 2), rowPad + rowTop, radSec, rowTop);
+                _radSection.SetBounds(pad + DialogKit.Px(this, 2), rowPad + scopeRowH, radSec, scopeRowH);
 
-            int row2Y = rowPad + scopeRows * rowTop + DialogKit.Px(this, 6);
+            int row2Y = rowPad + scopeRows * scopeRowH + DialogKit.Px(this, 6);
             int sendBtnW = DialogKit.Px(this, 62);
             int sendBtnH = DialogKit.Px(this, 32);
             int btnGap = DialogKit.Px(this, 8);
@@ -547,12 +547,12 @@ namespace NoteMark.Ai.Chat
             // Must use the same spacing as the radio row in ReflowCore (10 px side pads, 8 after
             // the label, 4 between radios). Otherwise the one-or-two-row choice and the actual
             // layout disagree.
-            int needPage = DialogKit.Px(this, 10) * 2
+            int oneRowW = DialogKit.Px(this, 10) * 2
                 + _lblScope.PreferredSize.Width + DialogKit.Px(this, 8)
                 + _radSelection.PreferredSize.Width + DialogKit.Px(this, 4)
                 + _radPage.PreferredSize.Width + DialogKit.Px(this, 4)
                 + _radSection.PreferredSize.Width;
-            return needPage <= w ? 1 : 2;
+            return oneRowW <= w ? 1 : 2;
         }
 
         /// <summary>
@@ -561,7 +561,7 @@ namespace NoteMark.Ai.Chat
         private int InputPanelHeight(int w)
         {
             int pad = DialogKit.Px(this, 8);
-            int scopeRhW = DialogKit.Px(this, 22);
+            int scopeRowH = DialogKit.Px(this, 22);
             int hintH = DialogKit.Px(this, 20);
             // 按当前可用宽度和输入框文本量估算行数
             int est = EstimateInputLines(w);
@@ -569,7 +569,7 @@ namespace NoteMark.Ai.Chat
             int taH = Math.Max(DialogKit.Px(this, 44), est * lineH);
             // Example at 96 dpi with one scope row and two lines: 8 + 22 + 6 + 44 + 20 + 10 = 110
             // px. Six lines give 198 px.
-            return pad + ScopeRows(w) * scopeRhW + DialogKit.Px(this, 6) + taH + hintH + DialogKit.Px(this, 10);
+            return pad + ScopeRows(w) * scopeRowH + DialogKit.Px(this, 6) + taH + hintH + DialogKit.Px(this, 10);
         }
 
         private int EstimateInputLines(int w)
