@@ -233,7 +233,7 @@ namespace NoteMark.Ai.Chat
             // Only the vertical wheel message is relayed. A true return tells the caller the
             // message was consumed.
             if (self == null || m.Msg != WM_MOUSEWHEEL) return false;
-            IntPtr firstNonVertical = IntPtr.Zero;
+            IntPtr nearestScrollable = IntPtr.Zero;
             for (Control parent = self.Parent; parent != null; parent = parent.Parent)
             {
                 var sc = parent as ScrollableControl;
@@ -245,12 +245,12 @@ namespace NoteMark.Ai.Chat
                     SendMessage(sc.Handle, m.Msg, m.WParam, m.LParam);
                     return true;
                 }
-                if (firstNonVertical == IntPtr.Zero) firstNonVertical = sc.Handle;
+                if (nearestScrollable == IntPtr.Zero) nearestScrollable = sc.Handle;
             }
             // 没有开启自动滚动的祖先时，交给最近的滚动容器处理。
-            if (firstNonVertical != IntPtr.Zero)
+            if (nearestScrollable != IntPtr.Zero)
             {
-                SendMessage(firstNonVertical, m.Msg, m.WParam, m.LParam);
+                SendMessage(nearestScrollable, m.Msg, m.WParam, m.LParam);
                 return true;
             }
             return false;
