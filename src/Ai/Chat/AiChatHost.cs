@@ -7,7 +7,7 @@ using NoteMark.Util;
 namespace NoteMark.Ai.Chat
 {
     /// <summary>
-    /// AI 对话面板的窗口线程宿主。后续对话界面改进仍保持这层边界：COM 工具区的线程适配和请求
+    /// AI 对话面板的窗口线程宿主。分工：COM 工具区的线程适配和请求
     /// 生命周期留在 AiChatPane，线程/窗口句柄管理留在宿主，避免界面代码直接依赖 COM 外壳。
     /// </summary>
     public static class AiChatHost

@@ -100,7 +100,7 @@ namespace NoteMark.Ai.Chat
                 Controls.Add(_btnCopy);
             }
 
-            // 回复级操作按钮（查看）
+            // 回复级操作按钮（如「撤销」）
             _btnAction.Font = DialogKit.FontSmall;
             _btnAction.FlatStyle = FlatStyle.Flat;
             _btnAction.FlatAppearance.BorderSize = 0;
