@@ -263,10 +263,10 @@ namespace NoteMark
                 {
                     case "BtnNmConvertBig":
                     case "BtnNmConvertHome":
-                        router.PostInteractive(6); break;
+                        router.PostInteractive(CommandRouter.CmdConvert); break;
                     case "BtnNmSourceHome":
                     case "BtnNmSourceBig":
-                        router.PostInteractive(5); break;
+                        router.PostInteractive(CommandRouter.CmdShowSource); break;
                     case "BtnNmImport":
                         router.ImportFromFile(); break;
                     case "BtnNmExport":
@@ -443,7 +443,7 @@ namespace NoteMark
                 if (ThemeConfig.Load(null).SetSelected(path))
                 {
                     InvalidateThemeMenu();                       // 菜单 ✓ 实时跟随应用的主题
-                    if (router != null) router.Post(3);          // 当前页立即按新主题整页重渲
+                    if (router != null) router.Post(CommandRouter.CmdRender);   // 当前页立即按新主题整页重渲
                 }
                 else Log.Error("主题选择失败: {0}", path);
             }
@@ -706,7 +706,7 @@ namespace NoteMark
                 // selection.
                 ThemeConfig.InvalidateCache();                // 失效主题缓存
                 InvalidateThemeMenu();                        // 动态菜单按需重建
-                if (router != null) router.Post(3);
+                if (router != null) router.Post(CommandRouter.CmdRender);
                 Log.Info("主题已重载：文件夹已扫描、菜单已刷新，整页重新转义");
             }
             catch (Exception ex) { Log.Error(ex, "重载主题失败"); }
