@@ -922,10 +922,9 @@ namespace NoteMark.Addin
             PressEnd();
         }
         /// <summary>
-        /// The high bit 0x8000 means the key is down right now. 0xA2 and 0xA3 are left and right
-        /// Ctrl.
+        /// The high bit 0x8000 means the key is down right now.
         /// </summary>
-        private static bool IsCtrlDown() => (GetAsyncKeyState(0xA2) & 0x8000) != 0 || (GetAsyncKeyState(0xA3) & 0x8000) != 0;
+        private static bool IsCtrlDown() => (GetAsyncKeyState(VK_LCONTROL) & 0x8000) != 0 || (GetAsyncKeyState(VK_RCONTROL) & 0x8000) != 0;
 
         // ---------------- 工具 ----------------
 
