@@ -200,7 +200,7 @@ namespace NoteMark
         }
 
         /// <summary>
-        /// [Warmup] 预热一次对话框：JIT 构造 + 控件句柄创建 + 版式计算，
+        /// 预热一次对话框：JIT 构造 + 控件句柄创建 + 版式计算，
         /// 让真正打开时的 Handle 创建、Size 推导等单次开销提前发生。
         /// </summary>
         private static void WarmUpDialog(Func<Form> factory)
@@ -213,7 +213,7 @@ namespace NoteMark
                 {
                     f.CreateControl();     // 强制控件树与句柄
                     f.PerformLayout();     // 强制完整布局 pass
-                    // [Warmup] 预热窗口即将销毁，丢弃其句柄对应的 DPI 记录
+                    // 预热窗口即将销毁，丢弃其句柄对应的 DPI 记录
                     DialogKit.ForgetDpi(f.Handle);
                 }
             }
@@ -315,7 +315,7 @@ namespace NoteMark
             try
             {
                 CommandRouter.LiveEnabled = pressed;
-                CommandRouter.PersistLiveMode();         // [Persist] 跨启动保持
+                CommandRouter.PersistLiveMode();         // 跨启动保持
                 Log.Info("实时模式: {0}", pressed ? "开" : "关");
                 InvalidateLiveButtons();
             }
