@@ -413,13 +413,7 @@ namespace NoteMark.Addin
             if (Interlocked.CompareExchange(ref _liveHintShown, 1, 0) != 0) return; // 每会话 1 次
             try
             {
-                string c;
-                bool looksLikeMd;
-                {
-                    c = GetFocusedText();
-                    looksLikeMd = LooksLikeMarkdown(c);
-                }
-                if (!looksLikeMd) return;
+                if (!LooksLikeMarkdown(GetFocusedText())) return;
                 var t = new Thread(() => { try { ForegroundWindow.ShowBox("这段内容像是 Markdown，但实时模式未开启，所以按 Enter 没有自动渲染。\n\n按 Ctrl+\\ 开启实时模式，写完段落按 Enter 即可自动渲染；也可以按 F5 渲染整页。", "NoteMark", MessageBoxButtons.OK, MessageBoxIcon.Information); } catch { } });
                 t.SetApartmentState(ApartmentState.STA); t.IsBackground = true; t.Start();
             }
@@ -740,8 +734,7 @@ namespace NoteMark.Addin
                         {
                             try
                             {
-                                var page = PageOps.GetPageTitle(wapp, pageId);
-                                docContext = AiContext.Compose(page, null, null);
+                                docContext = AiContext.Compose(PageOps.GetPageTitle(wapp, pageId), null, null);
                             }
                             catch (Exception cex) { Log.Error(cex, "构建 AI 上下文失败"); }
                         }
