@@ -257,8 +257,7 @@ namespace NoteMark.Util
         {
             // UseMnemonic false shows '&' literally instead of turning the next character into an
             // access key.
-            var l = new Label { Text = text, AutoSize = false, Size = new Size(widthPx, heightPx), Font = font, ForeColor = color, UseMnemonic = false };
-            return l;
+            return new Label { Text = text, AutoSize = false, Size = new Size(widthPx, heightPx), Font = font, ForeColor = color, UseMnemonic = false };
         }
 
         public static Label Badge(Control owner, string text, Font font, Color fore, Color back, int maxWidthPx)
@@ -332,8 +331,7 @@ namespace NoteMark.Util
         public static Rectangle WorkingArea(Form form)
         {
             // Reading Handle creates the window handle if it does not exist yet.
-            var screen = Screen.FromHandle(form.Owner != null ? form.Owner.Handle : form.Handle);
-            return screen.WorkingArea;
+            return Screen.FromHandle(form.Owner != null ? form.Owner.Handle : form.Handle).WorkingArea;
         }
 
         /// <summary>Shrink an over-tall fixed-layout form to the screen working area (less a 24px margin) and turn on AutoScroll so the bottom buttons stay reachable.</summary>
