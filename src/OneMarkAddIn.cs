@@ -478,7 +478,7 @@ namespace NoteMark
                 if (items.Count == 0)
                     sb.Append("<button id=\"MnuTemplateNone\" label=\"（未找到模板，请把 .md 放入模板文件夹）\" enabled=\"false\"/>");
 
-                int enumId = 0, idx = 0;
+                int catIdx = 0, idx = 0;
                 string curCategory = null;
                 foreach (TemplateItem t in items)
                 {
@@ -491,7 +491,7 @@ namespace NoteMark
                         // Closes the previous category submenu before opening the next one.
                         if (curCategory != null) sb.Append("</menu>");
                         curCategory = t.Category;
-                        sb.Append("<menu id=\"MnuTemplateCat").Append(enumId++).Append("\" label=\"")
+                        sb.Append("<menu id=\"MnuTemplateCat").Append(catIdx++).Append("\" label=\"")
                           .Append(EscapeXmlAttribute(curCategory)).Append("\">");
                     }
                     sb.Append("<button id=\"MnuTemplateItem").Append(idx++)

@@ -669,17 +669,17 @@ namespace NoteMark.Addin
                                     // and 1993 chars, since 7-char separators count against the
                                     // total.
                                     if (combined.Length >= orgOpts.MaxTotalChars) break; // 总体上限
-                                    string ex;
+                                    string pageText;
                                     // A page that fails to read is logged and skipped; the
                                     // remaining pages are still combined.
-                                    try { ex = PageOps.ExportPageForAi(wapp, pid); }
+                                    try { pageText = PageOps.ExportPageForAi(wapp, pid); }
                                     catch (Exception pex) { Log.Error(pex, "读取分区页面失败: " + pid); continue; }
-                                    if (string.IsNullOrWhiteSpace(ex)) continue;
-                                    if (ex.Length > orgOpts.MaxCharsPerPage) { ex = ex.Substring(0, orgOpts.MaxCharsPerPage); orgTruncated++; }
+                                    if (string.IsNullOrWhiteSpace(pageText)) continue;
+                                    if (pageText.Length > orgOpts.MaxCharsPerPage) { pageText = pageText.Substring(0, orgOpts.MaxCharsPerPage); orgTruncated++; }
                                     int remain = orgOpts.MaxTotalChars - combined.Length;
-                                    if (ex.Length > remain) { ex = ex.Substring(0, remain); orgTruncated++; }
+                                    if (pageText.Length > remain) { pageText = pageText.Substring(0, remain); orgTruncated++; }
                                     if (combined.Length > 0) combined.Append("\n\n---\n\n");
-                                    combined.Append(ex);
+                                    combined.Append(pageText);
                                 }
                             }
                             content = combined.ToString();
