@@ -81,7 +81,7 @@ namespace NoteMark.Addin
         /// <summary>实时模式开关被外部触发（如状态栏按钮）时调用，持久化默认值。</summary>
         public static void PersistLiveMode() { RememberLiveEnabled(); }
 
-        /// <summary>AI 对话面板热键（Ctrl+Enter）触发的切换动作，由加载项注入。</summary>
+        /// <summary>AI 对话面板热键（Ctrl+Alt+A）触发的切换动作，由加载项注入。</summary>
         public Action ToggleAiChat;
         private int _enterErrorShown;
         private int _liveHintShown;
@@ -280,7 +280,7 @@ namespace NoteMark.Addin
             if (h != null) h();
         }
 
-        /// <summary>Ctrl+Enter：切换 OneNote 文档中的 AI 对话面板。</summary>
+        /// <summary>Ctrl+Alt+A：切换 OneNote 文档中的 AI 对话面板。</summary>
         private void ToggleAiChatFromHotkey()
         {
             var toggle = ToggleAiChat;
