@@ -20,7 +20,7 @@ namespace NoteMark.Util
                 {
                     RotateIfNeeded();
                     CleanupArchives();
-                    File.AppendAllText(File_, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [BOOT] assembly+class initialized\r\n");
+                    File.AppendAllText(LogPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [BOOT] assembly+class initialized\r\n");
                 }
                 return true;
             }
@@ -43,7 +43,7 @@ namespace NoteMark.Util
                 return d;
             }
         }
-        private static string File_ { get { return Path.Combine(Dir, "notemark.log"); } }
+        private static string LogPath { get { return Path.Combine(Dir, "notemark.log"); } }
 
         /// <summary>Logging switch; on by default.</summary>
         public static bool Enabled = true;
@@ -80,7 +80,7 @@ namespace NoteMark.Util
                     // The counter starts at 0, so the first Write in a process checks the size.
                     if (_sinceRotateCheck <= 0) { RotateIfNeeded(); _sinceRotateCheck = RotateCheckInterval; }
                     _sinceRotateCheck--;
-                    File.AppendAllText(File_, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + level + "] " + line + "\r\n");
+                    File.AppendAllText(LogPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + level + "] " + line + "\r\n");
                 }
             }
             catch { /* logging must never throw */ }
@@ -91,7 +91,7 @@ namespace NoteMark.Util
         {
             try
             {
-                var fi = new FileInfo(File_);
+                var fi = new FileInfo(LogPath);
                 if (!fi.Exists || fi.Length <= MaxLogBytes) return;
                 var archived = Path.Combine(Dir, "notemark.old.log");
                 // The old archive is deleted first because File.Move fails when the destination
@@ -101,7 +101,7 @@ namespace NoteMark.Util
                 try
                 {
                     // FileMode.Create empties the file, leaving only the truncation notice.
-                    using (var fs = new System.IO.FileStream(File_, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite))
+                    using (var fs = new System.IO.FileStream(LogPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite))
                     using (var sw = new System.IO.StreamWriter(fs))
                         sw.Write(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [INFO] 日志超过 " + (MaxLogBytes / 1024).ToString() + "KB，已截断\r\n");
                 }
