@@ -109,7 +109,7 @@ namespace NoteMark.Util
                     var cp = base.CreateParams;
                     // WS_EX_NOACTIVATE(0x08000000) | WS_EX_TOOLWINDOW(0x80):
                     // never steal the foreground from the host window.
-                    cp.ExStyle |= unchecked((int)0x08000080);
+                    cp.ExStyle |= 0x08000080;
                     return cp;
                 }
             }
