@@ -200,7 +200,7 @@ namespace NoteMark
         }
 
         /// <summary>
-        /// [Warmup] 预热一次对话框：JIT 构造 + 控件句柄创建 + 版式计算，
+        /// 预热一次对话框：JIT 构造 + 控件句柄创建 + 版式计算，
         /// 让真正打开时的 Handle 创建、Size 推导等单次开销提前发生。
         /// </summary>
         private static void WarmUpDialog(Func<Form> factory)
@@ -213,7 +213,7 @@ namespace NoteMark
                 {
                     f.CreateControl();     // 强制控件树与句柄
                     f.PerformLayout();     // 强制完整布局 pass
-                    // [Warmup] 预热窗口即将销毁，丢弃其句柄对应的 DPI 记录
+                    // 预热窗口即将销毁，丢弃其句柄对应的 DPI 记录
                     DialogKit.ForgetDpi(f.Handle);
                 }
             }
@@ -263,10 +263,10 @@ namespace NoteMark
                 {
                     case "BtnNmConvertBig":
                     case "BtnNmConvertHome":
-                        router.PostInteractive(6); break;
+                        router.PostInteractive(CommandRouter.CmdConvert); break;
                     case "BtnNmSourceHome":
                     case "BtnNmSourceBig":
-                        router.PostInteractive(5); break;
+                        router.PostInteractive(CommandRouter.CmdShowSource); break;
                     case "BtnNmImport":
                         router.ImportFromFile(); break;
                     case "BtnNmExport":
@@ -315,7 +315,7 @@ namespace NoteMark
             try
             {
                 CommandRouter.LiveEnabled = pressed;
-                CommandRouter.PersistLiveMode();         // [Persist] 跨启动保持
+                CommandRouter.PersistLiveMode();         // 跨启动保持
                 Log.Info("实时模式: {0}", pressed ? "开" : "关");
                 InvalidateLiveButtons();
             }
@@ -443,7 +443,7 @@ namespace NoteMark
                 if (ThemeConfig.Load(null).SetSelected(path))
                 {
                     InvalidateThemeMenu();                       // 菜单 ✓ 实时跟随应用的主题
-                    if (router != null) router.Post(3);          // 当前页立即按新主题整页重渲
+                    if (router != null) router.Post(CommandRouter.CmdRender);   // 当前页立即按新主题整页重渲
                 }
                 else Log.Error("主题选择失败: {0}", path);
             }
@@ -478,7 +478,7 @@ namespace NoteMark
                 if (items.Count == 0)
                     sb.Append("<button id=\"MnuTemplateNone\" label=\"（未找到模板，请把 .md 放入模板文件夹）\" enabled=\"false\"/>");
 
-                int enumId = 0, idx = 0;
+                int catIdx = 0, idx = 0;
                 string curCategory = null;
                 foreach (TemplateItem t in items)
                 {
@@ -491,7 +491,7 @@ namespace NoteMark
                         // Closes the previous category submenu before opening the next one.
                         if (curCategory != null) sb.Append("</menu>");
                         curCategory = t.Category;
-                        sb.Append("<menu id=\"MnuTemplateCat").Append(enumId++).Append("\" label=\"")
+                        sb.Append("<menu id=\"MnuTemplateCat").Append(catIdx++).Append("\" label=\"")
                           .Append(EscapeXmlAttribute(curCategory)).Append("\">");
                     }
                     sb.Append("<button id=\"MnuTemplateItem").Append(idx++)
@@ -706,7 +706,7 @@ namespace NoteMark
                 // selection.
                 ThemeConfig.InvalidateCache();                // 失效主题缓存
                 InvalidateThemeMenu();                        // 动态菜单按需重建
-                if (router != null) router.Post(3);
+                if (router != null) router.Post(CommandRouter.CmdRender);
                 Log.Info("主题已重载：文件夹已扫描、菜单已刷新，整页重新转义");
             }
             catch (Exception ex) { Log.Error(ex, "重载主题失败"); }

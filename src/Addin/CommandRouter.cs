@@ -81,7 +81,7 @@ namespace NoteMark.Addin
         /// <summary>实时模式开关被外部触发（如状态栏按钮）时调用，持久化默认值。</summary>
         public static void PersistLiveMode() { RememberLiveEnabled(); }
 
-        /// <summary>AI 对话面板热键（Ctrl+Enter）触发的切换动作，由加载项注入。</summary>
+        /// <summary>AI 对话面板热键（Ctrl+Alt+A）触发的切换动作，由加载项注入。</summary>
         public Action ToggleAiChat;
         private int _enterErrorShown;
         private int _liveHintShown;
@@ -280,7 +280,7 @@ namespace NoteMark.Addin
             if (h != null) h();
         }
 
-        /// <summary>Ctrl+Enter：切换 OneNote 文档中的 AI 对话面板。</summary>
+        /// <summary>Ctrl+Alt+A：切换 OneNote 文档中的 AI 对话面板。</summary>
         private void ToggleAiChatFromHotkey()
         {
             var toggle = ToggleAiChat;
@@ -413,13 +413,7 @@ namespace NoteMark.Addin
             if (Interlocked.CompareExchange(ref _liveHintShown, 1, 0) != 0) return; // 每会话 1 次
             try
             {
-                string c;
-                bool looksLikeMd;
-                {
-                    c = GetFocusedText();
-                    looksLikeMd = LooksLikeMarkdown(c);
-                }
-                if (!looksLikeMd) return;
+                if (!LooksLikeMarkdown(GetFocusedText())) return;
                 var t = new Thread(() => { try { ForegroundWindow.ShowBox("这段内容像是 Markdown，但实时模式未开启，所以按 Enter 没有自动渲染。\n\n按 Ctrl+\\ 开启实时模式，写完段落按 Enter 即可自动渲染；也可以按 F5 渲染整页。", "NoteMark", MessageBoxButtons.OK, MessageBoxIcon.Information); } catch { } });
                 t.SetApartmentState(ApartmentState.STA); t.IsBackground = true; t.Start();
             }
@@ -675,17 +669,17 @@ namespace NoteMark.Addin
                                     // and 1993 chars, since 7-char separators count against the
                                     // total.
                                     if (combined.Length >= orgOpts.MaxTotalChars) break; // 总体上限
-                                    string ex;
+                                    string pageText;
                                     // A page that fails to read is logged and skipped; the
                                     // remaining pages are still combined.
-                                    try { ex = PageOps.ExportPageForAi(wapp, pid); }
+                                    try { pageText = PageOps.ExportPageForAi(wapp, pid); }
                                     catch (Exception pex) { Log.Error(pex, "读取分区页面失败: " + pid); continue; }
-                                    if (string.IsNullOrWhiteSpace(ex)) continue;
-                                    if (ex.Length > orgOpts.MaxCharsPerPage) { ex = ex.Substring(0, orgOpts.MaxCharsPerPage); orgTruncated++; }
+                                    if (string.IsNullOrWhiteSpace(pageText)) continue;
+                                    if (pageText.Length > orgOpts.MaxCharsPerPage) { pageText = pageText.Substring(0, orgOpts.MaxCharsPerPage); orgTruncated++; }
                                     int remain = orgOpts.MaxTotalChars - combined.Length;
-                                    if (ex.Length > remain) { ex = ex.Substring(0, remain); orgTruncated++; }
+                                    if (pageText.Length > remain) { pageText = pageText.Substring(0, remain); orgTruncated++; }
                                     if (combined.Length > 0) combined.Append("\n\n---\n\n");
-                                    combined.Append(ex);
+                                    combined.Append(pageText);
                                 }
                             }
                             content = combined.ToString();
@@ -740,8 +734,7 @@ namespace NoteMark.Addin
                         {
                             try
                             {
-                                var page = PageOps.GetPageTitle(wapp, pageId);
-                                docContext = AiContext.Compose(page, null, null);
+                                docContext = AiContext.Compose(PageOps.GetPageTitle(wapp, pageId), null, null);
                             }
                             catch (Exception cex) { Log.Error(cex, "构建 AI 上下文失败"); }
                         }
@@ -922,10 +915,9 @@ namespace NoteMark.Addin
             PressEnd();
         }
         /// <summary>
-        /// The high bit 0x8000 means the key is down right now. 0xA2 and 0xA3 are left and right
-        /// Ctrl.
+        /// The high bit 0x8000 means the key is down right now.
         /// </summary>
-        private static bool IsCtrlDown() => (GetAsyncKeyState(0xA2) & 0x8000) != 0 || (GetAsyncKeyState(0xA3) & 0x8000) != 0;
+        private static bool IsCtrlDown() => (GetAsyncKeyState(VK_LCONTROL) & 0x8000) != 0 || (GetAsyncKeyState(VK_RCONTROL) & 0x8000) != 0;
 
         // ---------------- 工具 ----------------
 
