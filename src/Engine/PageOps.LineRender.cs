@@ -248,11 +248,11 @@ namespace NoteMark.Engine
         {
             try
             {
-                // 0x24 is VK_HOME. The second call, with flag 0x0002 (KEYEVENTF_KEYUP), releases
-                // the key. Any failure is ignored, because the render has already been written.
-                byte sc = (byte)MapVirtualKey(0x24, 0); // VK_HOME → 扫描码
-                keybd_event(0x24, sc, 0u, UIntPtr.Zero);
-                keybd_event(0x24, sc, 0x0002u, UIntPtr.Zero);
+                // The second call, with KEYEVENTF_KEYUP, releases the key. Any failure is
+                // ignored, because the render has already been written.
+                byte sc = (byte)MapVirtualKey(VK_HOME, MAPVK_VK_TO_VSC); // VK_HOME → 扫描码
+                keybd_event(VK_HOME, sc, 0u, UIntPtr.Zero);
+                keybd_event(VK_HOME, sc, KEYEVENTF_KEYUP, UIntPtr.Zero);
             }
             catch { }
         }
