@@ -202,7 +202,7 @@ namespace NoteMark.Engine
                 var th = Theme(); string hrc = th != null ? th.HrColor() : "#9E9E9E";
                 // The rule is drawn as 90 box-drawing characters in 8pt Consolas, using the
                 // theme's rule colour.
-                oe.AppendChild(MakeT("<span style='font-family:Consolas;font-size:8pt;color:" + hrc + "'>" + new string('─', 90) + "</span>"));
+                oe.AppendChild(MakeT("<span style='font-family:Consolas;font-size:8pt;color:" + hrc + "'>" + new string('─', ThemeConfig.HrChars) + "</span>"));
                 result.Add(oe);
                 return;
             }

@@ -691,7 +691,7 @@ namespace NoteMark.Engine
             if (t == null) return false;
             string color = ctx.Theme != null ? ctx.Theme.HrColor() : "#9E9E9E";
             // The rule is a run of 90 '─' characters in 8pt Consolas.
-            int n = 90;
+            int n = ThemeConfig.HrChars;
             string want = "<span style='font-family:Consolas;font-size:8pt;color:" + color
                 + "'>" + new string('\u2500', n) + "</span>";
             // An unchanged rule returns false, so callers can tell that nothing was written.
@@ -729,7 +729,7 @@ namespace NoteMark.Engine
             {
                 XmlElement el = n as XmlElement;
                 // Only a List child in the OneNote 2013 namespace counts.
-                if (el != null && el.LocalName == "List" && el.NamespaceURI == "http://schemas.microsoft.com/office/onenote/2013/onenote") return true;
+                if (el != null && el.LocalName == "List" && el.NamespaceURI == PageXml.Ns) return true;
             }
             return false;
         }
@@ -740,7 +740,7 @@ namespace NoteMark.Engine
             foreach (XmlNode n in oe.ChildNodes)
             {
                 XmlElement la = n as XmlElement;
-                if (la == null || la.NamespaceURI != "http://schemas.microsoft.com/office/onenote/2013/onenote") continue;
+                if (la == null || la.NamespaceURI != PageXml.Ns) continue;
                 string ln = la.LocalName;
                 if (ln == "Table" || ln == "Image" || ln == "InkDrawing" || ln == "List") return true;
             }
@@ -753,7 +753,7 @@ namespace NoteMark.Engine
             foreach (XmlNode n in oe.ChildNodes)
             {
                 XmlElement ch = n as XmlElement;
-                if (ch == null || ch.NamespaceURI != "http://schemas.microsoft.com/office/onenote/2013/onenote") continue;
+                if (ch == null || ch.NamespaceURI != PageXml.Ns) continue;
                 string ln = ch.LocalName;
                 // Unlike HasOpaqueChild, a Tag child also blocks rendering.
                 if (ln == "List" || ln == "Tag" || ln == "Table" || ln == "Image" || ln == "InkDrawing")

@@ -535,7 +535,7 @@ namespace NoteMark.Engine
                 if (IsHrOe(oe, lineText))
                 {
                     // 分隔线：已是 90 个 '─' 的规范形式则不动，否则按源码重渲
-                    int hrLen = 90;
+                    int hrLen = ThemeConfig.HrChars;
                     string _rawNorm = lineText.Replace(" ", ""); // 去掉空格后比较
                     bool canonical = PageXml.GetMeta(oe, MetaType) == "hr"
                         && _rawNorm.Length == hrLen && _rawNorm.Trim('─').Length == 0;

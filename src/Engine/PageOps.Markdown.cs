@@ -396,7 +396,7 @@ namespace NoteMark.Engine
                 // Only QuickStyleDef elements directly under the page root and in the OneNote
                 // namespace are considered. The index is compared exactly and the name without
                 // case.
-                if (d == null || d.LocalName != "QuickStyleDef" || d.NamespaceURI != "http://schemas.microsoft.com/office/onenote/2013/onenote") continue;
+                if (d == null || d.LocalName != "QuickStyleDef" || d.NamespaceURI != PageXml.Ns) continue;
                 if (string.Equals(d.GetAttribute("index"), index, StringComparison.Ordinal))
                     return string.Equals(d.GetAttribute("name"), "p", StringComparison.OrdinalIgnoreCase);
             }
@@ -430,7 +430,7 @@ namespace NoteMark.Engine
             for (int i = oe.ChildNodes.Count - 1; i >= 0; i--)
             {
                 var ch = oe.ChildNodes[i] as XmlElement;
-                if (ch != null && ch.NamespaceURI == "http://schemas.microsoft.com/office/onenote/2013/onenote")
+                if (ch != null && ch.NamespaceURI == PageXml.Ns)
                     switch (ch.LocalName)
                     {
                         case "T": case "List": case "Table": case "Image": case "InkDrawing":
@@ -469,7 +469,7 @@ namespace NoteMark.Engine
             foreach (XmlNode ch in oe.ChildNodes)
             {
                 var e = ch as XmlElement;
-                if (e == null || e.NamespaceURI != "http://schemas.microsoft.com/office/onenote/2013/onenote") continue;
+                if (e == null || e.NamespaceURI != PageXml.Ns) continue;
                 if (e.LocalName == "OEChildren" || e.LocalName == "LinkedNote") { before = ch; break; }
             }
             // With neither OEChildren nor LinkedNote present, the text goes at the end.
