@@ -396,7 +396,7 @@ namespace NoteMark.Engine
         {
             var src = (lines ?? new List<string>());
             if (src.Count == 0) src = new List<string> { "" };
-            if (!highlight) return System.Array.ConvertAll(src.ToArray(), (Converter<string, string>)Highlighter.Escape);
+            if (!highlight) return System.Array.ConvertAll(src.ToArray(), Highlighter.Escape);
             return Highlighter.HighlightBlock(lang, src);
         }
 
@@ -413,7 +413,7 @@ namespace NoteMark.Engine
             // entry per input line.
             string[] markups = highlight
                 ? Highlighter.HighlightBlock(lang, content)
-                : System.Array.ConvertAll(content.ToArray(), (Converter<string, string>)Highlighter.Escape);
+                : System.Array.ConvertAll(content.ToArray(), Highlighter.Escape);
             var th = Theme();
             // 区块格体的字体/字号读当前主题（默认 Consolas/10.0pt）
             string font = th != null ? th.CodeFont("Consolas") : "Consolas";

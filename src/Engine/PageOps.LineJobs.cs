@@ -128,7 +128,7 @@ namespace NoteMark.Engine
             int n = 0;
             foreach (XmlNode c in children.ChildNodes)
             {
-                if (c == (XmlNode)oe) break;
+                if (c == oe) break;
                 XmlElement e = c as XmlElement;
                 if (e != null && e.LocalName == "OE") n++;
             }

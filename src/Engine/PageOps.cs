@@ -46,7 +46,7 @@ namespace NoteMark.Engine {
                 ulong h = 14695981039346656037UL;
                 string s = text ?? "";
                 for (int i = 0; i < s.Length; i++) {
-                    h ^= (char)s[i];
+                    h ^= s[i];
                     h *= 1099511628211UL;
                 }
                 // "x16" always gives 16 lowercase hex digits, zero-padded.
