@@ -46,9 +46,8 @@ namespace NoteMark.Engine
 
 
             // line-context maps: one walk over the outline's OEs
-            XmlElement focusOe = children;
             // No OEChildren under the outline means there are no lines to render.
-            if (focusOe == null)
+            if (children == null)
             {
                 return 0;
             }
@@ -57,7 +56,7 @@ namespace NoteMark.Engine
             List<XmlElement> oes;
             List<string> texts;
             bool[] opaque, inFence, inTex, inDetails;
-            total = BuildLineContext(focusOe, out oes, out texts, out opaque,
+            total = BuildLineContext(children, out oes, out texts, out opaque,
                 out inFence, out inTex, out inDetails);
             if (total == 0)
             {
