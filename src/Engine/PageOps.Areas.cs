@@ -725,7 +725,7 @@ namespace NoteMark.Engine
         private static XmlElement FindSelectedOrAreaHost(XmlDocument doc)
         {
             XmlNamespaceManager nsm = PageXml.Nsm(doc);
-            XmlElement deep = null, best = null;
+            XmlElement areaHost = null, best = null;
             int bestDepth = -1;
             XmlNodeList sel = doc.SelectNodes(
                 "//one:OE[@selected='partial' or @selected='all' or one:T[@selected='partial' or @selected='all']]", nsm);
@@ -739,10 +739,10 @@ namespace NoteMark.Engine
                     while (up != null && up.LocalName != "OE") up = up.ParentNode as XmlElement;
                     host = up;
                 }
-                if (deep == null && host != null)
+                if (areaHost == null && host != null)
                 {
-                    if (PageXml.GetMeta(host, MetaType) != null) deep = host;
-                    else { XmlElement h = PlainCodeHostOf(host); if (h != null && PageXml.GetMeta(h, MetaType) == "code") deep = h; }
+                    if (PageXml.GetMeta(host, MetaType) != null) areaHost = host;
+                    else { XmlElement h = PlainCodeHostOf(host); if (h != null && PageXml.GetMeta(h, MetaType) == "code") areaHost = h; }
                 }
                 // Table-cell lines never become the fallback. With equal depth the earlier line is
                 // kept, because the test is strictly greater.
@@ -752,7 +752,7 @@ namespace NoteMark.Engine
                     if (d > bestDepth) { best = e; bestDepth = d; }
                 }
             }
-            return deep ?? best;
+            return areaHost ?? best;
         }
 
         private static XmlElement PlainCodeHostOf(XmlElement oe)

@@ -202,9 +202,9 @@ namespace NoteMark.Engine
                 if (ix + 1 < texts.Count && !opaque[ix + 1] && !trimmedCur.StartsWith("#", StringComparison.Ordinal)
                     && !IsHeadingOe(oes[ix]))
                 {
-                    string nextModal = texts[ix + 1].Trim();
+                    string nextTrim = texts[ix + 1].Trim();
                     int lv = 0;
-                    if (nextModal.Length >= 3 && nextModal.TrimEnd('=').Length == 0) lv = 1;
+                    if (nextTrim.Length >= 3 && nextTrim.TrimEnd('=').Length == 0) lv = 1;
                     if (lv > 0)
                     {
                         AddJob(new LineJob { Start = ix, End = ix + 1, Block = new Heading { Level = lv, Content = InlineParser.Parse(trimmedCur.Trim(), false) }, Source = trimmedCur });
@@ -708,12 +708,12 @@ namespace NoteMark.Engine
             return re.MakeQuoteTable(innerOes);
         }
 
-        private static void CopyObjectId(XmlElement from, XmlElement to)
+        private static void CopyObjectId(XmlElement target, XmlElement source)
         {
             // The objectID flows from the second argument onto the first. An empty ID leaves the
             // first argument unchanged.
-            string oid = to.GetAttribute("objectID");
-            if (!string.IsNullOrEmpty(oid)) from.SetAttribute("objectID", oid);
+            string oid = source.GetAttribute("objectID");
+            if (!string.IsNullOrEmpty(oid)) target.SetAttribute("objectID", oid);
         }
 
         private static void InsertAllAt(XmlElement children, List<XmlElement> oes, XmlElement before)

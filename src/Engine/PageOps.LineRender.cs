@@ -136,14 +136,14 @@ namespace NoteMark.Engine
                     ci++;
                 }
                 if (picked.Count == 0) continue;
-                int n; List<XmlElement> oes; List<string> lineText; bool[] opaque, isLatex, isFence, isTable;
-                n = BuildLineContext(children, out oes, out lineText, out opaque, out isLatex, out isFence, out isTable);
+                int n; List<XmlElement> oes; List<string> lineText; bool[] opaque, inFence, inTex, inDetails;
+                n = BuildLineContext(children, out oes, out lineText, out opaque, out inFence, out inTex, out inDetails);
                 List<int> idxs = new List<int>(picked);
                 idxs.Sort();
                 // 排除越界行，以及非列表、不透明且不是引用宿主的行
                 idxs.RemoveAll(t => t < 0 || t >= n || (!IsListOe(oes[t]) && opaque[t] && !IsQuoteHost(oes[t])));
                 if (idxs.Count == 0) continue;
-                var jobs = CollectLineJobs(idxs, oes, lineText, opaque, isLatex, isFence, isTable, 0, styles);
+                var jobs = CollectLineJobs(idxs, oes, lineText, opaque, inFence, inTex, inDetails, 0, styles);
                 // 记录纯标题/段落单行渲染的 objectID（渲染后光标回到这行）
                 foreach (var j in jobs)
                 {

@@ -202,15 +202,15 @@ namespace NoteMark.Engine
                 if (t0 != null) return TableOeToMd(t0, nsm);
             }
             // 保存了原始 Markdown 且正文与记录一致时，直接还原
-            string cid = PageXml.GetMeta(oe, "notemark:esc");
-            string esc0 = PageXml.GetMeta(oe, "notemark:esctext");
+            string esc = PageXml.GetMeta(oe, "notemark:esc");
+            string escText = PageXml.GetMeta(oe, "notemark:esctext");
             // The raw Markdown is restored only when the line still reads exactly as recorded in
             // esctext. Once the text has been edited, the stored Markdown is stale and the line is
             // rendered again from its content.
-            if (cid != null && esc0 != null
-                && string.Equals(LineTextOf(oe), PageXml.DecodeMeta(esc0), StringComparison.Ordinal))
+            if (esc != null && escText != null
+                && string.Equals(LineTextOf(oe), PageXml.DecodeMeta(escText), StringComparison.Ordinal))
             {
-                string raw = PageXml.DecodeMeta(cid);
+                string raw = PageXml.DecodeMeta(esc);
                 if (!string.IsNullOrEmpty(raw)) return raw;
             }
             string inline = MarkdownExporter.InlineOeToMd(oe) ?? "";

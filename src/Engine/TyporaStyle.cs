@@ -386,25 +386,25 @@ namespace NoteMark.Engine
             }
 
             // Write 代码块的真正底板是 .md-fences/.md-code-block，不在 pre/code 上——取第一个非空值。
-            string picked = CssVal.FirstNonNull(
+            string fencesBg = CssVal.FirstNonNull(
                 sheet.Prop(".md-fences", "background"), sheet.Prop(".md-fences", "background-color"));
-            string methodPre = CssVal.FirstNonNull(
+            string preBg = CssVal.FirstNonNull(
                 sheet.Prop("pre", "background"), sheet.Prop("pre", "background-color"));
-            string methodCode = sheet.Prop("code", "background");
+            string codeBg = sheet.Prop("code", "background");
             // Priority is .md-fences, pre, code, and finally .hljs below; within .md-fences,
             // background beats background-color even when it is not a colour, and a null result
             // moves on to pre.
-            ts.CodeBg = CssVal.NormColor(picked);
-            if (ts.CodeBg == null) ts.CodeBg = CssVal.NormColor(methodPre);
-            if (ts.CodeBg == null) ts.CodeBg = CssVal.NormColor(methodCode);
+            ts.CodeBg = CssVal.NormColor(fencesBg);
+            if (ts.CodeBg == null) ts.CodeBg = CssVal.NormColor(preBg);
+            if (ts.CodeBg == null) ts.CodeBg = CssVal.NormColor(codeBg);
 
-            string methodPreFg = sheet.Prop(".md-fences", "color");
-            string methodPreRaw = sheet.Prop("pre", "color");
-            string methodCodeRaw = sheet.Prop("code", "color");
+            string fencesFg = sheet.Prop(".md-fences", "color");
+            string preFg = sheet.Prop("pre", "color");
+            string codeFg = sheet.Prop("code", "color");
             // Same chain for text colour, with .hljs color used only when all three give nothing.
-            ts.CodeFg = CssVal.NormColor(methodPreFg);
-            if (ts.CodeFg == null) ts.CodeFg = CssVal.NormColor(methodPreRaw);
-            if (ts.CodeFg == null) ts.CodeFg = CssVal.NormColor(methodCodeRaw);
+            ts.CodeFg = CssVal.NormColor(fencesFg);
+            if (ts.CodeFg == null) ts.CodeFg = CssVal.NormColor(preFg);
+            if (ts.CodeFg == null) ts.CodeFg = CssVal.NormColor(codeFg);
 
             // FirstFont runs on the first non-empty raw value, so an "inherit" on .md-fences gives
             // null instead of falling through to pre.
