@@ -16,7 +16,7 @@ namespace NoteMark.Engine
 
         /// <summary>选中内容渲染入口（内存路径）：对选中范围内的行套用对应格式；无可渲染的选中行时回退当前行。</summary>
         public static int RenderSelection(OneNote.Interop.OneNoteApp app, string pageId, string focusText)
-        { bool dummy; return RenderSelection(app, pageId, focusText, out dummy); }
+        { bool caretRestored; return RenderSelection(app, pageId, focusText, out caretRestored); }
 
         /// <summary>
         /// Returns the number of rendered lines. caretRestored is true only when the caret was
@@ -41,7 +41,7 @@ namespace NoteMark.Engine
             int rendered = RenderSelectionInDocument(doc, preferredCaret, out styles, out caretLineId);
             if (rendered == 0)
                 rendered = RenderCurrentLineInDocument(doc, focusText, 0, 0, out styles, out caretLineId);
-            { var t0 = GetTouchedOutlines(doc); if (t0.Count > 0) rendered += IndentTopLevelTasks(doc, t0); }
+            { var outlines = GetTouchedOutlines(doc); if (outlines.Count > 0) rendered += IndentTopLevelTasks(doc, outlines); }
             // The page is read again, in the selection view, only when something was rendered
             // and a fingerprint exists. A differing fingerprint throws away the in-memory result
             // and renders again from the newer page, so edits made elsewhere in the meantime are
@@ -59,7 +59,7 @@ namespace NoteMark.Engine
                     rendered = RenderSelectionInDocument(doc, preferredCaret, out styles, out caretLineId);
                     if (rendered == 0)
                         rendered = RenderCurrentLineInDocument(doc, focusText, 0, 0, out styles, out caretLineId);
-                    { var t1 = GetTouchedOutlines(doc); if (t1.Count > 0) rendered += IndentTopLevelTasks(doc, t1); }
+                    { var outlines = GetTouchedOutlines(doc); if (outlines.Count > 0) rendered += IndentTopLevelTasks(doc, outlines); }
                 }
             }
             // Nothing rendered means no write and no caret move.
@@ -155,7 +155,7 @@ namespace NoteMark.Engine
                     if (!string.IsNullOrEmpty(id)) touchedIds.Add(id);
                 }
                 count += ApplyLineJobs(children, oes, jobs, styles, ctx,
-                                       out string _, out bool[] __);
+                                       out string _, out bool[] _);
             }
             // 渲染后光标优先回到原来选中的那行，否则回到第一个记录的行
             if (!string.IsNullOrEmpty(preferredCaretId) && touchedIds.Contains(preferredCaretId))
@@ -179,16 +179,16 @@ namespace NoteMark.Engine
         public static int RenderCurrentLine(OneNote.Interop.OneNoteApp app, string pageId,
                                             string focusText, int offset, int extraLines)
         {
-            bool dummyRestored;
-            return RenderCurrentLine(app, pageId, new Func<string>(() => focusText), offset, extraLines, out dummyRestored);
+            bool caretRestored;
+            return RenderCurrentLine(app, pageId, new Func<string>(() => focusText), offset, extraLines, out caretRestored);
         }
 
         /// <summary>Enter 内存渲染入口（焦点行文本由 focusProvider 在渲染时提供）。</summary>
         public static int RenderCurrentLine(OneNote.Interop.OneNoteApp app, string pageId,
                                             Func<string> focusProvider, int offset, int extraLines)
         {
-            bool dummy;
-            return RenderCurrentLine(app, pageId, focusProvider, offset, extraLines, out dummy, null);
+            bool caretRestored;
+            return RenderCurrentLine(app, pageId, focusProvider, offset, extraLines, out caretRestored, null);
         }
 
         /// <summary>Enter 内存渲染完整入口（渲染期间页面有变化则基于最新内容重算；
@@ -204,7 +204,7 @@ namespace NoteMark.Engine
             string stamp = PageStamp(doc);
             StyleSet styles; string cursorLineId;
             int rendered = RenderCurrentLineInDocument(doc, focusProvider, offset, extraLines, out styles, out cursorLineId);
-            { var t0 = GetTouchedOutlines(doc); if (t0.Count > 0) rendered += IndentTopLevelTasks(doc, t0); }
+            { var outlines = GetTouchedOutlines(doc); if (outlines.Count > 0) rendered += IndentTopLevelTasks(doc, outlines); }
             // Same conflict guard as Ctrl+Enter: the second read uses the selection view
             // again, so the re-render can still find the focused line. If the page is unchanged,
             // the first result is kept and written.
@@ -216,7 +216,7 @@ namespace NoteMark.Engine
                     Log.Info("Enter: 渲染期间页面已变化，基于最新内容重新渲染");
                     doc = fresh;
                     rendered = RenderCurrentLineInDocument(doc, focusProvider, offset, extraLines, out styles, out cursorLineId);
-                    { var t1 = GetTouchedOutlines(doc); if (t1.Count > 0) rendered += IndentTopLevelTasks(doc, t1); }
+                    { var outlines = GetTouchedOutlines(doc); if (outlines.Count > 0) rendered += IndentTopLevelTasks(doc, outlines); }
                 }
             }
             if (rendered == 0) return 0;
@@ -264,11 +264,11 @@ namespace NoteMark.Engine
             // The width is written with one decimal in invariant culture. For example, 620 becomes
             // "620.0". The comparison is by exact string, so a stored "620" counts as different
             // and is rewritten.
-            string _invariantW = widthPt.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+            string widthText = widthPt.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
             foreach (XmlElement col in table.SelectNodes("one:Columns/one:Column", nsm))
             {
-                if (!string.Equals(col.GetAttribute("width"), _invariantW, StringComparison.Ordinal))
-                { col.SetAttribute("width", _invariantW); changed = true; }
+                if (!string.Equals(col.GetAttribute("width"), widthText, StringComparison.Ordinal))
+                { col.SetAttribute("width", widthText); changed = true; }
             }
             return changed;
         }
@@ -536,9 +536,9 @@ namespace NoteMark.Engine
                 {
                     // 分隔线：已是 90 个 '─' 的规范形式则不动，否则按源码重渲
                     int hrLen = ThemeConfig.HrChars;
-                    string _rawNorm = lineText.Replace(" ", ""); // 去掉空格后比较
+                    string noSpaces = lineText.Replace(" ", ""); // 去掉空格后比较
                     bool canonical = PageXml.GetMeta(oe, MetaType) == "hr"
-                        && _rawNorm.Length == hrLen && _rawNorm.Trim('─').Length == 0;
+                        && noSpaces.Length == hrLen && noSpaces.Trim('─').Length == 0;
                     string hrSrc = PageXml.GetMeta(oe, "notemark:src");
                     // When no source is stored, the rule is rebuilt from "---".
                     hrSrc = !string.IsNullOrEmpty(hrSrc) ? PageXml.DecodeMeta(hrSrc) : "---";
