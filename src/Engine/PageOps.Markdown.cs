@@ -198,8 +198,8 @@ namespace NoteMark.Engine
             if (type == null)
             {
                 // 独立表格块（select-and-convert）
-                var t0 = oe.SelectSingleNode("one:Table", nsm) as XmlElement;
-                if (t0 != null) return TableOeToMd(t0, nsm);
+                var table = oe.SelectSingleNode("one:Table", nsm) as XmlElement;
+                if (table != null) return TableOeToMd(table, nsm);
             }
             // 保存了原始 Markdown 且正文与记录一致时，直接还原
             string esc = PageXml.GetMeta(oe, "notemark:esc");
@@ -220,11 +220,11 @@ namespace NoteMark.Engine
                 return string.IsNullOrEmpty(src) ? "---" : PageXml.DecodeMeta(src);
             }
             if (MarkdownExporter.IsHr(inline)) return "---";
-            string qn2 = QuickStyleNameOf(oe);
+            string qn = QuickStyleNameOf(oe);
             // The heading level comes from the style name. "h3" gives "### " followed by the plain
             // text.
-            if (qn2 != null && qn2.Length == 2 && qn2[0] == 'h' && qn2[1] >= '1' && qn2[1] <= '6')
-                return new string('#', qn2[1] - '0') + " " + (MarkdownExporter.InlineOeToPlain(oe) ?? "").Trim();
+            if (qn != null && qn.Length == 2 && qn[0] == 'h' && qn[1] >= '1' && qn[1] <= '6')
+                return new string('#', qn[1] - '0') + " " + (MarkdownExporter.InlineOeToPlain(oe) ?? "").Trim();
             bool? todo = PageXml.TodoStateOf(oe);
             if (todo.HasValue)
             {
@@ -240,17 +240,17 @@ namespace NoteMark.Engine
             if (list == null)
             {
                 // 正文里手写的 "- " / "* " / "+ " / "数字. " 开头文本仍要按 Markdown 列表导出
-                string pt2 = MarkdownExporter.InlineOeToPlain(oe) ?? "";
-                string itemBd;
-                string hyph = MarkdownExporter.ListPrefix(pt2, out itemBd);
-                if (hyph != null && itemBd.Length > 0)
+                string plain = MarkdownExporter.InlineOeToPlain(oe) ?? "";
+                string itemBody;
+                string marker = MarkdownExporter.ListPrefix(plain, out itemBody);
+                if (marker != null && itemBody.Length > 0)
                 {
-                    int ind0 = pt2.Length - pt2.TrimStart('\u3000', '\u00A0', ' ', '\t').Length;
-                    int rx = pt2.Length - ind0 - itemBd.Length;
-                    return hyph + MarkdownExporter.InlineOeToMd(oe, ind0 + rx).Trim();
+                    int indent = plain.Length - plain.TrimStart('\u3000', '\u00A0', ' ', '\t').Length;
+                    int markerLen = plain.Length - indent - itemBody.Length;
+                    return marker + MarkdownExporter.InlineOeToMd(oe, indent + markerLen).Trim();
                 }
                 // A marker with an empty body is returned on its own, with nothing after it.
-                if (hyph != null) return hyph;
+                if (marker != null) return marker;
                 return inline.Trim();
             }
             var num = list.SelectSingleNode("one:Number", nsm) as XmlElement;
