@@ -290,7 +290,7 @@ namespace NoteMark.Engine
                     if (!string.Equals(table.GetAttribute("bordersVisible"), bv, StringComparison.OrdinalIgnoreCase))
                     { table.SetAttribute("bordersVisible", bv); ch = true; }
                 }
-                var line = new List<XmlElement>();
+                var rowOes = new List<XmlElement>();
                 var lines = new List<string>();
                 XmlNodeList analyzedRows = table.SelectNodes("one:Row/one:Cell/one:OEChildren/one:OE", nsm);
                 for (int i = 0; i < analyzedRows.Count; i++)
@@ -298,33 +298,33 @@ namespace NoteMark.Engine
                     XmlElement analyzedRow = (XmlElement)analyzedRows[i];
                     string analyzedText = PageXml.TextOf(analyzedRow);
                     if (storedLineNum) analyzedText = AreaText.StripLineNumber(analyzedText, i + 1);
-                    line.Add(analyzedRow);
+                    rowOes.Add(analyzedRow);
                     lines.Add(analyzedText);
                 }
-                if (line.Count == 0) continue;
+                if (rowOes.Count == 0) continue;
                 // 输入指纹未变 → 不动
                 string chash = CodeFingerprint(rlang, lines, lineNum, themeCfg);
                 // The fingerprint includes the line-number flag and the theme colours. Toggling
                 // numbers or switching theme therefore forces re-highlighting even when the code
                 // text is unchanged.
                 if (PageXml.GetMeta(r, "notemark:chash") == chash) continue;
-                string[] analyzed = Highlighter.HighlightBlock(rlang, lines);
+                string[] highlighted = Highlighter.HighlightBlock(rlang, lines);
                 string ln = lineNum ? Highlighter.LineNumberColor() : null;
-                // analyzed is indexed per row, so HighlightBlock must return one entry for each
+                // highlighted is indexed per row, so HighlightBlock must return one entry for each
                 // input line.
-                for (int i = 0; i < line.Count; i++)
+                for (int i = 0; i < rowOes.Count; i++)
                 {
-                    string newMarkup = (lineNum ? AreaText.LineNumPrefix(i + 1, line.Count, ln) : "") + analyzed[i];
+                    string newMarkup = (lineNum ? AreaText.LineNumPrefix(i + 1, rowOes.Count, ln) : "") + highlighted[i];
                     XmlElement newT = PageXml.T(doc, newMarkup);
-                    XmlNode oldT = line[i].SelectSingleNode("one:T", nsm);
+                    XmlNode oldT = rowOes[i].SelectSingleNode("one:T", nsm);
                     if (oldT == null)
                     {
-                        line[i].AppendChild(newT);
+                        rowOes[i].AppendChild(newT);
                         ch = true;
                     }
                     else if (!MarkupEquals(oldT.InnerText, newMarkup))
                     {
-                        line[i].ReplaceChild(newT, oldT);
+                        rowOes[i].ReplaceChild(newT, oldT);
                         ch = true;
                     }
                 }

@@ -271,8 +271,8 @@ namespace NoteMark.Engine
                         AddJob(FenceJob(fence, ix, texts));
                     continue;
                 }
-                char fmk; int fturn;
-                if (TryFenceMark(trimmedCur, out fmk, out fturn))
+                char fmk; int flen;
+                if (TryFenceMark(trimmedCur, out fmk, out flen))
                 {
                     if (autoCollapse)
                     {
@@ -281,10 +281,10 @@ namespace NoteMark.Engine
                         {
                             if (opaque[t]) continue;
                             if (IsFenceCloseFor(texts[t], trimmedCur)) { close = t; break; }
-                            char m2; int turn2;
+                            char m2; int len2;
                             // A new opener with the same mark character ends the search without a
                             // close, so no job is made.
-                            if (TryFenceMark(texts[t].TrimStart(), out m2, out turn2) && m2 == fmk) break;
+                            if (TryFenceMark(texts[t].TrimStart(), out m2, out len2) && m2 == fmk) break;
                         }
                         if (close >= 0) AddJob(FenceJob(ix, close, texts));
                     }
@@ -396,12 +396,12 @@ namespace NoteMark.Engine
         {
             string lang = "";
             string op = (texts[open] ?? "").TrimStart();
-            char mk; int turns;
-            if (TryFenceMark(op, out mk, out turns))
+            char mk; int len;
+            if (TryFenceMark(op, out mk, out len))
             {
                 // Whatever follows the fence mark, trimmed, becomes the language. It is empty when
                 // nothing follows.
-                string after = op.Substring(turns);
+                string after = op.Substring(len);
                 if (after.Trim().Length > 0) lang = after.Trim();
             }
             List<string> lines = new List<string>();
