@@ -540,9 +540,9 @@ namespace NoteMark.Engine
                 // The first row always becomes the header, followed by one "---" per column.
                 if (r == 0)
                 {
-                    StringBuilder hdr2 = new StringBuilder("|");
-                    for (int c = 0; c < cols; c++) hdr2.Append(" --- |");
-                    sb.AppendLine(hdr2.ToString());
+                    StringBuilder sepRow = new StringBuilder("|");
+                    for (int c = 0; c < cols; c++) sepRow.Append(" --- |");
+                    sb.AppendLine(sepRow.ToString());
                 }
             }
             sb.AppendLine();
@@ -1042,12 +1042,12 @@ namespace NoteMark.Engine
             if (i >= s.Length) return false;
             if (s[i] == '/') { closing = true; i++; }
 
-            int ns = i;
+            int nameStart = i;
             while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] == ':' || s[i] == '-')) i++;
-            if (i == ns) return false;
-            name = s.Substring(ns, i - ns);
+            if (i == nameStart) return false;
+            name = s.Substring(nameStart, i - nameStart);
 
-            int as0 = i;
+            int attrStart = i;
             bool inStr = false;
             char quote = '\0';
             while (i < s.Length)
@@ -1061,7 +1061,7 @@ namespace NoteMark.Engine
             // Reaching the end without a '>' outside quotes means the '<' is treated as text.
             if (i >= s.Length) return false;
 
-            attrs = s.Substring(as0, i - as0);
+            attrs = s.Substring(attrStart, i - attrStart);
             // "<br/>" gives name "br" with attrs "/", so selfClose is set and attrs becomes empty.
             if (attrs.EndsWith("/")) { selfClose = true; attrs = attrs.Substring(0, attrs.Length - 1); }
             // end points at the '>' itself; callers resume at end + 1.

@@ -479,9 +479,9 @@ namespace NoteMark.Engine
             var oe = PageXml.El(_doc, "OE");
             ApplyBlockSpace(oe);
 
-            var ac = Theme();
-            double tw = ac != null ? ac.TableWidthPt(620) : 620.0;
-            string bg = ac != null ? ac.QuoteBg("#F1F1F1") : "#F1F1F1";
+            var th = Theme();
+            double tw = th != null ? th.TableWidthPt(620) : 620.0;
+            string bg = th != null ? th.QuoteBg("#F1F1F1") : "#F1F1F1";
 
             var t = PageXml.El(_doc, "Table", "bordersVisible", "false");
             var cols = PageXml.El(_doc, "Columns");
@@ -505,7 +505,7 @@ namespace NoteMark.Engine
             var oe = PageXml.El(_doc, "OE");
             ApplyBlockSpace(oe);
             PageXml.SetMeta(oe, "notemark:type", "table");
-            var ac = Theme(); var st = ac != null ? ac.Style : null;
+            var th = Theme(); var st = th != null ? th.Style : null;
             var t = PageXml.El(_doc, "Table", "bordersVisible", "true");
             var cols = PageXml.El(_doc, "Columns");
             // Every column gets a fixed 160pt width and is not locked.
@@ -518,7 +518,7 @@ namespace NoteMark.Engine
                 {
                     var cell = PageXml.El(_doc, "Cell");
                     // Row 0 is treated as the header. Only it gets shading.
-                    if (r == 0) cell.SetAttribute("shadingColor", ac != null ? ac.TableHeaderBg("#EDEDED") : "#EDEDED");
+                    if (r == 0) cell.SetAttribute("shadingColor", th != null ? th.TableHeaderBg("#EDEDED") : "#EDEDED");
                     var ch = PageXml.El(_doc, "OEChildren");
                     var cell_oe = PageXml.El(_doc, "OE");
                     // 跟随主题的基础字体与颜色（表头可另有前景色）。
@@ -528,7 +528,7 @@ namespace NoteMark.Engine
                         if (!string.IsNullOrEmpty(st.BaseFont)) css += "font-family:" + st.BaseFont + ";";
                         // The header foreground falls back to the base colour when the theme gives
                         // none.
-                        string fg = (r == 0 && ac != null) ? ac.TableHeaderFg(null) : null;
+                        string fg = (r == 0 && th != null) ? th.TableHeaderFg(null) : null;
                         if (string.IsNullOrEmpty(fg)) fg = st.BaseColor;
                         if (!string.IsNullOrEmpty(fg)) css += "color:" + fg + ";";
                         if (css.Length > 0) cell_oe.SetAttribute("style", css.TrimEnd(';'));
