@@ -34,7 +34,7 @@ namespace NoteMark.Engine
         // 大图缩到这个宽度并重编码为 PNG。
         private const int MaxWidthPx = 1536;
 
-        /// <summary>路径解析：相对 .nmd 目录；禁止 UNC、URL、目录穿越，绝对路径须位于该目录内。</summary>
+        /// <summary>路径解析：相对 .md 目录；禁止 UNC、URL、目录穿越，绝对路径须位于该目录内。</summary>
         private bool TryResolvePath(string path, out string full)
         {
             full = null;

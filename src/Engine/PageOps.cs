@@ -128,16 +128,16 @@ namespace NoteMark.Engine {
             // The stamp is read before rendering so it is the baseline from the first read. If the
             // page changed after that read, a later compare will show it. A null document or a
             // missing attribute gives a null or empty stamp, and then the check below is skipped.
-            string oldStampXml = PageStamp(doc);           // 读入时的页面戳（读改竞态探测基线）
+            string oldStamp = PageStamp(doc);              // 读入时的页面戳（读改竞态探测基线）
             string caretOe = SelectedOeId(doc);            // 用户渲染前的光标位置
             StyleSet styles;
             int n = RenderPendingInDocument(doc, refreshCodeAreas, theme, null, fullRetheme, out styles);
             // Only pages that would actually be rewritten pay for the second read.
-            if (n > 0 && !string.IsNullOrEmpty(oldStampXml)) {
+            if (n > 0 && !string.IsNullOrEmpty(oldStamp)) {
                 // 读改之间页面若被其它客户端改过（共享笔记本），
                 // 基线应来自当前内容而非读入时的过期快照
                 XmlDocument latest = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
-                if (!string.Equals(PageStamp(latest), oldStampXml, StringComparison.Ordinal)) {
+                if (!string.Equals(PageStamp(latest), oldStamp, StringComparison.Ordinal)) {
                     // 直接复用已加载的 theme / fullRetheme
                     NoteMark.Util.Log.Info("F5: 渲染期间页面已变化，基于最新内容重新渲染");
                     doc = latest;
