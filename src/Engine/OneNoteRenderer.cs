@@ -114,8 +114,8 @@ namespace NoteMark.Engine
         /// <summary>块级元素（代码/表/引用/图表/HR）OE 的段落间距：前后各 6pt。</summary>
         public void ApplyBlockSpace(XmlElement oe)
         {
-            oe.SetAttribute("spaceBefore", "6.0");
-            oe.SetAttribute("spaceAfter", "6.0");
+            oe.SetAttribute("spaceBefore", ThemeConfig.BlockSpacePt);
+            oe.SetAttribute("spaceAfter", ThemeConfig.BlockSpacePt);
         }
 
         // ---------------------------------------------------- 顶层块渲染
@@ -155,7 +155,7 @@ namespace NoteMark.Engine
                     var oe = PageXml.El(_doc, "OE");
                     ApplyTextTheme(oe, _quoteColor);
                     ApplyLineSpacing(oe);
-                    oe.SetAttribute("spaceAfter", "6.0");
+                    oe.SetAttribute("spaceAfter", ThemeConfig.ParagraphSpacePt);
                     // A heading inside a quote uses bold text sized by level instead of a heading
                     // style: h1 gives 12 + 5 × 1.5 = 19.5pt, h6 gives 12.0pt.
                     double pt = 12 + (6 - hd.Level) * 1.5;
@@ -186,7 +186,7 @@ namespace NoteMark.Engine
                 var oe = PageXml.El(_doc, "OE");
                 ApplyTextTheme(oe, _quoteColor);
                 ApplyLineSpacing(oe);
-                oe.SetAttribute("spaceAfter", "6.0");
+                oe.SetAttribute("spaceAfter", ThemeConfig.ParagraphSpacePt);
                 AppendInlines(oe, pr.Content);
                 result.Add(oe);
                 return;
@@ -558,7 +558,7 @@ namespace NoteMark.Engine
             var oe = PageXml.El(_doc, "OE");
             ApplyTextTheme(oe, _quoteColor);
             ApplyLineSpacing(oe);
-            oe.SetAttribute("spaceAfter", "4.0");
+            oe.SetAttribute("spaceAfter", ThemeConfig.ListItemSpacePt);
             // Only top-level items get the full-width space. Deeper levels are indented by
             // OEChildren nesting.
             string pad = depth == 0 ? "\u3000" : "";   // 全角空格（缩进层级）

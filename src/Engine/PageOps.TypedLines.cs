@@ -180,9 +180,9 @@ namespace NoteMark.Engine
             {
                 // The reset runs when any job applied or when the blank line has drifted from the
                 // body settings.
-                if (applied > 0 || NeedsBodyReset(oes[line], styles, bodyBetween, "6.0", bodyFamily, bodyPt))
+                if (applied > 0 || NeedsBodyReset(oes[line], styles, bodyBetween, ThemeConfig.ParagraphSpacePt, bodyFamily, bodyPt))
                 {
-                ClearRenderAttrs(oes[line], styles, bodyBetween, "6.0");
+                ClearRenderAttrs(oes[line], styles, bodyBetween, ThemeConfig.ParagraphSpacePt);
                 // With no body style in the theme, the blank line takes the font of the first
                 // re-rendered line, so typing continues in it.
                 ApplyInputFont(oes[line], BodyFontStyle(ctx.Theme) ?? carryFont);
@@ -207,12 +207,12 @@ namespace NoteMark.Engine
                     string todoBetween = ctx.Theme != null
                         ? ctx.Theme.LineSpacingPtFor(todoPt)
                         : bodyBetween;
-                    if (!SpaceEquals(todoOe.GetAttribute("spaceAfter"), "4.0")
+                    if (!SpaceEquals(todoOe.GetAttribute("spaceAfter"), ThemeConfig.ListItemSpacePt)
                         || !SpaceEquals(todoOe.GetAttribute("spaceBetween"), todoBetween)
                         || NeedsBodyFontSizeReset(todoOe, bodyPt))
                     {
                         SetSpaceAttr(todoOe, "spaceBefore", null);
-                        SetSpaceAttr(todoOe, "spaceAfter", "4.0");
+                        SetSpaceAttr(todoOe, "spaceAfter", ThemeConfig.ListItemSpacePt);
                         SetSpaceAttr(todoOe, "spaceBetween", todoBetween);
                         if (ctx.Theme != null) { ApplyBodyFontSize(todoOe); }
                         MarkTouched(children);

@@ -553,7 +553,7 @@ namespace NoteMark.Engine {
                 if (effType == "code" || effType == "latex" || effType == "diagram") {
                     // Code, latex and diagram OEs only get 6pt before and after. Their fonts and
                     // colours are left as they are.
-                    changed |= SetOeSpace(oe, "6.0", "6.0", null);
+                    changed |= SetOeSpace(oe, ThemeConfig.BlockSpacePt, ThemeConfig.BlockSpacePt, null);
                     continue;
                 }
                 if (IsContainerOe(oe) && type == null) {
@@ -592,7 +592,7 @@ namespace NoteMark.Engine {
                         foreach (XmlElement oec in subTable.SelectNodes("one:Row/one:Cell/one:OEChildren", nsm))
                             changed |= RethemeWalk(oec, null, inQuote, colorOverride, ctx, nsm, false);
                     }
-                    if ((effType == "quote" || effType == "details" || effType == "table")) changed |= SetOeSpace(oe, "6.0", "6.0", null);
+                    if ((effType == "quote" || effType == "details" || effType == "table")) changed |= SetOeSpace(oe, ThemeConfig.BlockSpacePt, ThemeConfig.BlockSpacePt, null);
                     continue;
                 }
                 string text = LineTextOf(oe);
@@ -603,7 +603,7 @@ namespace NoteMark.Engine {
                 }
                 if (IsFixedToneLine(oe, text)) {
                     if (spacing && ctx.Theme != null)
-                        changed |= SetOeSpace(oe, null, "6.0", ctx.Theme.LineSpacingPtFor(LineFontPt(oe) ?? ctx.BodyPt));
+                        changed |= SetOeSpace(oe, null, ThemeConfig.ParagraphSpacePt, ctx.Theme.LineSpacingPtFor(LineFontPt(oe) ?? ctx.BodyPt));
                     continue;
                 }
                 bool isP = true;
@@ -650,7 +650,7 @@ namespace NoteMark.Engine {
                 if (spacing && isP && !isHr && ctx.Theme != null) {
                     string lp;
                     bool cp = MarkdownExporter.ListPrefix(text, out lp) != null || PageXml.HasTodoTag(oe);
-                    changed |= SetOeSpace(oe, null, cp ? "4.0" : "6.0", ctx.Theme.LineSpacingPtFor(LineFontPt(oe) ?? ctx.BodyPt));
+                    changed |= SetOeSpace(oe, null, cp ? ThemeConfig.ListItemSpacePt : ThemeConfig.ParagraphSpacePt, ctx.Theme.LineSpacingPtFor(LineFontPt(oe) ?? ctx.BodyPt));
                 }
                 XmlElement oeChild = oe.SelectSingleNode("one:OEChildren", nsm) as XmlElement;
                 if (oeChild != null) changed |= RethemeWalk(oeChild, null, inQuote, colorOverride, ctx, nsm, spacing);
