@@ -739,9 +739,9 @@ namespace NoteMark.Engine
             if (oe == null) return false;
             foreach (XmlNode n in oe.ChildNodes)
             {
-                XmlElement la = n as XmlElement;
-                if (la == null || la.NamespaceURI != PageXml.Ns) continue;
-                string ln = la.LocalName;
+                XmlElement el = n as XmlElement;
+                if (el == null || el.NamespaceURI != PageXml.Ns) continue;
+                string ln = el.LocalName;
                 if (ln == "Table" || ln == "Image" || ln == "InkDrawing" || ln == "List") return true;
             }
             return false;

@@ -172,12 +172,12 @@ namespace NoteMark.Engine
 
         public static string TextOf(XmlElement oe)
         {
-            var ns = oe.GetElementsByTagName("T", Ns);
+            var runs = oe.GetElementsByTagName("T", Ns);
             // With a single T there is no builder to allocate. With zero T elements the loop
             // yields "".
-            if (ns.Count == 1) return TText(ns[0].InnerText);
+            if (runs.Count == 1) return TText(runs[0].InnerText);
             var sb = new System.Text.StringBuilder();
-            foreach (XmlNode n in ns) sb.Append(TText(n.InnerText));
+            foreach (XmlNode n in runs) sb.Append(TText(n.InnerText));
             return sb.ToString();
         }
 
