@@ -114,8 +114,8 @@ namespace NoteMark.Engine
         /// <summary>块级元素（代码/表/引用/图表/HR）OE 的段落间距：前后各 6pt。</summary>
         public void ApplyBlockSpace(XmlElement oe)
         {
-            oe.SetAttribute("spaceBefore", "6.0");
-            oe.SetAttribute("spaceAfter", "6.0");
+            oe.SetAttribute("spaceBefore", ThemeConfig.BlockSpacePt);
+            oe.SetAttribute("spaceAfter", ThemeConfig.BlockSpacePt);
         }
 
         // ---------------------------------------------------- 顶层块渲染
@@ -155,7 +155,7 @@ namespace NoteMark.Engine
                     var oe = PageXml.El(_doc, "OE");
                     ApplyTextTheme(oe, _quoteColor);
                     ApplyLineSpacing(oe);
-                    oe.SetAttribute("spaceAfter", "6.0");
+                    oe.SetAttribute("spaceAfter", ThemeConfig.ParagraphSpacePt);
                     // A heading inside a quote uses bold text sized by level instead of a heading
                     // style: h1 gives 12 + 5 × 1.5 = 19.5pt, h6 gives 12.0pt.
                     double pt = 12 + (6 - hd.Level) * 1.5;
@@ -186,7 +186,7 @@ namespace NoteMark.Engine
                 var oe = PageXml.El(_doc, "OE");
                 ApplyTextTheme(oe, _quoteColor);
                 ApplyLineSpacing(oe);
-                oe.SetAttribute("spaceAfter", "6.0");
+                oe.SetAttribute("spaceAfter", ThemeConfig.ParagraphSpacePt);
                 AppendInlines(oe, pr.Content);
                 result.Add(oe);
                 return;
@@ -202,7 +202,7 @@ namespace NoteMark.Engine
                 var th = Theme(); string hrc = th != null ? th.HrColor() : "#9E9E9E";
                 // The rule is drawn as 90 box-drawing characters in 8pt Consolas, using the
                 // theme's rule colour.
-                oe.AppendChild(MakeT("<span style='font-family:Consolas;font-size:8pt;color:" + hrc + "'>" + new string('─', 90) + "</span>"));
+                oe.AppendChild(MakeT("<span style='font-family:Consolas;font-size:8pt;color:" + hrc + "'>" + new string('─', ThemeConfig.HrChars) + "</span>"));
                 result.Add(oe);
                 return;
             }
@@ -396,7 +396,7 @@ namespace NoteMark.Engine
         {
             var src = (lines ?? new List<string>());
             if (src.Count == 0) src = new List<string> { "" };
-            if (!highlight) return System.Array.ConvertAll(src.ToArray(), (Converter<string, string>)Highlighter.Escape);
+            if (!highlight) return System.Array.ConvertAll(src.ToArray(), Highlighter.Escape);
             return Highlighter.HighlightBlock(lang, src);
         }
 
@@ -413,7 +413,7 @@ namespace NoteMark.Engine
             // entry per input line.
             string[] markups = highlight
                 ? Highlighter.HighlightBlock(lang, content)
-                : System.Array.ConvertAll(content.ToArray(), (Converter<string, string>)Highlighter.Escape);
+                : System.Array.ConvertAll(content.ToArray(), Highlighter.Escape);
             var th = Theme();
             // 区块格体的字体/字号读当前主题（默认 Consolas/10.0pt）
             string font = th != null ? th.CodeFont("Consolas") : "Consolas";
@@ -479,9 +479,9 @@ namespace NoteMark.Engine
             var oe = PageXml.El(_doc, "OE");
             ApplyBlockSpace(oe);
 
-            var ac = Theme();
-            double tw = ac != null ? ac.TableWidthPt(620) : 620.0;
-            string bg = ac != null ? ac.QuoteBg("#F1F1F1") : "#F1F1F1";
+            var th = Theme();
+            double tw = th != null ? th.TableWidthPt(620) : 620.0;
+            string bg = th != null ? th.QuoteBg("#F1F1F1") : "#F1F1F1";
 
             var t = PageXml.El(_doc, "Table", "bordersVisible", "false");
             var cols = PageXml.El(_doc, "Columns");
@@ -505,7 +505,7 @@ namespace NoteMark.Engine
             var oe = PageXml.El(_doc, "OE");
             ApplyBlockSpace(oe);
             PageXml.SetMeta(oe, "notemark:type", "table");
-            var ac = Theme(); var st = ac != null ? ac.Style : null;
+            var th = Theme(); var st = th != null ? th.Style : null;
             var t = PageXml.El(_doc, "Table", "bordersVisible", "true");
             var cols = PageXml.El(_doc, "Columns");
             // Every column gets a fixed 160pt width and is not locked.
@@ -518,7 +518,7 @@ namespace NoteMark.Engine
                 {
                     var cell = PageXml.El(_doc, "Cell");
                     // Row 0 is treated as the header. Only it gets shading.
-                    if (r == 0) cell.SetAttribute("shadingColor", ac != null ? ac.TableHeaderBg("#EDEDED") : "#EDEDED");
+                    if (r == 0) cell.SetAttribute("shadingColor", th != null ? th.TableHeaderBg("#EDEDED") : "#EDEDED");
                     var ch = PageXml.El(_doc, "OEChildren");
                     var cell_oe = PageXml.El(_doc, "OE");
                     // 跟随主题的基础字体与颜色（表头可另有前景色）。
@@ -528,7 +528,7 @@ namespace NoteMark.Engine
                         if (!string.IsNullOrEmpty(st.BaseFont)) css += "font-family:" + st.BaseFont + ";";
                         // The header foreground falls back to the base colour when the theme gives
                         // none.
-                        string fg = (r == 0 && ac != null) ? ac.TableHeaderFg(null) : null;
+                        string fg = (r == 0 && th != null) ? th.TableHeaderFg(null) : null;
                         if (string.IsNullOrEmpty(fg)) fg = st.BaseColor;
                         if (!string.IsNullOrEmpty(fg)) css += "color:" + fg + ";";
                         if (css.Length > 0) cell_oe.SetAttribute("style", css.TrimEnd(';'));
@@ -558,7 +558,7 @@ namespace NoteMark.Engine
             var oe = PageXml.El(_doc, "OE");
             ApplyTextTheme(oe, _quoteColor);
             ApplyLineSpacing(oe);
-            oe.SetAttribute("spaceAfter", "4.0");
+            oe.SetAttribute("spaceAfter", ThemeConfig.ListItemSpacePt);
             // Only top-level items get the full-width space. Deeper levels are indented by
             // OEChildren nesting.
             string pad = depth == 0 ? "\u3000" : "";   // 全角空格（缩进层级）

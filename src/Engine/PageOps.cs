@@ -46,7 +46,7 @@ namespace NoteMark.Engine {
                 ulong h = 14695981039346656037UL;
                 string s = text ?? "";
                 for (int i = 0; i < s.Length; i++) {
-                    h ^= (char)s[i];
+                    h ^= s[i];
                     h *= 1099511628211UL;
                 }
                 // "x16" always gives 16 lowercase hex digits, zero-padded.
@@ -128,16 +128,16 @@ namespace NoteMark.Engine {
             // The stamp is read before rendering so it is the baseline from the first read. If the
             // page changed after that read, a later compare will show it. A null document or a
             // missing attribute gives a null or empty stamp, and then the check below is skipped.
-            string oldStampXml = PageStamp(doc);           // 读入时的页面戳（读改竞态探测基线）
+            string oldStamp = PageStamp(doc);              // 读入时的页面戳（读改竞态探测基线）
             string caretOe = SelectedOeId(doc);            // 用户渲染前的光标位置
             StyleSet styles;
             int n = RenderPendingInDocument(doc, refreshCodeAreas, theme, null, fullRetheme, out styles);
             // Only pages that would actually be rewritten pay for the second read.
-            if (n > 0 && !string.IsNullOrEmpty(oldStampXml)) {
+            if (n > 0 && !string.IsNullOrEmpty(oldStamp)) {
                 // 读改之间页面若被其它客户端改过（共享笔记本），
                 // 基线应来自当前内容而非读入时的过期快照
                 XmlDocument latest = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
-                if (!string.Equals(PageStamp(latest), oldStampXml, StringComparison.Ordinal)) {
+                if (!string.Equals(PageStamp(latest), oldStamp, StringComparison.Ordinal)) {
                     // 直接复用已加载的 theme / fullRetheme
                     NoteMark.Util.Log.Info("F5: 渲染期间页面已变化，基于最新内容重新渲染");
                     doc = latest;
@@ -553,7 +553,7 @@ namespace NoteMark.Engine {
                 if (effType == "code" || effType == "latex" || effType == "diagram") {
                     // Code, latex and diagram OEs only get 6pt before and after. Their fonts and
                     // colours are left as they are.
-                    changed |= SetOeSpace(oe, "6.0", "6.0", null);
+                    changed |= SetOeSpace(oe, ThemeConfig.BlockSpacePt, ThemeConfig.BlockSpacePt, null);
                     continue;
                 }
                 if (IsContainerOe(oe) && type == null) {
@@ -592,7 +592,7 @@ namespace NoteMark.Engine {
                         foreach (XmlElement oec in subTable.SelectNodes("one:Row/one:Cell/one:OEChildren", nsm))
                             changed |= RethemeWalk(oec, null, inQuote, colorOverride, ctx, nsm, false);
                     }
-                    if ((effType == "quote" || effType == "details" || effType == "table")) changed |= SetOeSpace(oe, "6.0", "6.0", null);
+                    if ((effType == "quote" || effType == "details" || effType == "table")) changed |= SetOeSpace(oe, ThemeConfig.BlockSpacePt, ThemeConfig.BlockSpacePt, null);
                     continue;
                 }
                 string text = LineTextOf(oe);
@@ -603,7 +603,7 @@ namespace NoteMark.Engine {
                 }
                 if (IsFixedToneLine(oe, text)) {
                     if (spacing && ctx.Theme != null)
-                        changed |= SetOeSpace(oe, null, "6.0", ctx.Theme.LineSpacingPtFor(LineFontPt(oe) ?? ctx.BodyPt));
+                        changed |= SetOeSpace(oe, null, ThemeConfig.ParagraphSpacePt, ctx.Theme.LineSpacingPtFor(LineFontPt(oe) ?? ctx.BodyPt));
                     continue;
                 }
                 bool isP = true;
@@ -650,7 +650,7 @@ namespace NoteMark.Engine {
                 if (spacing && isP && !isHr && ctx.Theme != null) {
                     string lp;
                     bool cp = MarkdownExporter.ListPrefix(text, out lp) != null || PageXml.HasTodoTag(oe);
-                    changed |= SetOeSpace(oe, null, cp ? "4.0" : "6.0", ctx.Theme.LineSpacingPtFor(LineFontPt(oe) ?? ctx.BodyPt));
+                    changed |= SetOeSpace(oe, null, cp ? ThemeConfig.ListItemSpacePt : ThemeConfig.ParagraphSpacePt, ctx.Theme.LineSpacingPtFor(LineFontPt(oe) ?? ctx.BodyPt));
                 }
                 XmlElement oeChild = oe.SelectSingleNode("one:OEChildren", nsm) as XmlElement;
                 if (oeChild != null) changed |= RethemeWalk(oeChild, null, inQuote, colorOverride, ctx, nsm, spacing);

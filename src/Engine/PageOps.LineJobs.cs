@@ -128,7 +128,7 @@ namespace NoteMark.Engine
             int n = 0;
             foreach (XmlNode c in children.ChildNodes)
             {
-                if (c == (XmlNode)oe) break;
+                if (c == oe) break;
                 XmlElement e = c as XmlElement;
                 if (e != null && e.LocalName == "OE") n++;
             }
@@ -202,9 +202,9 @@ namespace NoteMark.Engine
                 if (ix + 1 < texts.Count && !opaque[ix + 1] && !trimmedCur.StartsWith("#", StringComparison.Ordinal)
                     && !IsHeadingOe(oes[ix]))
                 {
-                    string nextModal = texts[ix + 1].Trim();
+                    string nextTrim = texts[ix + 1].Trim();
                     int lv = 0;
-                    if (nextModal.Length >= 3 && nextModal.TrimEnd('=').Length == 0) lv = 1;
+                    if (nextTrim.Length >= 3 && nextTrim.TrimEnd('=').Length == 0) lv = 1;
                     if (lv > 0)
                     {
                         AddJob(new LineJob { Start = ix, End = ix + 1, Block = new Heading { Level = lv, Content = InlineParser.Parse(trimmedCur.Trim(), false) }, Source = trimmedCur });
@@ -271,8 +271,8 @@ namespace NoteMark.Engine
                         AddJob(FenceJob(fence, ix, texts));
                     continue;
                 }
-                char fmk; int fturn;
-                if (TryFenceMark(trimmedCur, out fmk, out fturn))
+                char fmk; int flen;
+                if (TryFenceMark(trimmedCur, out fmk, out flen))
                 {
                     if (autoCollapse)
                     {
@@ -281,10 +281,10 @@ namespace NoteMark.Engine
                         {
                             if (opaque[t]) continue;
                             if (IsFenceCloseFor(texts[t], trimmedCur)) { close = t; break; }
-                            char m2; int turn2;
+                            char m2; int len2;
                             // A new opener with the same mark character ends the search without a
                             // close, so no job is made.
-                            if (TryFenceMark(texts[t].TrimStart(), out m2, out turn2) && m2 == fmk) break;
+                            if (TryFenceMark(texts[t].TrimStart(), out m2, out len2) && m2 == fmk) break;
                         }
                         if (close >= 0) AddJob(FenceJob(ix, close, texts));
                     }
@@ -396,12 +396,12 @@ namespace NoteMark.Engine
         {
             string lang = "";
             string op = (texts[open] ?? "").TrimStart();
-            char mk; int turns;
-            if (TryFenceMark(op, out mk, out turns))
+            char mk; int len;
+            if (TryFenceMark(op, out mk, out len))
             {
                 // Whatever follows the fence mark, trimmed, becomes the language. It is empty when
                 // nothing follows.
-                string after = op.Substring(turns);
+                string after = op.Substring(len);
                 if (after.Trim().Length > 0) lang = after.Trim();
             }
             List<string> lines = new List<string>();
@@ -691,7 +691,7 @@ namespace NoteMark.Engine
             if (t == null) return false;
             string color = ctx.Theme != null ? ctx.Theme.HrColor() : "#9E9E9E";
             // The rule is a run of 90 '─' characters in 8pt Consolas.
-            int n = 90;
+            int n = ThemeConfig.HrChars;
             string want = "<span style='font-family:Consolas;font-size:8pt;color:" + color
                 + "'>" + new string('\u2500', n) + "</span>";
             // An unchanged rule returns false, so callers can tell that nothing was written.
@@ -708,12 +708,12 @@ namespace NoteMark.Engine
             return re.MakeQuoteTable(innerOes);
         }
 
-        private static void CopyObjectId(XmlElement from, XmlElement to)
+        private static void CopyObjectId(XmlElement target, XmlElement source)
         {
             // The objectID flows from the second argument onto the first. An empty ID leaves the
             // first argument unchanged.
-            string oid = to.GetAttribute("objectID");
-            if (!string.IsNullOrEmpty(oid)) from.SetAttribute("objectID", oid);
+            string oid = source.GetAttribute("objectID");
+            if (!string.IsNullOrEmpty(oid)) target.SetAttribute("objectID", oid);
         }
 
         private static void InsertAllAt(XmlElement children, List<XmlElement> oes, XmlElement before)
@@ -729,7 +729,7 @@ namespace NoteMark.Engine
             {
                 XmlElement el = n as XmlElement;
                 // Only a List child in the OneNote 2013 namespace counts.
-                if (el != null && el.LocalName == "List" && el.NamespaceURI == "http://schemas.microsoft.com/office/onenote/2013/onenote") return true;
+                if (el != null && el.LocalName == "List" && el.NamespaceURI == PageXml.Ns) return true;
             }
             return false;
         }
@@ -739,9 +739,9 @@ namespace NoteMark.Engine
             if (oe == null) return false;
             foreach (XmlNode n in oe.ChildNodes)
             {
-                XmlElement la = n as XmlElement;
-                if (la == null || la.NamespaceURI != "http://schemas.microsoft.com/office/onenote/2013/onenote") continue;
-                string ln = la.LocalName;
+                XmlElement el = n as XmlElement;
+                if (el == null || el.NamespaceURI != PageXml.Ns) continue;
+                string ln = el.LocalName;
                 if (ln == "Table" || ln == "Image" || ln == "InkDrawing" || ln == "List") return true;
             }
             return false;
@@ -753,7 +753,7 @@ namespace NoteMark.Engine
             foreach (XmlNode n in oe.ChildNodes)
             {
                 XmlElement ch = n as XmlElement;
-                if (ch == null || ch.NamespaceURI != "http://schemas.microsoft.com/office/onenote/2013/onenote") continue;
+                if (ch == null || ch.NamespaceURI != PageXml.Ns) continue;
                 string ln = ch.LocalName;
                 // Unlike HasOpaqueChild, a Tag child also blocks rendering.
                 if (ln == "List" || ln == "Tag" || ln == "Table" || ln == "Image" || ln == "InkDrawing")

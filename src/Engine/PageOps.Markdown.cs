@@ -198,19 +198,19 @@ namespace NoteMark.Engine
             if (type == null)
             {
                 // 独立表格块（select-and-convert）
-                var t0 = oe.SelectSingleNode("one:Table", nsm) as XmlElement;
-                if (t0 != null) return TableOeToMd(t0, nsm);
+                var table = oe.SelectSingleNode("one:Table", nsm) as XmlElement;
+                if (table != null) return TableOeToMd(table, nsm);
             }
             // 保存了原始 Markdown 且正文与记录一致时，直接还原
-            string cid = PageXml.GetMeta(oe, "notemark:esc");
-            string esc0 = PageXml.GetMeta(oe, "notemark:esctext");
+            string esc = PageXml.GetMeta(oe, "notemark:esc");
+            string escText = PageXml.GetMeta(oe, "notemark:esctext");
             // The raw Markdown is restored only when the line still reads exactly as recorded in
             // esctext. Once the text has been edited, the stored Markdown is stale and the line is
             // rendered again from its content.
-            if (cid != null && esc0 != null
-                && string.Equals(LineTextOf(oe), PageXml.DecodeMeta(esc0), StringComparison.Ordinal))
+            if (esc != null && escText != null
+                && string.Equals(LineTextOf(oe), PageXml.DecodeMeta(escText), StringComparison.Ordinal))
             {
-                string raw = PageXml.DecodeMeta(cid);
+                string raw = PageXml.DecodeMeta(esc);
                 if (!string.IsNullOrEmpty(raw)) return raw;
             }
             string inline = MarkdownExporter.InlineOeToMd(oe) ?? "";
@@ -220,11 +220,11 @@ namespace NoteMark.Engine
                 return string.IsNullOrEmpty(src) ? "---" : PageXml.DecodeMeta(src);
             }
             if (MarkdownExporter.IsHr(inline)) return "---";
-            string qn2 = QuickStyleNameOf(oe);
+            string qn = QuickStyleNameOf(oe);
             // The heading level comes from the style name. "h3" gives "### " followed by the plain
             // text.
-            if (qn2 != null && qn2.Length == 2 && qn2[0] == 'h' && qn2[1] >= '1' && qn2[1] <= '6')
-                return new string('#', qn2[1] - '0') + " " + (MarkdownExporter.InlineOeToPlain(oe) ?? "").Trim();
+            if (qn != null && qn.Length == 2 && qn[0] == 'h' && qn[1] >= '1' && qn[1] <= '6')
+                return new string('#', qn[1] - '0') + " " + (MarkdownExporter.InlineOeToPlain(oe) ?? "").Trim();
             bool? todo = PageXml.TodoStateOf(oe);
             if (todo.HasValue)
             {
@@ -240,17 +240,17 @@ namespace NoteMark.Engine
             if (list == null)
             {
                 // 正文里手写的 "- " / "* " / "+ " / "数字. " 开头文本仍要按 Markdown 列表导出
-                string pt2 = MarkdownExporter.InlineOeToPlain(oe) ?? "";
-                string itemBd;
-                string hyph = MarkdownExporter.ListPrefix(pt2, out itemBd);
-                if (hyph != null && itemBd.Length > 0)
+                string plain = MarkdownExporter.InlineOeToPlain(oe) ?? "";
+                string itemBody;
+                string marker = MarkdownExporter.ListPrefix(plain, out itemBody);
+                if (marker != null && itemBody.Length > 0)
                 {
-                    int ind0 = pt2.Length - pt2.TrimStart('\u3000', '\u00A0', ' ', '\t').Length;
-                    int rx = pt2.Length - ind0 - itemBd.Length;
-                    return hyph + MarkdownExporter.InlineOeToMd(oe, ind0 + rx).Trim();
+                    int indent = plain.Length - plain.TrimStart('\u3000', '\u00A0', ' ', '\t').Length;
+                    int markerLen = plain.Length - indent - itemBody.Length;
+                    return marker + MarkdownExporter.InlineOeToMd(oe, indent + markerLen).Trim();
                 }
                 // A marker with an empty body is returned on its own, with nothing after it.
-                if (hyph != null) return hyph;
+                if (marker != null) return marker;
                 return inline.Trim();
             }
             var num = list.SelectSingleNode("one:Number", nsm) as XmlElement;
@@ -396,7 +396,7 @@ namespace NoteMark.Engine
                 // Only QuickStyleDef elements directly under the page root and in the OneNote
                 // namespace are considered. The index is compared exactly and the name without
                 // case.
-                if (d == null || d.LocalName != "QuickStyleDef" || d.NamespaceURI != "http://schemas.microsoft.com/office/onenote/2013/onenote") continue;
+                if (d == null || d.LocalName != "QuickStyleDef" || d.NamespaceURI != PageXml.Ns) continue;
                 if (string.Equals(d.GetAttribute("index"), index, StringComparison.Ordinal))
                     return string.Equals(d.GetAttribute("name"), "p", StringComparison.OrdinalIgnoreCase);
             }
@@ -430,7 +430,7 @@ namespace NoteMark.Engine
             for (int i = oe.ChildNodes.Count - 1; i >= 0; i--)
             {
                 var ch = oe.ChildNodes[i] as XmlElement;
-                if (ch != null && ch.NamespaceURI == "http://schemas.microsoft.com/office/onenote/2013/onenote")
+                if (ch != null && ch.NamespaceURI == PageXml.Ns)
                     switch (ch.LocalName)
                     {
                         case "T": case "List": case "Table": case "Image": case "InkDrawing":
@@ -469,7 +469,7 @@ namespace NoteMark.Engine
             foreach (XmlNode ch in oe.ChildNodes)
             {
                 var e = ch as XmlElement;
-                if (e == null || e.NamespaceURI != "http://schemas.microsoft.com/office/onenote/2013/onenote") continue;
+                if (e == null || e.NamespaceURI != PageXml.Ns) continue;
                 if (e.LocalName == "OEChildren" || e.LocalName == "LinkedNote") { before = ch; break; }
             }
             // With neither OEChildren nor LinkedNote present, the text goes at the end.

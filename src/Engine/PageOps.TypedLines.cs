@@ -46,9 +46,8 @@ namespace NoteMark.Engine
 
 
             // line-context maps: one walk over the outline's OEs
-            XmlElement focusOe = children;
             // No OEChildren under the outline means there are no lines to render.
-            if (focusOe == null)
+            if (children == null)
             {
                 return 0;
             }
@@ -57,7 +56,7 @@ namespace NoteMark.Engine
             List<XmlElement> oes;
             List<string> texts;
             bool[] opaque, inFence, inTex, inDetails;
-            total = BuildLineContext(focusOe, out oes, out texts, out opaque,
+            total = BuildLineContext(children, out oes, out texts, out opaque,
                 out inFence, out inTex, out inDetails);
             if (total == 0)
             {
@@ -181,9 +180,9 @@ namespace NoteMark.Engine
             {
                 // The reset runs when any job applied or when the blank line has drifted from the
                 // body settings.
-                if (applied > 0 || NeedsBodyReset(oes[line], styles, bodyBetween, "6.0", bodyFamily, bodyPt))
+                if (applied > 0 || NeedsBodyReset(oes[line], styles, bodyBetween, ThemeConfig.ParagraphSpacePt, bodyFamily, bodyPt))
                 {
-                ClearRenderAttrs(oes[line], styles, bodyBetween, "6.0");
+                ClearRenderAttrs(oes[line], styles, bodyBetween, ThemeConfig.ParagraphSpacePt);
                 // With no body style in the theme, the blank line takes the font of the first
                 // re-rendered line, so typing continues in it.
                 ApplyInputFont(oes[line], BodyFontStyle(ctx.Theme) ?? carryFont);
@@ -208,12 +207,12 @@ namespace NoteMark.Engine
                     string todoBetween = ctx.Theme != null
                         ? ctx.Theme.LineSpacingPtFor(todoPt)
                         : bodyBetween;
-                    if (!SpaceEquals(todoOe.GetAttribute("spaceAfter"), "4.0")
+                    if (!SpaceEquals(todoOe.GetAttribute("spaceAfter"), ThemeConfig.ListItemSpacePt)
                         || !SpaceEquals(todoOe.GetAttribute("spaceBetween"), todoBetween)
                         || NeedsBodyFontSizeReset(todoOe, bodyPt))
                     {
                         SetSpaceAttr(todoOe, "spaceBefore", null);
-                        SetSpaceAttr(todoOe, "spaceAfter", "4.0");
+                        SetSpaceAttr(todoOe, "spaceAfter", ThemeConfig.ListItemSpacePt);
                         SetSpaceAttr(todoOe, "spaceBetween", todoBetween);
                         if (ctx.Theme != null) { ApplyBodyFontSize(todoOe); }
                         MarkTouched(children);
