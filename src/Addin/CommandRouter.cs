@@ -486,7 +486,7 @@ namespace NoteMark.Addin
                         string defName = "OneNote导出";
                         try
                         {
-                            var xdoc = PageXml.Load(wapp.GetPageContent(pageId, PageInfo.piBasic));
+                            var xdoc = PageXml.Load(wapp.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
                             // Falls back to the fixed name when the page has no title or its XML
                             // fails to load.
                             defName = MarkdownExporter.ExportTitle(xdoc) ?? defName;

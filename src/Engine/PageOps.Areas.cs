@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using OneNote.Interop;
+using Microsoft.Office.Interop.OneNote;
 using NoteMark.Util;
 
 namespace NoteMark.Engine

@@ -28,7 +28,7 @@ namespace NoteMark.Engine
             caretRestored = false;
             // 内存编辑：piSelection 取页面，就地把选中行转成相应格式，整页一次写回；
             // 收尾将光标导回渲染行（NavigateTo）。
-            XmlDocument doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+            XmlDocument doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piSelection));
             XmlElement selSeed = FindSelectedOe(doc);
             XmlElement selOutline = selSeed != null ? AncestorOutline(selSeed) : null;
             // Only the outline holding the selection is checked for source view.
@@ -49,7 +49,7 @@ namespace NoteMark.Engine
             if (rendered > 0 && !string.IsNullOrEmpty(stamp))
             {
                 // 用选区视图重读并比对指纹；变化则基于最新内容重新渲染
-                XmlDocument now = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+                XmlDocument now = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piSelection));
                 if (!string.Equals(PageStamp(now), stamp, StringComparison.Ordinal))
                 {
                     Log.Info("Ctrl+Enter: 渲染期间页面已变化，基于最新内容重新渲染");
@@ -198,7 +198,7 @@ namespace NoteMark.Engine
                                             out bool caretRestored, Func<bool> newerQueued = null)
         {
             caretRestored = false;
-            XmlDocument doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+            XmlDocument doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piSelection));
             // 冲突守卫：记录读取时的页面指纹；渲染期间若页面变化，丢弃本次基于旧内容的
             // 结果并基于最新内容重算——不能把别处的编辑吞掉。
             string stamp = PageStamp(doc);
@@ -210,7 +210,7 @@ namespace NoteMark.Engine
             // the first result is kept and written.
             if (rendered > 0 && !string.IsNullOrEmpty(stamp))
             {
-                XmlDocument fresh = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+                XmlDocument fresh = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piSelection));
                 if (!string.Equals(PageStamp(fresh), stamp, StringComparison.Ordinal))
                 {
                     Log.Info("Enter: 渲染期间页面已变化，基于最新内容重新渲染");

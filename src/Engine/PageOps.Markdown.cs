@@ -28,7 +28,7 @@ namespace NoteMark.Engine
             // A blank first line has no usable key. Without this check, every blank source line
             // would match it.
             if (key.Length == 0) return null;
-            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+            var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
             var nsm = PageXml.Nsm(doc);
             // 先限定在当前 outline 里找，找不到再全页找
             string id = FindSourceLineIdIn(doc, nsm, outlineId, key);
@@ -566,7 +566,7 @@ namespace NoteMark.Engine
         // ============================================================
         public static string ExportMarkdown(OneNote.Interop.OneNoteApp app, string pageId, string imageDir)
         {
-            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBinaryData));
+            var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBinaryData));
             return ExportMarkdownFromDocument(doc, imageDir);
         }
         public static string ExportMarkdownFromDocument(XmlDocument doc, string imageDir)
@@ -636,7 +636,7 @@ namespace NoteMark.Engine
         {
             var list = new List<SectionPageInfo>();
             if (string.IsNullOrEmpty(sectionId)) return list;
-            var doc = PageXml.Load(app.GetHierarchy(sectionId, OneNote.Interop.HierarchyScope.hsPages));
+            var doc = PageXml.Load(app.GetHierarchy(sectionId, Microsoft.Office.Interop.OneNote.HierarchyScope.hsPages));
             var nsm = PageXml.Nsm(doc);
             foreach (XmlElement p in doc.SelectNodes("//one:Page", nsm))
             {
@@ -660,7 +660,7 @@ namespace NoteMark.Engine
             if (string.IsNullOrEmpty(sectionId)) return "";
             try
             {
-                var doc = PageXml.Load(app.GetHierarchy(sectionId, OneNote.Interop.HierarchyScope.hsSelf));
+                var doc = PageXml.Load(app.GetHierarchy(sectionId, Microsoft.Office.Interop.OneNote.HierarchyScope.hsSelf));
                 var nsm = PageXml.Nsm(doc);
                 var s = doc.SelectSingleNode("//one:Section", nsm) as XmlElement;
                 return s == null ? "" : s.GetAttribute("name");
@@ -672,7 +672,7 @@ namespace NoteMark.Engine
         // 用 piBasic 读取，纯读不改页面
         public static string ExportPageForAi(OneNote.Interop.OneNoteApp app, string pageId)
         {
-            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+            var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
             // With no image folder every image is left unsaved, and the literal "![](image)" is
             // swapped for a text placeholder.
             return ExportMarkdownFromDocument(doc, null).Replace("![](image)", "[图片]");
@@ -686,7 +686,7 @@ namespace NoteMark.Engine
             string pageId = app.CreateNewPage(sectionId);
             try
             {
-                var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+                var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
                 int n = RenderIntoDocument(doc, md);
                 if (n == 0) throw new InvalidOperationException("AI 整理结果为空，未写入页面。");
                 // The title is set on the same document, so title and body go to OneNote in a
@@ -699,7 +699,7 @@ namespace NoteMark.Engine
         }
         public static string ExportSelectionMarkdown(OneNote.Interop.OneNoteApp app, string pageId)
         {
-            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+            var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piSelection));
             var oes = SelectedTopOes(doc);
             if (oes.Count == 0) return "";
             string md = MarkdownExporter.ExportOes(doc, oes, null);

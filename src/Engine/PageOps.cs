@@ -108,7 +108,7 @@ namespace NoteMark.Engine {
         public static int RenderPending(OneNote.Interop.OneNoteApp app, string pageId, bool refreshCodeAreas, out bool caretRestored) {
             caretRestored = false;
             // piSelection is needed here so that the caret OE can be found.
-            string xml = app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection);
+            string xml = app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piSelection);
             XmlDocument doc = PageXml.Load(xml);
             ThemeConfig theme = ThemeConfig.LoadDefault();
             string key = null;
@@ -136,7 +136,7 @@ namespace NoteMark.Engine {
             if (n > 0 && !string.IsNullOrEmpty(oldStamp)) {
                 // 读改之间页面若被其它客户端改过（共享笔记本），
                 // 基线应来自当前内容而非读入时的过期快照
-                XmlDocument latest = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+                XmlDocument latest = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
                 if (!string.Equals(PageStamp(latest), oldStamp, StringComparison.Ordinal)) {
                     // 直接复用已加载的 theme / fullRetheme
                     NoteMark.Util.Log.Info("F5: 渲染期间页面已变化，基于最新内容重新渲染");
@@ -861,7 +861,7 @@ namespace NoteMark.Engine {
 
             string pageId = app.CreateNewPage(sectionId);
             try {
-                var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+                var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
                 int n = RenderIntoDocument(doc, body, System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)));
                 SetPageTitle(doc, title);
                 app.UpdatePageContentWithRetry(doc.DocumentElement.OuterXml, 3);
@@ -871,7 +871,7 @@ namespace NoteMark.Engine {
         }
 
         public static string GetPageTitle(OneNote.Interop.OneNoteApp app, string pageId) {
-            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+            var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
             var oe = doc.SelectSingleNode("one:Page/one:Title/one:OE", PageXml.Nsm(doc)) as XmlElement;
             if (oe == null) return "";
             return NormalizeWs(MarkdownExporter.InlineToPlain(PageXml.TextOf(oe)) ?? "");
@@ -880,7 +880,7 @@ namespace NoteMark.Engine {
         // 在光标所在段之后插入（光标在空行上则替换该空行）；光标不在页面上时追加到页末
         public static int InsertMarkdownAtCursor(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir, out bool caretRestored) {
             caretRestored = false;
-            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+            var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piSelection));
             XmlElement sel = FindSelectedOe(doc);
             if (sel == null) return AppendToPage(app, pageId, markdown, baseDir);
             int blocks;
@@ -926,7 +926,7 @@ namespace NoteMark.Engine {
 
         private static bool MoveCaretToMark(OneNote.Interop.OneNoteApp app, string pageId) {
             try {
-                var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+                var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
                 XmlElement oe = doc.SelectSingleNode("//one:OE[one:Meta[@name='" + MetaCaret + "']]", PageXml.Nsm(doc)) as XmlElement;
                 if (oe == null) return false;
                 PageXml.RemoveMeta(oe, MetaCaret);
@@ -975,7 +975,7 @@ namespace NoteMark.Engine {
 
         // 追加到页面最后一个 Outline 末尾（没有 Outline 时新建）
         public static int AppendToPage(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir) {
-            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+            var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
             XmlNamespaceManager nsm = PageXml.Nsm(doc);
             XmlElement last = null;
             foreach (XmlElement o in doc.SelectNodes("one:Page/one:Outline", nsm)) if (!IsSourceView(o)) last = o;
@@ -997,7 +997,7 @@ namespace NoteMark.Engine {
 
         // 删除全部正文 Outline（保留标题），再写入新内容；空 Markdown 只清空
         public static int ReplacePageBody(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir) {
-            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+            var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
             XmlNamespaceManager nsm = PageXml.Nsm(doc);
             var old = new List<XmlElement>();
             foreach (XmlElement o in doc.SelectNodes("one:Page/one:Outline", nsm)) old.Add(o);
@@ -1017,7 +1017,7 @@ namespace NoteMark.Engine {
         // 选中的顶层段（与 ExportSelectionMarkdown 同一规则）替换为渲染结果；返回被替换的段数，0 表示没有选区（改为光标处插入）
         public static int ReplaceSelectionMarkdown(OneNote.Interop.OneNoteApp app, string pageId, string markdown, string baseDir, out bool deletedOnly) {
             deletedOnly = string.IsNullOrWhiteSpace(markdown);
-            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piSelection));
+            var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piSelection));
             var nsm = PageXml.Nsm(doc);
             var tops = SelectedTopOes(doc);
             if (tops.Count == 0) {
@@ -1047,7 +1047,7 @@ namespace NoteMark.Engine {
         }
 
         public static void SetPageTitleById(OneNote.Interop.OneNoteApp app, string pageId, string title) {
-            var doc = PageXml.Load(app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBasic));
+            var doc = PageXml.Load(app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
             SetPageTitle(doc, (title ?? "").Trim());
             app.UpdatePageContentWithRetry(BuildUpdateXml(doc, new List<XmlElement>(), true), 3);
         }

@@ -157,7 +157,7 @@ public class PageSnapshotTests
         string id = s.ListPages()[1].Item2;
         using (var app = new OneNote.Interop.OneNoteApp())
         {
-            Func<string> images = () => app.GetPageContent(id, OneNote.Interop.PageInfo.piBinaryData);
+            Func<string> images = () => app.GetPageContent(id, Microsoft.Office.Interop.OneNote.PageInfo.piBinaryData);
             string before = NoteMark.Engine.PageOps.ExportPageForAi(app, id), xmlBefore = images();
             var snap = NoteMark.Ai.Chat.PageSnapshots.Capture(app, id);
             NoteMark.Engine.PageOps.ReplacePageBody(app, id, "改写后", null);

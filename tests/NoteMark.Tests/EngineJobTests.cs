@@ -6,6 +6,7 @@ using System.Linq;
 using System.Xml;
 using NoteMark.Engine;
 using OneNote.Interop;
+using Microsoft.Office.Interop.OneNote;
 using OneNoteStub;
 using Xunit;
 

@@ -177,7 +177,7 @@ public class JobTests : IDisposable
     XmlDocument Page()
     {
         var d = new XmlDocument();
-        d.LoadXml(s.GetPageContent(s.CurrentPage, PageInfo.piBasic));
+        d.LoadXml(s.GetPageContent(s.CurrentPage, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
         return d;
     }
 

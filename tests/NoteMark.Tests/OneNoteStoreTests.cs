@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using OneNote.Interop;
+using Microsoft.Office.Interop.OneNote;
 using Xunit;
 
 public class OneNoteStoreTests

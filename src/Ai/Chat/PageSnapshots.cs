@@ -31,7 +31,7 @@ namespace NoteMark.Ai.Chat
 
         public static PageSnapshot Capture(OneNote.Interop.OneNoteApp app, string pageId)
         {
-            string xml = app.GetPageContent(pageId, OneNote.Interop.PageInfo.piBinaryData);
+            string xml = app.GetPageContent(pageId, Microsoft.Office.Interop.OneNote.PageInfo.piBinaryData);
             XmlDocument doc = PageXml.Load(xml);
             string dir = Dir;
             Directory.CreateDirectory(dir);
@@ -93,7 +93,7 @@ namespace NoteMark.Ai.Chat
                 throw new InvalidOperationException("快照文件不是页面 XML。");
 
             // Every body object on the page now is removed; the saved ones come back as new objects.
-            XmlDocument cur = PageXml.Load(app.GetPageContent(snap.PageId, OneNote.Interop.PageInfo.piBasic));
+            XmlDocument cur = PageXml.Load(app.GetPageContent(snap.PageId, Microsoft.Office.Interop.OneNote.PageInfo.piBasic));
             var kept = new HashSet<string>(StringComparer.Ordinal);
             foreach (XmlNode n in cur.DocumentElement.ChildNodes)
             {

@@ -1,5 +1,5 @@
 // Stand-in for the Office add-in interop types (Extensibility, Microsoft.Office.Core) and the
-// OneNote interop types (Microsoft.Office.Interop.OneNote, OneNote.Interop): only the members the
+// OneNote interop types (Microsoft.Office.Interop.OneNote): only the members the
 // add-in calls. Application is backed by the page store in PageStore.cs.
 using System;
 using System.Runtime.InteropServices;
@@ -25,17 +25,12 @@ namespace Microsoft.Office.Core
     public interface IRibbonUI { void InvalidateControl(string ControlID); }
 }
 
-namespace OneNote.Interop
-{
-    public enum HierarchyScope { hsSelf = 0, hsChildren = 1, hsNotebooks = 2, hsSections = 3, hsPages = 4 }
-    public enum PageInfo { piBasic = 0, piBinaryData = 1, piSelection = 2, piBinaryDataSelection = 3, piFileType = 4, piBinaryDataFileType = 5, piSelectionFileType = 6, piAll = 7 }
-}
-
 namespace Microsoft.Office.Interop.OneNote
 {
-    using global::OneNote.Interop;
     using OneNoteStub;
 
+    public enum HierarchyScope { hsSelf = 0, hsChildren = 1, hsNotebooks = 2, hsSections = 3, hsPages = 4 }
+    public enum PageInfo { piBasic = 0, piBinaryData = 1, piSelection = 2, piBinaryDataSelection = 3, piFileType = 4, piBinaryDataFileType = 5, piSelectionFileType = 6, piAll = 7 }
     public enum XMLSchema { xs2007 = 0, xs2010 = 1, xs2013 = 2, xsCurrent = 2 }
     public enum NewPageStyle { npsDefault = 0, npsBlankPageWithTitle = 1, npsBlankPageNoTitle = 2 }
     public enum SpecialLocation { slBackUpFolder = 0, slUnfiledNotesSection = 1, slDefaultNotebookFolder = 2 }

@@ -17,7 +17,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
-using OneNote.Interop;
 using Microsoft.Office.Interop.OneNote;
 
 namespace OneNoteStub
