@@ -86,6 +86,8 @@ public sealed class AiPromptDialog : Form
         {
             TopMost = false;
             Activate();
+            using var xlib = Chat.MonoXlib.Hold();   // Mono 的 X11 滚动须持 XlibLock，见 MonoXlib
+            _txtInstruction.Select(_txtInstruction.TextLength, 0); // 光标置末尾，便于接改
             _txtInstruction.Focus();
         }));
     }
@@ -115,7 +117,6 @@ public sealed class AiPromptDialog : Form
         _txtInstruction.Location = new Point(margin, y);
         _txtInstruction.Size = new Size(cw, DialogKit.Px(this, _multiline ? 132 : 84));
         if (_initial.Length > 0) _txtInstruction.Text = ToCrlf(_initial);
-        _txtInstruction.Select(_txtInstruction.TextLength, 0); // 光标置末尾，便于接改
         Controls.Add(_txtInstruction);
         y = _txtInstruction.Bottom + DialogKit.Px(this, 5);
 

@@ -190,6 +190,33 @@ public class AiJobTests : IClassFixture<AiServiceProcess>, IDisposable
         Assert.StartsWith("翻译要求：自动判断方向\n\n原文：\n", AiActions.UserPrompt(tx, "hello", " "));
         Assert.Equal("- hello", p.Complete(cfg, tx, "hello", " ", None).Content);
         Assert.True(tx.NeedsInstruction && AiActionInfo.Find("custom").NeedsInstruction && !AiActionInfo.Find("write").NeedsSelection);
+
+        // translate-ex's dialog opens with its multi-line preset while the host's window loop runs
+        // on another thread, as OneNote's does; a scroll without MonoXlib made it hang there
+        var shown = new ManualResetEventSlim();
+        bool done = false;
+        System.Windows.Forms.Form host = null;
+        new Thread(() =>
+        {
+            host = new System.Windows.Forms.Form();
+            host.Show();
+            shown.Set();
+            while (!done) System.Windows.Forms.Application.DoEvents();
+            host.Close();
+        }) { IsBackground = true }.Start();
+        Assert.True(shown.Wait(10000));
+        for (int i = 0; i < 8; i++)
+        {
+            shown.Reset();
+            new Thread(() =>
+            {
+                using var dlg = new AiPromptDialog("t", "h", "s", "hint", "目标语言：日语\r\n术语表：\r\nMarkdown = Markdown\r\n待办 = TODO\r\n双语对照：否", true);
+                dlg.Shown += (a, e) => { shown.Set(); dlg.BeginInvoke(new Action(dlg.Close)); };
+                NoteMark.Util.DialogKit.ShowWhenReady(dlg, host);
+            }) { IsBackground = true }.Start();
+            Assert.True(shown.Wait(10000), "open " + i);
+        }
+        done = true;
     }
 
     [Fact]
